@@ -34,37 +34,37 @@ internal sealed class AppleControllerExtension : DualShock4Backend, ExtensionUpd
     }
 
     public bool IsMotionEnabled() {
-        return device.GetMotionState() == null ? false : device.GetMotionState().motionEnabled;
+        return device.GetNativeController() == null ? false : device.GetNativeController().IsEnabled;
     }
 
     public void SetMotionEnabled(bool value) {
-        if(device.GetMotionState() == null) return;
-        device.GetMotionState().motionEnabled = value;
+        if(device.GetNativeController() == null) return;
+        device.GetNativeController().IsEnabled = value;
     }
 
     public bool HasMotionState() {
-        return device.GetMotionState() != null;
+        return device.GetNativeController() != null;
     }
 
     public bool IsHapticsEnabled() {
-        return device.GetMotionState() == null ? false : device.GetMotionState().hapticsEnabled;
+        return device.GetNativeController() == null ? false : device.GetNativeController().IsConnected;
     }
 
-    public GCControllerPlayerIndex GetPlayerIndex() {
+    public GCControllerPlayerIndex GetNativePlayerIndex() {
         return (GCControllerPlayerIndex)device.playerIndex;
     }
 
-    public System.IntPtr GetNativeHandle() {
-        return device.nativeHandle;
+    public System.IntPtr GetNativeDevicePointer() {
+        return device.NativeDevicePointer;
     }
 
-    public void HandleMotionEvent(ref ControllerElementEvent args) {
+    public void ProcessFrame(ref ControllerElementEvent args) {
         if(args.EventType == RWControllerElementEventType.Motion) {
             // Gyro rates are negated, converted to degrees and have Y and Z swapped, while the
             // accelerometer only gets the Unity axis conversion; the trackers expect both in Unity
             // space.
-            Vector3 gyroscope = JoyConHelper.ToNegatedDegreesSwapYZ(new Vector3(args.MotionState.gyroX, args.MotionState.gyroY, args.MotionState.gyroZ));
-            Vector3 accelerometer = JoyConHelper.ToUnityVector(new Vector3(args.MotionState.accelX, args.MotionState.accelY, args.MotionState.accelZ));
+            Vector3 gyroscope = JoyConHelper.ToNegatedDegreesSwapYZ(new Vector3(args.MotionState.RotationRateX, args.MotionState.RotationRateY, args.MotionState.RotationRateZ));
+            Vector3 accelerometer = JoyConHelper.ToUnityVector(new Vector3(args.MotionState.GravityX, args.MotionState.GravityY, args.MotionState.GravityZ));
             // Every tracker receives every motion event so all update loops stay in step,
             // whichever loop is active.
             for(int i = 0; i < orientationTrackers.Count; i++) {
@@ -105,7 +105,7 @@ internal sealed class AppleControllerExtension : DualShock4Backend, ExtensionUpd
     }
     
     public Quaternion GetOrientation() {
-        // Reflects only motion events passed through HandleMotionEvent; the pose state read by the
+        // Reflects only motion events passed through ProcessFrame; the pose state read by the
         // other getters does not feed it.
         return this.orientationTrackers.Current.Rotation;
     }
@@ -121,7 +121,7 @@ internal sealed class AppleControllerExtension : DualShock4Backend, ExtensionUpd
     public void SetLightColor(Color color) {
         // Devices without a light bar ignore the call.
         if(device.GetLightbar() == null) return;
-        device.GetLightbar().lightColor = color;
+        device.GetLightbar().LightColor = color;
     }
 
     public void SetLightColor(float red, float green, float blue) {
@@ -140,7 +140,7 @@ internal sealed class AppleControllerExtension : DualShock4Backend, ExtensionUpd
             // rather than returning null.
             TouchpadState report = device.GetTouchpadElement(0);
             if(report == null) return 0;
-            return report.info.maxTouches;
+            return report.deviceInfo.Flags;
         }
     }
 
@@ -151,7 +151,7 @@ internal sealed class AppleControllerExtension : DualShock4Backend, ExtensionUpd
             int count = 0;
             // Counts active slots over all maxTouches, so touches need not sit in consecutive
             // slots: slots 0 and 2 touching give 2.
-            for(int i = 0; i < report.info.maxTouches; i++) {
+            for(int i = 0; i < report.deviceInfo.Flags; i++) {
                 if(report.IsTouching(i)) count++;
             }
             return count;
@@ -222,15 +222,15 @@ internal sealed class AppleControllerExtension : DualShock4Backend, ExtensionUpd
     public void SetVibration(float leftMotorLevel, float rightMotorLevel) {
         // Duration 0 is passed for these level-only calls; the last argument leaves other motors
         // alone.
-        device.SetMotorState(RWControllerHapticsMotorLocation.LeftHandle, leftMotorLevel, 0f, false);
-        device.SetMotorState(RWControllerHapticsMotorLocation.RightHandle, rightMotorLevel, 0f, false);
+        device.SetHapticsLevel(RWControllerHapticsMotorLocation.LeftHandle, leftMotorLevel, 0f, false);
+        device.SetHapticsLevel(RWControllerHapticsMotorLocation.RightHandle, rightMotorLevel, 0f, false);
     }
 
     public void SetVibration(float leftMotorLevel, float rightMotorLevel, float leftMotorDuration, float rightMotorDuration) {
         // Left and right are driven as handle locations, not motor indices, so this works
         // regardless of motor ordering.
-        device.SetMotorState(RWControllerHapticsMotorLocation.LeftHandle, leftMotorLevel, leftMotorDuration, false);
-        device.SetMotorState(RWControllerHapticsMotorLocation.RightHandle, rightMotorLevel, rightMotorDuration, false);
+        device.SetHapticsLevel(RWControllerHapticsMotorLocation.LeftHandle, leftMotorLevel, leftMotorDuration, false);
+        device.SetHapticsLevel(RWControllerHapticsMotorLocation.RightHandle, rightMotorLevel, rightMotorDuration, false);
     }
 
     #endregion
@@ -242,29 +242,29 @@ internal sealed class AppleControllerExtension : DualShock4Backend, ExtensionUpd
         orientationTrackers.SetUpdateLoop(value);
     }
 
-    public void EnableSensors() {
+    public void ResetDeviceState() {
         // Trackers reset after enabling sensors so integration does not start from state left over
         // before the sensors were off.
-        device.UpdateSensorsEnabled(true);
+        device.ResetState(true);
         for(int i = 0; i < orientationTrackers.Count; i++) {
             orientationTrackers[i].ResetState();
         }
     }
 
-    public string GetElementName(RWControllerElementIdentifier elementIdentifier, uint usage) {
+    public string GetSfSymbolsName(RWControllerElementIdentifier elementIdentifier, uint usage) {
         return device.GetElementName(elementIdentifier, usage);
     }
 
-    public string GetElementLocalizedName(RWControllerElementIdentifier elementIdentifier, uint usage) {
-        return device.GetElementLocalizedName(elementIdentifier, usage);
+    public string GetLocalizedName(RWControllerElementIdentifier elementIdentifier, uint usage) {
+        return device.GetElementDisplayName(elementIdentifier, usage);
     }
 
-    public string GetElementKey(RWControllerElementIdentifier elementIdentifier, uint usage) {
-        return device.GetElementKey(elementIdentifier, usage);
+    public string GetUnmappedSfSymbolsName(RWControllerElementIdentifier elementIdentifier, uint usage) {
+        return device.GetElementNameFromSource(elementIdentifier, usage);
     }
 
-    public string GetElementSortKey(RWControllerElementIdentifier elementIdentifier, uint usage) {
-        return device.GetElementSortKey(elementIdentifier, usage);
+    public string GetUnmappedLocalizedName(RWControllerElementIdentifier elementIdentifier, uint usage) {
+        return device.GetElementDisplayNameFromSource(elementIdentifier, usage);
     }
 
     #endregion
@@ -475,7 +475,7 @@ internal class AxisElement : ElementBase {
 
     public override void HandleEvent(ref ControllerElementEvent args) {
         this.timestamp = args.Timestamp;
-        this.axisValue = args.AxisState.value;
+        this.axisValue = args.AxisState.Value;
         // Set on the first nonzero value and never cleared here, so a resting axis at 0 reads as
         // no signal until it moves.
         if(!hasSignal && this.axisValue != 0f) hasSignal = true;

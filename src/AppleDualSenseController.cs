@@ -17,7 +17,7 @@ using RWDualSenseAdaptiveTriggerStatus = Rewired.Platforms.Apple.GameController.
 #pragma warning disable 618
 #pragma warning disable 649
 
-internal sealed class AppleDualSenseController : GCController, ExtensionUpdater, IDualShock4Extension, IControllerVibrator, IDualSenseExtension
+internal sealed class AppleDualSenseController : DualSenseBackend, ExtensionUpdater, IDualShock4Extension, IControllerVibrator, IDualSenseExtension
 {
     #region Protected Members
 
@@ -55,51 +55,51 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
         get {
             // The light indicator is optional on the device; without it the light bar reads as off
             // and writes are ignored.
-            if (native.GetLightIndicator() == null) return false;
-            return native.GetLightIndicator().isLightBarOn;
+            if (native.GetNativeController() == null) return false;
+            return native.GetNativeController().IsEnabled;
         }
         set {
-            if (native.GetLightIndicator() != null)
-                native.GetLightIndicator().isLightBarOn = value;
+            if (native.GetNativeController() != null)
+                native.GetNativeController().IsEnabled = value;
         }
     }
 
     public bool HasLightBar {
         get {
-            return native.GetLightIndicator() != null;
+            return native.GetNativeController() != null;
         }
     }
 
     public bool IsPlayerLedOn {
         get {
-            if (native.GetLightIndicator() == null) return false;
-            return native.GetLightIndicator().isPlayerLedOn;
+            if (native.GetNativeController() == null) return false;
+            return native.GetNativeController().IsConnected;
         }
     }
 
-    public GCControllerPlayerIndex GetPlayerIndex() {
+    public GCControllerPlayerIndex GetNativePlayerIndex() {
         // Cast straight from the native value, so the two enums must stay in step.
         return (GCControllerPlayerIndex)(native.playerIndex);
     }
 
-    public IntPtr GetControllerHandle() {
-        return native.gcControllerIntPtr;
+    public IntPtr GetNativeDevicePointer() {
+        return native.NativeDevicePointer;
     }
 
-    public void HandleMotionElementEvent(ref ControllerElementEvent eventData) {
+    public void ProcessFrame(ref ControllerElementEvent eventData) {
         // Non-motion events are ignored here, so trackers only advance on motion samples and their
         // timestamps.
         if (eventData.EventType == RWControllerElementEventType.Motion) {
-            // Acceleration and rotation rate go through different conversions: acceleration is
-            // negated and has Y and Z swapped, while rotation rate only moves into Unity's axis
-            // layout.
-            Vector3 linearAcceleration = JoyConHelper.ToNegatedDegreesSwapYZ(new Vector3(eventData.MotionData.userAccelerationX, eventData.MotionData.userAccelerationY, eventData.MotionData.userAccelerationZ));
-            Vector3 angularVelocity = JoyConHelper.ToUnityVector(new Vector3(eventData.MotionData.rotationRateX, eventData.MotionData.rotationRateY, eventData.MotionData.rotationRateZ));
+            // Rotation rate and gravity go through different conversions: rotation rate is
+            // converted to degrees, negated and has Y and Z swapped, while gravity only moves into
+            // Unity's axis layout.
+            Vector3 angularVelocity = JoyConHelper.ToNegatedDegreesSwapYZ(new Vector3(eventData.MotionState.RotationRateX, eventData.MotionState.RotationRateY, eventData.MotionState.RotationRateZ));
+            Vector3 gravity = JoyConHelper.ToUnityVector(new Vector3(eventData.MotionState.GravityX, eventData.MotionState.GravityY, eventData.MotionState.GravityZ));
 
             // Every update-loop tracker receives each motion sample, so whichever loop is current
             // later already holds an up-to-date orientation.
             for (int i = 0; i < orientationUpdateHelper.Count; i++) {
-                orientationUpdateHelper[i].UpdateOrientation(linearAcceleration, angularVelocity, eventData.Timestamp);
+                orientationUpdateHelper[i].UpdateOrientation(angularVelocity, gravity, eventData.Timestamp);
             }
         }
     }
@@ -117,7 +117,7 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
         // A null effect or a trigger the device does not expose returns false without touching any
         // trigger.
         if(effect == null) return false;
-        DualSenseTriggerHandle t = native.GetAdaptiveTrigger(trigger);
+        DualSenseTriggerHandle t = native.GetAdaptiveTrigger((RWDualSenseAdaptiveTriggerType)trigger);
         if(t == null) return false;
         DualSenseTriggerEffectType et = effect.triggerEffectType;
 
@@ -234,7 +234,7 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
     /// </summary>
     /// <returns>Unit vector value of the accelerometer axes.</returns>
     public Vector3 GetAccelerometerValue() {
-        var spData = native.GetSensor(0);
+        var spData = native.GetMotionElement(0);
         if(spData == null) return new Vector3();
         // Converted to Unity's axis layout; the raw variant below returns the sensor value
         // unchanged.
@@ -246,7 +246,7 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
     /// </summary>
     /// <returns>The raw accelerometer value.</returns>
     public Vector3 GetAccelerometerValueRaw() {
-        var spData = native.GetSensor(0);
+        var spData = native.GetMotionElement(0);
         if(spData == null) return new Vector3();
         return spData.Position;
     }
@@ -256,7 +256,7 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
     /// </summary>
     /// <returns>The raw gyroscope value.</returns>
     public Vector3 GetGyroscopeValueRaw() {
-        var spData = native.GetSensor(0);
+        var spData = native.GetMotionElement(0);
         if(spData == null) return new Vector3();
         // The raw gyroscope reads AccumulatedOffset while the converted value reads
         // IntegratedOffset, so the two are not the same quantity in different axes.
@@ -268,10 +268,10 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
     /// </summary>
     /// <returns>The gyroscope value.</returns>
     public Vector3 GetGyroscopeValue() {
-        var spData = native.GetSensor(0);
+        var spData = native.GetMotionElement(0);
         if(spData == null) return new Vector3();
-        // Uses the same negate-and-swap conversion as the linear acceleration fed to the
-        // orientation trackers.
+        // Uses the same negate-and-swap conversion as the rotation rate fed to the orientation
+        // trackers.
         return JoyConHelper.ToNegatedDegreesSwapYZ(spData.IntegratedOffset);
     }
 
@@ -307,7 +307,7 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
     public void SetLightColor(Color color) {
         // Without a light bar the colour request is dropped silently.
         if(native.GetLightbar() == null) return;
-        native.GetLightbar().color = color;
+        native.GetLightbar().LightColor = color;
     }
 
     /// <summary>
@@ -335,20 +335,20 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
 
     public int maxTouches {
         get {
-            TouchpadState t = native.GetTouchpad(0);
+            TouchpadState t = native.GetTouchpadElement(0);
             if(t == null) return 0;
-            return t.descriptor.maxTouches;
+            return t.deviceInfo.Flags;
         }
     }
 
     public int touchCount {
         get {
-            TouchpadState t = native.GetTouchpad(0);
+            TouchpadState t = native.GetTouchpadElement(0);
             if(t == null) return 0;
             int count = 0;
             // Counts active slots rather than trusting slot order, so a lifted first finger with a
             // second still down counts as one touch.
-            for(int i = 0; i < t.descriptor.maxTouches; i++) {
+            for(int i = 0; i < t.deviceInfo.Flags; i++) {
                 if(t.IsTouching(i)) count++;
             }
             return count;
@@ -356,51 +356,51 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
     }
 
     public int GetTouchId(int index) {
-        TouchpadState t = native.GetTouchpad(0);
+        TouchpadState t = native.GetTouchpadElement(0);
         // -1 means no touchpad; otherwise the id comes straight from the touchpad state.
         if(t == null) return -1;
-        return t.GetTouchID(index);
+        return t.GetTouchId(index);
     }
 
     public bool GetTouchPosition(int index, out Vector2 position) {
-        TouchpadState t = native.GetTouchpad(0);
+        TouchpadState t = native.GetTouchpadElement(0);
         // A valid slot with no finger on it reports false and a zero position, just as a missing
         // touchpad does.
         if(t == null || !t.IsTouching(index)) {
             position = new Vector2();
             return false;
         }
-        position = t.GetNormalizedTouchOrigin(index);
+        position = t.GetTouchPosition(index);
         return true;
     }
 
     public bool GetTouchPositionByTouchId(int touchId, out Vector2 position) {
-        TouchpadState t = native.GetTouchpad(0);
+        TouchpadState t = native.GetTouchpadElement(0);
         if(t == null) {
             position = new Vector2();
             return false;
         }
-        int touchIndex = t.GetTouchIndexOfId(touchId);
+        int touchIndex = t.GetIndexByTouchId(touchId);
         // A negative index means the id is not currently tracked; a tracked id whose slot has
         // stopped touching is treated the same way.
         if(touchIndex < 0 || !t.IsTouching(touchIndex)) {
             position = new Vector2();
             return false;
         }
-        position = t.GetNormalizedTouchOrigin(touchIndex);
+        position = t.GetTouchPosition(touchIndex);
         return true;
     }
 
     public bool IsTouching(int index) {
-        TouchpadState t = native.GetTouchpad(0);
+        TouchpadState t = native.GetTouchpadElement(0);
         if(t == null) return false;
         return t.IsTouching(index);
     }
 
     public bool IsTouchingByTouchId(int touchId) {
-        TouchpadState t = native.GetTouchpad(0);
+        TouchpadState t = native.GetTouchpadElement(0);
         if(t == null) return false;
-        int touchIndex = t.GetTouchIndexOfId(touchId);
+        int touchIndex = t.GetIndexByTouchId(touchId);
         if(touchIndex < 0) return false;
         return t.IsTouching(touchIndex);
     }
@@ -421,14 +421,14 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
         native.SetHapticsLevel(RWControllerHapticsMotorLocation.RightHandle, rightMotorLevel, rightMotorDuration, false);
     }
 
-    public void SetUpdateLoopType(UpdateLoopType updateLoop) {
+    public void SetUpdateLoop(UpdateLoopType updateLoop) {
         orientationUpdateHelper.SetUpdateLoop(updateLoop);
     }
 
-    public void Recalibrate() {
+    public void ResetDeviceState() {
         // Motion is turned back on before tracker state is cleared, so the next samples start a
         // fresh integration.
-        native.SetMotionEnabled(true);
+        native.ResetState(true);
         for(int i = 0; i < orientationUpdateHelper.Count; i++) {
             orientationUpdateHelper[i].ResetState();
         }
@@ -438,20 +438,20 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
 
     #region Helpers
 
-    public string GetLocalizedElementName(RWControllerElementIdentifier id, uint index) {
-        return native.GetLocalizedElementName(id, index);
+    public string GetSfSymbolsName(RWControllerElementIdentifier id, uint index) {
+        return native.GetElementName(id, index);
     }
 
-    public string GetElementShortName(RWControllerElementIdentifier id, uint index) {
-        return native.GetElementShortName(id, index);
+    public string GetUnmappedSfSymbolsName(RWControllerElementIdentifier id, uint index) {
+        return native.GetElementNameFromSource(id, index);
     }
 
-    public string GetElementFullName(RWControllerElementIdentifier id, uint index) {
-        return native.GetElementFullName(id, index);
+    public string GetLocalizedName(RWControllerElementIdentifier id, uint index) {
+        return native.GetElementDisplayName(id, index);
     }
 
-    public string GetElementGlyphName(RWControllerElementIdentifier id, uint index) {
-        return native.GetElementGlyphName(id, index);
+    public string GetUnmappedLocalizedName(RWControllerElementIdentifier id, uint index) {
+        return native.GetElementDisplayNameFromSource(id, index);
     }
 
     #endregion
@@ -464,7 +464,7 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
     /// <returns>The number of motors.</returns>
     public int vibrationMotorCount {
         get {
-            return native.hapticsMotorCount;
+            return native.vibrationMotorCount;
         }
     }
 
@@ -512,8 +512,8 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
     public void SetVibration(int motorIndex, float motorLevel, float duration, bool stopOtherMotors) {
         // Out-of-range indices are ignored rather than passed on; the count is read again on each
         // call so it follows the device.
-        if(motorIndex < 0 || motorIndex >= native.hapticsMotorCount) return;
-        native.SetHapticsLevel(motorIndex, motorLevel, duration, stopOtherMotors);
+        if(motorIndex < 0 || motorIndex >= native.vibrationMotorCount) return;
+        native.SetVibration(motorIndex, motorLevel, duration, stopOtherMotors);
     }
 
     /// <summary>
@@ -526,7 +526,7 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
         // A disconnected controller reads as zero without querying the device; the index is not
         // range-checked here, unlike the setter.
         if(!IsConnected) return 0.0f;
-        return native.GetHapticsLevel(motorIndex);
+        return native.GetVibration(motorIndex);
     }
 
     /// <summary>
@@ -535,7 +535,7 @@ internal sealed class AppleDualSenseController : GCController, ExtensionUpdater,
     public void StopVibration() {
         // Stopping on a disconnected controller does nothing.
         if(!IsConnected) return;
-        native.StopHaptics();
+        native.StopVibration();
     }
 
     #endregion

@@ -8,7 +8,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 	private System.Guid deviceGuid;
 	private System.Guid layoutGuid;
 	private string productCategory;
-	private string productName;
+	private string vendorName;
 	private AppleGameControllerDevice.UpdateLoopElementMap elementMap;
 	private System.Collections.Generic.Dictionary<int,Rewired.Platforms.Apple.GameController.Native.RWControllerHapticsMotorLocation> motorLocationsByIndex;
 	private ControllerColorHandle lightHandle;
@@ -31,9 +31,9 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		info = GameControllerNative.RWController_GetStaticProperties(handle);
 		status = GameControllerNative.RWController_GetDynamicProperties(handle);
 		productCategory = info.ProductCategory;
-		productName = info.ProductName;
+		vendorName = info.ProductName;
 		System.Text.StringBuilder builder = new System.Text.StringBuilder();
-		builder.Append(productName);
+		builder.Append(vendorName);
 		builder.Append('_');
 		builder.Append(productCategory);
 		builder.Append('_');
@@ -77,7 +77,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		builder.Append((uint)info.SupportedProfileTypes);
 		layoutGuid = Rewired.Utils.MiscTools.CreateGuidHashSHA256(builder.ToString());
 		// The lights handle is created only when the capability bit is set and the native call
-		// returns a non-zero pointer. Otherwise it stays null and GetLightsHandle returns null.
+		// returns a non-zero pointer. Otherwise it stays null and GetLightbar returns null.
 		if ((info.Capabilities & Rewired.Platforms.Apple.GameController.Native.RWControllerCapabilitiesFlags.Lights) != 0) {
 			nint light = GameControllerNative.RWController_GetLight(deviceHandle);
 			if (light != System.IntPtr.Zero) {
@@ -159,32 +159,32 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		DisposeCore(false);
 	}
 
-	public bool IsAvailable() {
-		return isAvailable;
+	public bool isConnected {
+		get { return isAvailable; }
 	}
 
-	public Rewired.InputSource InputSourceType() {
-		return (Rewired.InputSource)29;
+	public Rewired.InputSource inputSourceType {
+		get { return (Rewired.InputSource)29; }
 	}
 
-	public System.Guid DeviceGuid() {
-		return deviceGuid;
+	public System.Guid instanceGuid {
+		get { return deviceGuid; }
 	}
 
 	public bool IsVirtual() {
 		return false;
 	}
 
-	public System.Guid LayoutGuid() {
-		return layoutGuid;
+	public System.Guid hardwareGuid {
+		get { return layoutGuid; }
 	}
 
-	public string VendorName() {
-		return productName;
+	public string productName {
+		get { return vendorName; }
 	}
 
-	public string ProductName() {
-		return productCategory;
+	public string systemDeviceName {
+		get { return productCategory; }
 	}
 
 	public bool HasAnalogInputs() {
@@ -195,40 +195,40 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		return info.TouchpadCount != 0;
 	}
 
-	public uint SequenceNumber() {
-		return info.ControllerId;
+	public uint DeviceId {
+		get { return info.ControllerId; }
 	}
 
-	public nint DeviceHandle() {
-		return deviceHandle;
+	public nint NativeHandle {
+		get { return deviceHandle; }
 	}
 
-	public nint ControllerHandle() {
-		return controllerHandle;
+	public nint NativeDevicePointer {
+		get { return controllerHandle; }
 	}
 
-	public int Index() {
-		return status.GcControllerPlayerIndex;
+	public int playerIndex {
+		get { return status.GcControllerPlayerIndex; }
 	}
 
-	public Rewired.Controller.Extension Extension() {
-		return extension;
+	public Rewired.Controller.Extension Extension {
+		get { return extension; }
 	}
 
-	public bool HasHapticsMotors() {
-		return info.MotorCount != 0;
+	public bool supportsVibration {
+		get { return info.MotorCount != 0; }
 	}
 
-	public int VendorId() {
-		return (int)info.ButtonCount;
+	public int buttonCount {
+		get { return (int)info.ButtonCount; }
 	}
 
-	public int ProductId() {
-		return (int)info.AxisCount;
+	public int axisCount {
+		get { return (int)info.AxisCount; }
 	}
 
-	public int HapticsMotorCount() {
-		return (int)info.MotorCount;
+	public int vibrationMotorCount {
+		get { return (int)info.MotorCount; }
 	}
 
 	public int ButtonCount() {
@@ -239,24 +239,24 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		return (int)info.TouchpadCount;
 	}
 
-	public Rewired.Platforms.Apple.GameController.Native.RWControllerProfileTypeFlags ProfileTypeFlags() {
-		return info.PrimaryProfileType;
+	public Rewired.Platforms.Apple.GameController.Native.RWControllerProfileTypeFlags profileTypeFlags {
+		get { return info.PrimaryProfileType; }
 	}
 
-	public Rewired.Platforms.Apple.GameController.Native.RWControllerProfileTypeFlags SupportedProfileTypes() {
-		return info.SupportedProfileTypes;
+	public Rewired.Platforms.Apple.GameController.Native.RWControllerProfileTypeFlags secondaryProfileFlags {
+		get { return info.SupportedProfileTypes; }
 	}
 
-	public Rewired.Platforms.Apple.GameController.Native.RWControllerProfileSubType ProfileSubType() {
-		return info.ProfileSubType;
+	public Rewired.Platforms.Apple.GameController.Native.RWControllerProfileSubType profileSubType {
+		get { return info.ProfileSubType; }
 	}
 
-	public Rewired.Platforms.Apple.GameController.Native.RWControllerCapabilitiesFlags Capabilities() {
-		return info.Capabilities;
+	public Rewired.Platforms.Apple.GameController.Native.RWControllerCapabilitiesFlags capabilitiesFlags {
+		get { return info.Capabilities; }
 	}
 
-	public Rewired.Platforms.Apple.GameController.Native.RWControllerHapticsMotorFlags HapticsMotorFlags() {
-		return info.SupportedMotors;
+	public Rewired.Platforms.Apple.GameController.Native.RWControllerHapticsMotorFlags hapticsMotorFlags {
+		get { return info.SupportedMotors; }
 	}
 
 	public void AddIndexChanged(System.Action<int> callback) {
@@ -285,7 +285,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		if (!isAvailable) {
 			return;
 		}
-		GameControllerNative.RWController_SetPlayerIndex(NativeControllerHandle,playerIndex);
+		GameControllerNative.RWController_SetPlayerIndex(deviceHandle,playerIndex);
 	}
 
 	/// <summary>
@@ -311,7 +311,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		// The old status is kept so the player index can be compared after the native refresh
 		// replaces it.
 		ControllerStatus previous = status;
-		status = GameControllerNative.RWController_GetDynamicProperties(NativeControllerHandle);
+		status = GameControllerNative.RWController_GetDynamicProperties(deviceHandle);
 		if (previous.GcControllerPlayerIndex != status.GcControllerPlayerIndex) {
 			indexChangedFlag = true;
 			// Copying the delegate to a local means a callback removed during the call cannot make
@@ -327,7 +327,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		}
 	}
 
-	public void SetHapticsMotor(Rewired.Platforms.Apple.GameController.Native.RWControllerHapticsMotorLocation location, float intensity, float duration, bool stopOthers) {
+	public void SetHapticsLevel(Rewired.Platforms.Apple.GameController.Native.RWControllerHapticsMotorLocation location, float intensity, float duration, bool stopOthers) {
 		if (!isAvailable) {
 			return;
 		}
@@ -342,7 +342,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		GameControllerNative.RWController_SetVibration(deviceHandle, location, intensity, duration);
 	}
 
-	public void SetHapticsMotorByIndex(int motorIndex, float intensity, float duration, bool stopOthers) {
+	public void SetVibration(int motorIndex, float intensity, float duration, bool stopOthers) {
 		if (!isAvailable) {
 			return;
 		}
@@ -358,7 +358,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		if (!motorLocationsByIndex.TryGetValue(motorIndex, out location)) {
 			return;
 		}
-		SetHapticsMotor(location, intensity, duration, stopOthers);
+		SetHapticsLevel(location, intensity, duration, stopOthers);
 	}
 
 	public float GetHapticsMotorLevel(Rewired.Platforms.Apple.GameController.Native.RWControllerHapticsMotorLocation location) {
@@ -371,7 +371,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		return GameControllerNative.RWController_GetVibration(deviceHandle, location);
 	}
 
-	public float GetHapticsMotorLevelByIndex(int motorIndex) {
+	public float GetVibration(int motorIndex) {
 		if (!isAvailable) {
 			return 0.0f;
 		}
@@ -389,7 +389,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		return GetHapticsMotorLevel(location);
 	}
 
-	public void ResetHaptics() {
+	public void StopVibration() {
 		if (!isAvailable) {
 			return;
 		}
@@ -399,7 +399,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		GameControllerNative.RWController_StopAllVibration(deviceHandle);
 	}
 
-	public bool IsElementPressed(Rewired.Platforms.Apple.GameController.Native.RWControllerElementIdentifier identifier, int index) {
+	public bool GetButton(Rewired.Platforms.Apple.GameController.Native.RWControllerElementIdentifier identifier, int index) {
 		ControllerSampleState state = elementMap.GetButtonState(identifier, index);
 		if (state == null) {
 			return false;
@@ -407,7 +407,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		return state.IsActive;
 	}
 
-	public float GetElementValue(Rewired.Platforms.Apple.GameController.Native.RWControllerElementIdentifier identifier, int index) {
+	public float GetButtonValue(Rewired.Platforms.Apple.GameController.Native.RWControllerElementIdentifier identifier, int index) {
 		ControllerSampleState state = elementMap.GetButtonState(identifier, index);
 		if (state == null) {
 			return 0.0f;
@@ -423,7 +423,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		return axis.axisValue;
 	}
 
-	public bool IsAxisActive(Rewired.Platforms.Apple.GameController.Native.RWControllerElementIdentifier identifier, int index) {
+	public bool GetAxisHasBeenPressed(Rewired.Platforms.Apple.GameController.Native.RWControllerElementIdentifier identifier, int index) {
 		AxisElement axis = elementMap.GetAxisState(identifier, index);
 		if (axis == null) {
 			return false;
@@ -431,7 +431,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		return axis.hasSignal;
 	}
 
-	public MotionPoseState GetLight(int index) {
+	public MotionPoseState GetMotionElement(int index) {
 		MotionPoseState state = elementMap.GetLightState(index);
 		if (state == null) {
 			return null;
@@ -439,7 +439,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		return state;
 	}
 
-	public TouchpadState GetMotion(int index) {
+	public TouchpadState GetTouchpadElement(int index) {
 		TouchpadState state = elementMap.GetMotionState(index);
 		if (state == null) {
 			return null;
@@ -447,11 +447,11 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		return state;
 	}
 
-	public ControllerColorHandle GetLightsHandle() {
+	public ControllerColorHandle GetLightbar() {
 		return lightHandle;
 	}
 
-	public ControllerStateHandle GetMotionHandle() {
+	public ControllerStateHandle GetNativeController() {
 		return motionHandle;
 	}
 
@@ -485,7 +485,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 	/// Both enabling and disabling reset the per-loop states. Only disabling also clears the
 	/// extension.
 	/// </summary>
-	public void SetEnabled(bool enabled) {
+	public void ResetState(bool enabled) {
 		if (!isAvailable) {
 			return;
 		}
@@ -704,8 +704,8 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		}
 
 		public void ApplyUpdateToAll(ref ControllerElementEvent elementEvent) {
-			for (int i = 0; i < loopIndices.Length; i++) {
-				collections[loopIndices[i]].DispatchEvent(ref elementEvent);
+			for (int i = 0; i < collections.Length; i++) {
+				collections[i].DispatchEvent(ref elementEvent);
 			}
 		}
 

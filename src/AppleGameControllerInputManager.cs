@@ -37,7 +37,7 @@ internal class AppleGameControllerInputManager : PlatformInputManager {
     private Action<int, ControllerDataUpdater> _updateControllerDataDelegate;
     private PlatformInputManager _inputManager;
 
-    private ControllerChangeSink controllerExtensionSource;
+    private Rewired.OSX.SystemSleepHelper controllerExtensionSource;
     private Func<BridgedControllerHWInfo, HardwareJoystickMap_InputManager> defaultSDL2MapProvider;
     private Func<int> getNextJoystickInstanceId;
 
@@ -45,7 +45,7 @@ internal class AppleGameControllerInputManager : PlatformInputManager {
     /// The native device-change event is wired to SystemDeviceConnected, so connects and
     /// disconnects alike only set the rescan flag.
     /// </summary>
-    public AppleGameControllerInputManager(ConfigVars configVars, Func<BridgedControllerHWInfo, HardwareJoystickMap_InputManager> defaultSDL2MapProvider, Func<int> nextJoystickInstanceIdProvider, Rewired.Platforms.Platform platform, ControllerChangeSink controllerExtensionSource) {
+    public AppleGameControllerInputManager(ConfigVars configVars, Func<BridgedControllerHWInfo, HardwareJoystickMap_InputManager> defaultSDL2MapProvider, Func<int> nextJoystickInstanceIdProvider, Rewired.Platforms.Platform platform, Rewired.OSX.SystemSleepHelper controllerExtensionSource) {
         this.configVars = configVars;
         this.defaultSDL2MapProvider = defaultSDL2MapProvider;
         this.getNextJoystickInstanceId = nextJoystickInstanceIdProvider;
@@ -236,7 +236,7 @@ internal class AppleGameControllerInputManager : PlatformInputManager {
 
             // A fresh wrapper is created even for a device that was already tracked. Ids start at
             // -1 and are restored later by FindAndHandleNewDevices.
-            var pc = new AppleJoystick(gameControllerManager, gameController, defaultSDL2MapProvider, controllerExtensionSource.OnInputDetected);
+            var pc = new AppleJoystick(gameControllerManager, gameController, defaultSDL2MapProvider, controllerExtensionSource.HadInput);
 
             // Must run before id matching. Match scores and registry records compare axis and
             // button counts that are only set by the hardware map.
@@ -684,8 +684,8 @@ internal class AppleGameControllerInputManager : PlatformInputManager {
 
             // Lets the native extension translate Rewired element indices to hardware elements
             // through TryGetElementIdentifier on this wrapper.
-            if(nativeController.extension is GCControllerExtension) {
-                ((GCControllerExtension)nativeController.extension).ElementMapper = this;
+            if(nativeController.Extension is GCControllerExtension) {
+                ((GCControllerExtension)nativeController.Extension).ElementMapper = this;
             }
 
             this.defaultSDL2MapProvider = defaultSDL2MapProvider;
@@ -695,15 +695,15 @@ internal class AppleGameControllerInputManager : PlatformInputManager {
             // still at -1.
             this._inputManagerId = -1;
             this._rewiredId = -1;
-            this._sdlInstanceId = nativeController.systemId;
-            this.nativeSortIndex = nativeController.sortIndex;
+            this._sdlInstanceId = nativeController.NativeHandle;
+            this.nativeSortIndex = nativeController.DeviceId;
             this.hardwareAxisCount = nativeController.axisCount;
             this.hardwareButtonCount = nativeController.buttonCount;
             this.vibrationMotorCount = nativeController.vibrationMotorCount;
             this.hardwareProductId = nativeController.productId;
             this.hardwareVendorId = nativeController.vendorId;
 
-            this.extension = nativeController.extension;
+            this.extension = nativeController.Extension;
         }
 
         /// <summary>
@@ -1252,8 +1252,8 @@ internal class AppleGameControllerInputManager : PlatformInputManager {
             controllerInfo.hardwareButtonCount = hardwareButtonCount;
             controllerInfo.hw_productName = nativeController.productName;
             controllerInfo.hw_systemDeviceName = nativeController.systemDeviceName;
-            controllerInfo.deviceType = nativeController.profileTypeFlags;
-            controllerInfo.hw_xInputSubType = nativeController.profileSubType;
+            controllerInfo.deviceType = (ControlDeviceType)nativeController.profileTypeFlags;
+            controllerInfo.hw_xInputSubType = (int)nativeController.profileSubType;
             controllerInfo.hw_deviceGuid = this.instanceGuid;
             controllerInfo.hw_supportsVibration = nativeController.supportsVibration;
             controllerInfo.hw_localVibrationMotorCount = nativeController.vibrationMotorCount;

@@ -3,6 +3,7 @@ using Rewired.Components;
 using Rewired.Data;
 using Rewired.HID;
 using Rewired.Interfaces;
+using Rewired.OSX;
 using Rewired.Platforms;
 using Rewired.Utils;
 using Rewired.Utils.Classes.Data;
@@ -30,7 +31,7 @@ internal partial class AppleInputManager : PlatformInputManager
     private OSXStandalonePrimaryInputSource primaryInputSource;
     private bool useAppleGameController;
     private PlatformInputManager primaryManager;
-    private ControllerChangeSink controllerChangeSink;
+    private SystemSleepHelper controllerChangeSink;
     private readonly Func<BridgedControllerHWInfo, HardwareJoystickMap_InputManager> getHardwareJoystickMap;
     private readonly Func<int> getNewJoystickId;
 
@@ -61,7 +62,7 @@ internal partial class AppleInputManager : PlatformInputManager
         getHardwareJoystickMap = hardwareJoystickMapProvider;
         getNewJoystickId = joystickIdProvider;
         bool gameControllerActive = false;
-        controllerChangeSink = new ControllerChangeSink();
+        controllerChangeSink = new SystemSleepHelper();
         inputManagers = new IndexedDictionary<int, PlatformInputManager>();
         try
         {
@@ -135,7 +136,7 @@ internal partial class AppleInputManager : PlatformInputManager
             inputManagers[i].Update(currentUpdateLoop);
         }
         // Runs after every back end has updated this frame.
-        controllerChangeSink.RIPaByjkArqxftRBwFGYxMViFTMH();
+        controllerChangeSink.Update();
     }
 
     [CustomObfuscation(rename = false)]

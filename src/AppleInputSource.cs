@@ -270,7 +270,7 @@ internal class AppleInputSource : Rewired.Interfaces.IInputSource, System.IDispo
                     return;
                 }
 
-                if (devices[i].GCControllerPointer == controllerPointer)
+                if (devices[i].NativeDevicePointer == controllerPointer)
                 {
                     return;
                 }

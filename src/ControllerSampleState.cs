@@ -22,7 +22,7 @@ internal class ControllerSampleState : ElementBase {
 
     public override void HandleEvent(ref ControllerElementEvent elementEvent) {
         timestamp = elementEvent.Timestamp;
-        IsActive = elementEvent.ButtonState.IsPressed;
-        Magnitude = elementEvent.ButtonState.Value;
+        IsActive = elementEvent.ButtonState.BoolValue;
+        Magnitude = elementEvent.ButtonState.FloatValue;
     }
 }

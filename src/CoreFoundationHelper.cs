@@ -4,10 +4,10 @@ internal static class CoreFoundationHelper {
 
     public static string ReadCfString(IntPtr cf) {
         // Null and non-string values both come back as an empty string, never null.
-        if(cf == IntPtr.Zero || CFTypeId.ToInt(CoreFoundation.CFGetTypeID(cf)) != CfString.CFStringGetTypeID())
+        if(cf == IntPtr.Zero || CFTypeId.ToInt(CoreFoundation.CFGetTypeID(cf)) != CFKeyResolver.CFStringGetTypeID())
             return string.Empty;
 
-        return CfString.CopyToString(cf);
+        return CFKeyResolver.CopyToString(cf);
     }
 
     public static IntPtr[] ReadCfArray(IntPtr cfArrayRef) {

@@ -36,6 +36,7 @@ internal struct CfIndex {
     /// </summary>
     public static implicit operator int(CfIndex v) { return v.value.ToInt32(); }
     public static CfIndex FromInt(int v) { return new CfIndex(new IntPtr(v)); }
+    public static int ToInt(CfIndex v) { return v.IntValue; }
     public static implicit operator long(CfIndex v) { return v.value.ToInt64(); }
     public int IntValue { get { return value.ToInt32(); } }
     public long LongValue { get { return value.ToInt64(); } }
@@ -60,7 +61,7 @@ internal struct CfRange {
     IntPtr length;
 }
 
-internal class CfString : IDisposable, ICfHandle {
+internal class CFKeyResolver : IDisposable, ICfHandle {
     string unicodeString;
     IntPtr handle;
     bool disposed;
@@ -80,7 +81,7 @@ internal class CfString : IDisposable, ICfHandle {
     [DllImport("/System/Library/Frameworks/ApplicationServices.framework/Frameworks/CoreText.framework/CoreText", EntryPoint = "CFStringGetTypeID")]
     public static extern int CFStringGetTypeID();
 
-    public CfString(string str) {
+    public CFKeyResolver(string str) {
         if(str == null) throw new ArgumentNullException("str");
         // Null allocator selects the default allocator; the handle is owned by this object and
         // released in ReleaseHandle.
@@ -88,12 +89,12 @@ internal class CfString : IDisposable, ICfHandle {
         unicodeString = str;
     }
 
-    ~CfString() {
+    ~CFKeyResolver() {
         ReleaseHandle(false);
     }
 
-    public IntPtr GetHandle() {
-        return handle;
+    public IntPtr Handle {
+        get { return handle; }
     }
 
     public bool IsDisposed { get { return disposed; } }
@@ -108,7 +109,7 @@ internal class CfString : IDisposable, ICfHandle {
         // Zeroing the handle makes repeated releases harmless, whether from Dispose or the
         // finalizer.
         if(handle != IntPtr.Zero) {
-            CoreFoundationNative.CFRelease(handle);
+            CoreFoundation.CFRelease(handle);
             handle = IntPtr.Zero;
         }
         disposed = true;
@@ -144,7 +145,7 @@ internal class CfString : IDisposable, ICfHandle {
         return ret;
     }
 
-    public static IntPtr ToHandle(CfString value) {
+    public static IntPtr ToHandle(CFKeyResolver value) {
         // Throws on null; callers must pass an existing instance.
         return value.handle;
     }

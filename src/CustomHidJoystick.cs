@@ -4,6 +4,7 @@ using Rewired;
 using Rewired.HID;
 using Rewired.HID.Drivers;
 using Rewired.Utils;
+using Rewired.Platforms.OSX;
 
 internal sealed partial class CustomHidJoystick : HidJoystickBase, IUpdateLoopListener, Controller2, IDisposable
 {
@@ -188,7 +189,7 @@ internal sealed partial class CustomHidJoystick : HidJoystickBase, IUpdateLoopLi
 		}
 	}
 
-	public override FeedbackDriverKind DriverKind => FeedbackDriverKind.HidCustomDriver;
+	public override FeedbackDriverKind CurrentReport => FeedbackDriverKind.HidCustomDriver;
 
 	public override InputSource InputSource => InputSource.HID;
 
@@ -202,9 +203,9 @@ internal sealed partial class CustomHidJoystick : HidJoystickBase, IUpdateLoopLi
 	/// Reports motors from the descriptor even though SetVibration and StopVibration do nothing
 	/// here.
 	/// </summary>
-	public override bool SupportsVibration => this.device.descriptor.VibrationMotorCount > 0;
+	public override bool SupportsVibration => this.device.Driver.VibrationMotorCount > 0;
 
-	public override int VibrationMotorCount => this.device.descriptor.VibrationMotorCount;
+	public override int VibrationMotorCount => this.device.Driver.VibrationMotorCount;
 
 	public override void SetVibration(int motorIndex, float strength, bool playerControl)
 	{
@@ -227,12 +228,12 @@ internal sealed partial class CustomHidJoystick : HidJoystickBase, IUpdateLoopLi
 
 	private void InitializeElements()
 	{
-		this.buttonCount = this.device.descriptor.ButtonCount;
-		this.axisCount = this.device.descriptor.AxisCount;
-		this.hatCount = this.device.descriptor.HatCount;
-		this.accelerometerCount = this.device.descriptor.AccelerometerCount;
-		this.gyroscopeCount = this.device.descriptor.GyroscopeCount;
-		this.touchpadCount = this.device.descriptor.TouchpadCount;
+		this.buttonCount = this.device.Driver.ButtonCount;
+		this.axisCount = this.device.Driver.AxisCount;
+		this.hatCount = this.device.Driver.HatCount;
+		this.accelerometerCount = this.device.Driver.AccelerometerCount;
+		this.gyroscopeCount = this.device.Driver.GyroscopeCount;
+		this.touchpadCount = this.device.Driver.TouchpadCount;
 		this.buttonValues = new ButtonLoopSet(ReInput.configVars.updateLoop, this.buttonCount);
 		this.axisStates = new HidAxisState[this.axisCount];
 		this.hatStates = new HidHatState[this.hatCount];
@@ -240,18 +241,18 @@ internal sealed partial class CustomHidJoystick : HidJoystickBase, IUpdateLoopLi
 		// -1 means a centred hat. It matches what GetHatValue returns for an out-of-range index,
 		// so a hat reads as centred before its first report.
 		ArrayTools.Fill<int>(this.hatValues, -1);
-		this.accelerometers = this.device.descriptor.accelerometers;
-		this.gyroscopes = this.device.descriptor.gyroscopes;
-		this.touchpads = this.device.descriptor.touchpads;
+		this.accelerometers = this.device.Driver.accelerometers;
+		this.gyroscopes = this.device.Driver.gyroscopes;
+		this.touchpads = this.device.Driver.touchpads;
 		for (int i = 0; i < this.axisCount; i++)
 		{
 			// A null axis descriptor leaves a null state in this slot. UpdateAxes would then throw
 			// on that index, so the descriptor has to supply every axis up to AxisCount.
-			this.axisStates[i] = this.CreateAxisState(this.device.descriptor.axes[i]);
+			this.axisStates[i] = this.CreateAxisState(this.device.Driver.axes[i]);
 		}
 		for (int j = 0; j < this.hatCount; j++)
 		{
-			this.hatStates[j] = this.CreateHatState(this.device.descriptor.hats[j]);
+			this.hatStates[j] = this.CreateHatState(this.device.Driver.hats[j]);
 		}
 	}
 
@@ -265,7 +266,7 @@ internal sealed partial class CustomHidJoystick : HidJoystickBase, IUpdateLoopLi
 		Monitor.Enter(lockObject = this.buttonValues);
 		try
 		{
-			HIDButton[] buttons = this.device.descriptor.buttons;
+			HIDButton[] buttons = this.device.Driver.buttons;
 			for (int i = 0; i < this.buttonCount; i++)
 			{
 				this.buttonValues.SetValue(i, buttons[i].rawValue, buttons[i].timestamp);
@@ -289,10 +290,10 @@ internal sealed partial class CustomHidJoystick : HidJoystickBase, IUpdateLoopLi
 		{
 			for (int i = 0; i < this.hatCount; i++)
 			{
-				this.hatStates[i].RawValue = (uint)this.device.descriptor.hats[i].rawValue;
+				this.hatStates[i].RawValue = (uint)this.device.Driver.hats[i].rawValue;
 				// Written under the hatValues lock, which also guards hatStates, so a reader never
 				// sees a hat value from a half-applied report.
-				this.hatValues[i] = this.hatStates[i].Value;
+				this.hatValues[i] = this.hatStates[i].Angle;
 			}
 		}
 		finally
@@ -315,7 +316,7 @@ internal sealed partial class CustomHidJoystick : HidJoystickBase, IUpdateLoopLi
 			{
 				// Only the raw value is stored. Normalisation happens on read, so GetAxisRawValue
 				// and GetAxisValue see the same snapshot.
-				this.axisStates[i].RawValue = (uint)this.device.descriptor.axes[i].rawValue;
+				this.axisStates[i].RawValue = (uint)this.device.Driver.axes[i].rawValue;
 			}
 		}
 		finally
@@ -351,18 +352,11 @@ internal sealed partial class CustomHidJoystick : HidJoystickBase, IUpdateLoopLi
 		this.UpdateHats();
 	}
 
-	protected override void Finalize()
+	~CustomHidJoystick()
 	{
-		try
-		{
-			// Passes false so the base release knows it is running from the finalizer rather than
-			// from Dispose.
-			this.ReleaseResources(false);
-		}
-		finally
-		{
-			base.Finalize();
-		}
+		// Passes false so the base release knows it is running from the finalizer rather than
+		// from Dispose.
+		this.ReleaseResources(false);
 	}
 
 	protected override void ReleaseResources(bool disposing)

@@ -1,5 +1,5 @@
 /// <summary>
-/// Holds one shared CfString per device property name, created on first use. All callers share that
+/// Holds one shared CFKeyResolver per device property name, created on first use. All callers share that
 /// one object until it is disposed.
 /// </summary>
 internal static class DeviceProperties {
@@ -7,39 +7,39 @@ internal static class DeviceProperties {
     /// These backing fields are public, so code outside this class can replace or dispose a key
     /// directly. The matching property is the only path that guarantees a live key.
     /// </summary>
-    public static CfString TransportKey;
-    public static CfString VendorIdKey;
-    public static CfString ProductIdKey;
-    public static CfString VersionNumberKey;
-    public static CfString ManufacturerKey;
-    public static CfString ProductKey;
-    public static CfString SerialNumberKey;
-    public static CfString LocationIdKey;
-    public static CfString DeviceUsageKey;
-    public static CfString DeviceUsagePageKey;
-    public static CfString PrimaryUsageKey;
-    public static CfString PrimaryUsagePageKey;
-    public static CfString MaxInputReportSizeKey;
-    public static CfString MaxOutputReportSizeKey;
+    public static CFKeyResolver TransportKey;
+    public static CFKeyResolver VendorIdKey;
+    public static CFKeyResolver ProductIdKey;
+    public static CFKeyResolver VersionNumberKey;
+    public static CFKeyResolver ManufacturerKey;
+    public static CFKeyResolver ProductKey;
+    public static CFKeyResolver SerialNumberKey;
+    public static CFKeyResolver LocationIdKey;
+    public static CFKeyResolver DeviceUsageKey;
+    public static CFKeyResolver DeviceUsagePageKey;
+    public static CFKeyResolver PrimaryUsageKey;
+    public static CFKeyResolver PrimaryUsagePageKey;
+    public static CFKeyResolver MaxInputReportSizeKey;
+    public static CFKeyResolver MaxOutputReportSizeKey;
     /// <summary>
     /// Each getter checks both null and IsDisposed, so a key that some caller has released is
     /// rebuilt on the next read instead of being handed out disposed. A caller that disposes a key
     /// must not keep its old reference, because the next read returns a new instance.
     /// </summary>
-    public static CfString Transport { get { if (TransportKey == null || TransportKey.IsDisposed) { TransportKey = new CfString (@"Transport"); }	return TransportKey;	} }
-    public static CfString VendorID { get { if (VendorIdKey == null || VendorIdKey.IsDisposed) { VendorIdKey = new CfString (@"VendorID"); }	return VendorIdKey;	} }
-    public static CfString ProductID { get { if (ProductIdKey == null || ProductIdKey.IsDisposed) { ProductIdKey = new CfString (@"ProductID"); }	return ProductIdKey;	} }
-    public static CfString VersionNumber { get { if (VersionNumberKey == null || VersionNumberKey.IsDisposed) { VersionNumberKey = new CfString (@"VersionNumber"); }	return VersionNumberKey;	} }
-    public static CfString Manufacturer { get { if (ManufacturerKey == null || ManufacturerKey.IsDisposed) { ManufacturerKey = new CfString (@"Manufacturer"); }	return ManufacturerKey;	} }
-    public static CfString Product { get { if (ProductKey == null || ProductKey.IsDisposed) { ProductKey = new CfString (@"Product"); }	return ProductKey;	} }
-    public static CfString SerialNumber { get { if (SerialNumberKey == null || SerialNumberKey.IsDisposed) { SerialNumberKey = new CfString (@"SerialNumber"); }	return SerialNumberKey;	} }
-    public static CfString LocationID { get { if (LocationIdKey == null || LocationIdKey.IsDisposed) { LocationIdKey = new CfString (@"LocationID"); }	return LocationIdKey;	} }
-    public static CfString DeviceUsage { get { if (DeviceUsageKey == null || DeviceUsageKey.IsDisposed) { DeviceUsageKey = new CfString (@"DeviceUsage"); }	return DeviceUsageKey;	} }
-    public static CfString DeviceUsagePage { get { if (DeviceUsagePageKey == null || DeviceUsagePageKey.IsDisposed) { DeviceUsagePageKey = new CfString (@"DeviceUsagePage"); }	return DeviceUsagePageKey;	} }
-    public static CfString PrimaryUsage { get { if (PrimaryUsageKey == null || PrimaryUsageKey.IsDisposed) { PrimaryUsageKey = new CfString (@"PrimaryUsage"); }	return PrimaryUsageKey;	} }
-    public static CfString PrimaryUsagePage { get { if (PrimaryUsagePageKey == null || PrimaryUsagePageKey.IsDisposed) { PrimaryUsagePageKey = new CfString (@"PrimaryUsagePage"); }	return PrimaryUsagePageKey;	} }
-    public static CfString MaxInputReportSize { get { if (MaxInputReportSizeKey == null || MaxInputReportSizeKey.IsDisposed) { MaxInputReportSizeKey = new CfString (@"MaxInputReportSize"); }	return MaxInputReportSizeKey;	} }
-    public static CfString MaxOutputReportSize { get { if (MaxOutputReportSizeKey == null || MaxOutputReportSizeKey.IsDisposed) { MaxOutputReportSizeKey = new CfString (@"MaxOutputReportSize"); }	return MaxOutputReportSizeKey;	} }
+    public static CFKeyResolver Transport { get { if (TransportKey == null || TransportKey.IsDisposed) { TransportKey = new CFKeyResolver (@"Transport"); }	return TransportKey;	} }
+    public static CFKeyResolver VendorID { get { if (VendorIdKey == null || VendorIdKey.IsDisposed) { VendorIdKey = new CFKeyResolver (@"VendorID"); }	return VendorIdKey;	} }
+    public static CFKeyResolver ProductID { get { if (ProductIdKey == null || ProductIdKey.IsDisposed) { ProductIdKey = new CFKeyResolver (@"ProductID"); }	return ProductIdKey;	} }
+    public static CFKeyResolver VersionNumber { get { if (VersionNumberKey == null || VersionNumberKey.IsDisposed) { VersionNumberKey = new CFKeyResolver (@"VersionNumber"); }	return VersionNumberKey;	} }
+    public static CFKeyResolver Manufacturer { get { if (ManufacturerKey == null || ManufacturerKey.IsDisposed) { ManufacturerKey = new CFKeyResolver (@"Manufacturer"); }	return ManufacturerKey;	} }
+    public static CFKeyResolver Product { get { if (ProductKey == null || ProductKey.IsDisposed) { ProductKey = new CFKeyResolver (@"Product"); }	return ProductKey;	} }
+    public static CFKeyResolver SerialNumber { get { if (SerialNumberKey == null || SerialNumberKey.IsDisposed) { SerialNumberKey = new CFKeyResolver (@"SerialNumber"); }	return SerialNumberKey;	} }
+    public static CFKeyResolver LocationID { get { if (LocationIdKey == null || LocationIdKey.IsDisposed) { LocationIdKey = new CFKeyResolver (@"LocationID"); }	return LocationIdKey;	} }
+    public static CFKeyResolver DeviceUsage { get { if (DeviceUsageKey == null || DeviceUsageKey.IsDisposed) { DeviceUsageKey = new CFKeyResolver (@"DeviceUsage"); }	return DeviceUsageKey;	} }
+    public static CFKeyResolver DeviceUsagePage { get { if (DeviceUsagePageKey == null || DeviceUsagePageKey.IsDisposed) { DeviceUsagePageKey = new CFKeyResolver (@"DeviceUsagePage"); }	return DeviceUsagePageKey;	} }
+    public static CFKeyResolver PrimaryUsage { get { if (PrimaryUsageKey == null || PrimaryUsageKey.IsDisposed) { PrimaryUsageKey = new CFKeyResolver (@"PrimaryUsage"); }	return PrimaryUsageKey;	} }
+    public static CFKeyResolver PrimaryUsagePage { get { if (PrimaryUsagePageKey == null || PrimaryUsagePageKey.IsDisposed) { PrimaryUsagePageKey = new CFKeyResolver (@"PrimaryUsagePage"); }	return PrimaryUsagePageKey;	} }
+    public static CFKeyResolver MaxInputReportSize { get { if (MaxInputReportSizeKey == null || MaxInputReportSizeKey.IsDisposed) { MaxInputReportSizeKey = new CFKeyResolver (@"MaxInputReportSize"); }	return MaxInputReportSizeKey;	} }
+    public static CFKeyResolver MaxOutputReportSize { get { if (MaxOutputReportSizeKey == null || MaxOutputReportSizeKey.IsDisposed) { MaxOutputReportSizeKey = new CFKeyResolver (@"MaxOutputReportSize"); }	return MaxOutputReportSizeKey;	} }
     /// <summary>
     /// The numbers must match the IOKit element type constants exactly, including the gaps before
     /// Output (129), Feature (257) and Collection (513). Casting a native value into this enum

@@ -137,7 +137,7 @@ internal struct FFDeviceCapabilities
     public EffectTypeCapabilities SupportedEffectTypes;
     public EffectTypeCapabilities SupportedEffectTypesCopy;
     public ActuatorCapabilities ActuatorCapabilities;
-    public UInt32 Reserved;
+    public UInt32 numFfAxes;
     /// <summary>
     /// Fixed inline buffer of 32 bytes; the marshaller needs SizeConst to lay it out.
     /// </summary>

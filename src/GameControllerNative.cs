@@ -431,7 +431,7 @@ internal static class GameControllerNative {
 	/// values.
 	/// </summary>
 	public static Rewired.Platforms.Apple.GameController.Native.RWControllerElementIdentifier ToNativeElementIdentifier(Rewired.Data.Mapping.HardwareJoystickMap.Platform_AppleGCController_Base.AppleGCControllerElementIdentifier identifier) {
-		return identifier;
+		return (Rewired.Platforms.Apple.GameController.Native.RWControllerElementIdentifier)identifier;
 	}
 
 	#endregion

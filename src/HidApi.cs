@@ -8,7 +8,7 @@ using Rewired;
 /// IntPtr values, and ownership follows the CoreFoundation Create/Copy/Get naming rule of each
 /// function.
 /// </summary>
-internal static class HidApi {
+internal static class HidNativeApi {
 
     #region Constants
 
@@ -74,7 +74,7 @@ internal static class HidApi {
     public delegate void DeviceRemovedCallback(IntPtr context, int result, IntPtr sender);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate void InputReportCallback(IntPtr context, int result, IntPtr sender, HidProperties.HidDeviceInfo type, uint reportID, IntPtr report, CFNumericHelper reportLength);
+    public delegate void InputReportCallback(IntPtr context, int result, IntPtr sender, DeviceProperties.HidReportType type, uint reportID, IntPtr report, CfIndex reportLength);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void DeviceCallback(IntPtr context, int result, IntPtr sender, IntPtr device);
@@ -100,14 +100,14 @@ internal static class HidApi {
 
     [DllImport(IOKitLibrary, EntryPoint = "IOHIDDeviceGetTypeID", CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CfTypeIdComparer IOHIDDeviceGetTypeID();
+    public static extern CFTypeId IOHIDDeviceGetTypeID();
 
     /// <summary>
     /// Follows the Create rule: the caller owns the returned device and must CFRelease it.
     /// </summary>
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern IntPtr IOHIDDeviceCreate(IntPtr allocator, IntPtr service);
+    public static extern IntPtr IOHIDDeviceCreate(IntPtr allocator, uint service);
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
@@ -170,7 +170,7 @@ internal static class HidApi {
     /// </summary>
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern void IOHIDDeviceRegisterInputReportCallback(IntPtr device, IntPtr report, CFNumericHelper reportLength, InputReportCallback callback, IntPtr context);
+    public static extern void IOHIDDeviceRegisterInputReportCallback(IntPtr device, IntPtr report, CfIndex reportLength, InputReportCallback callback, IntPtr context);
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
@@ -214,11 +214,11 @@ internal static class HidApi {
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern int IOHIDDeviceSetReport(IntPtr device, HidProperties.HidDeviceInfo reportType, CFNumericHelper reportID, IntPtr report, CFNumericHelper reportLength);
+    public static extern int IOHIDDeviceSetReport(IntPtr device, DeviceProperties.HidReportType reportType, CfIndex reportID, IntPtr report, CfIndex reportLength);
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern int IOHIDDeviceSetReportWithCallback(IntPtr device, HidProperties.HidDeviceInfo reportType, CFNumericHelper reportID, IntPtr report, CFNumericHelper reportLength, double timeout, InputReportCallback callback, IntPtr context);
+    public static extern int IOHIDDeviceSetReportWithCallback(IntPtr device, DeviceProperties.HidReportType reportType, CfIndex reportID, IntPtr report, CfIndex reportLength, double timeout, InputReportCallback callback, IntPtr context);
 
     /// <summary>
     /// pReportLength goes in as the capacity of report and comes back as the number of bytes
@@ -226,11 +226,11 @@ internal static class HidApi {
     /// </summary>
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern int IOHIDDeviceGetReport(IntPtr device, HidProperties.HidDeviceInfo reportType, CFNumericHelper reportID, IntPtr report, ref CFNumericHelper pReportLength);
+    public static extern int IOHIDDeviceGetReport(IntPtr device, DeviceProperties.HidReportType reportType, CfIndex reportID, IntPtr report, ref CfIndex pReportLength);
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern int IOHIDDeviceGetReportWithCallback(IntPtr device, HidProperties.HidDeviceInfo reportType, CFNumericHelper reportID, IntPtr report, out CFNumericHelper pReportLength, double timeout, InputReportCallback callback, IntPtr context);
+    public static extern int IOHIDDeviceGetReportWithCallback(IntPtr device, DeviceProperties.HidReportType reportType, CfIndex reportID, IntPtr report, out CfIndex pReportLength, double timeout, InputReportCallback callback, IntPtr context);
 
     #endregion
 
@@ -238,7 +238,7 @@ internal static class HidApi {
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CfTypeIdComparer IOHIDElementGetTypeID();
+    public static extern CFTypeId IOHIDElementGetTypeID();
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
@@ -284,7 +284,7 @@ internal static class HidApi {
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern HidProperties.ElementType IOHIDElementGetType(IntPtr element);
+    public static extern DeviceProperties.IOHIDElementType IOHIDElementGetType(IntPtr element);
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
@@ -352,19 +352,19 @@ internal static class HidApi {
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CFNumericHelper IOHIDElementGetLogicalMin(IntPtr element);
+    public static extern CfIndex IOHIDElementGetLogicalMin(IntPtr element);
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CFNumericHelper IOHIDElementGetLogicalMax(IntPtr element);
+    public static extern CfIndex IOHIDElementGetLogicalMax(IntPtr element);
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CFNumericHelper IOHIDElementGetPhysicalMin(IntPtr element);
+    public static extern CfIndex IOHIDElementGetPhysicalMin(IntPtr element);
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CFNumericHelper IOHIDElementGetPhysicalMax(IntPtr element);
+    public static extern CfIndex IOHIDElementGetPhysicalMax(IntPtr element);
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
@@ -380,7 +380,7 @@ internal static class HidApi {
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CfTypeIdComparer IOHIDManagerGetTypeID();
+    public static extern CFTypeId IOHIDManagerGetTypeID();
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
@@ -439,14 +439,14 @@ internal static class HidApi {
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CfTypeIdComparer IOHIDQueueGetTypeID();
+    public static extern CFTypeId IOHIDQueueGetTypeID();
 
     /// <summary>
     /// Follows the Create rule: the caller owns the queue and must release it.
     /// </summary>
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern IntPtr IOHIDQueueCreate(IntPtr allocator, IntPtr device, CFNumericHelper depth, uint options);
+    public static extern IntPtr IOHIDQueueCreate(IntPtr allocator, IntPtr device, CfIndex depth, uint options);
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
@@ -494,7 +494,7 @@ internal static class HidApi {
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CFNumericHelper IOHIDValueGetIntegerValue(IntPtr value);
+    public static extern CfIndex IOHIDValueGetIntegerValue(IntPtr value);
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
@@ -502,7 +502,7 @@ internal static class HidApi {
 
     [DllImport(IOKitLibrary, CallingConvention = CallingConvention.Cdecl)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CFNumericHelper IOHIDValueGetLength(IntPtr value);
+    public static extern CfIndex IOHIDValueGetLength(IntPtr value);
 
     /// <summary>
     /// The pointer refers to storage inside the value and is valid only while the value is alive.
@@ -524,18 +524,18 @@ internal static class HidApi {
         if (device != IntPtr.Zero) {
             // Rejects any CoreFoundation object that is not an IOHIDDevice before it reaches
             // IOHIDDeviceGetProperty.
-            if (CfTypeIdComparer.GetValue(IOHIDDeviceGetTypeID()) != CfTypeIdComparer.GetValue(CoreFoundationNative.CFGetTypeID(device))) {
+            if (CFTypeId.ToInt(IOHIDDeviceGetTypeID()) != CFTypeId.ToInt(CoreFoundation.CFGetTypeID(device))) {
                 return false;
             }
 
             // A Get-rule result, so it is not owned here and must not be released.
             IntPtr property = IOHIDDeviceGetProperty(device, key);
             // A property can be any CF type. CFNumberGetValue may only be given a CFNumber.
-            if (property != IntPtr.Zero && CfTypeIdComparer.GetValue(CoreFoundationNative.CFNumberGetTypeID()) == CfTypeIdComparer.GetValue(CoreFoundationNative.CFGetTypeID(property))) {
+            if (property != IntPtr.Zero && CFTypeId.ToInt(CoreFoundation.CFNumberGetTypeID()) == CFTypeId.ToInt(CoreFoundation.CFGetTypeID(property))) {
                 IntPtr buffer = Marshal.AllocHGlobal(4);
                 // 3 is CoreFoundation's signed 32-bit number type, which matches the 4-byte
                 // buffer.
-                success = CoreFoundationNative.CFNumberGetValue(property, 3, buffer);
+                success = CoreFoundation.CFNumberGetValue(property, 3, buffer);
                 // The bits are reinterpreted as unsigned. For example, a stored -1 reads back as
                 // 4294967295, which restores what SetUInt32Property wrote for 0xFFFFFFFF.
                 value = (uint)Marshal.ReadInt32(buffer);
@@ -554,16 +554,16 @@ internal static class HidApi {
         bool success = false;
         value = 0;
         if (device != IntPtr.Zero) {
-            if (CfTypeIdComparer.GetValue(IOHIDDeviceGetTypeID()) != CfTypeIdComparer.GetValue(CoreFoundationNative.CFGetTypeID(device))) {
+            if (CFTypeId.ToInt(IOHIDDeviceGetTypeID()) != CFTypeId.ToInt(CoreFoundation.CFGetTypeID(device))) {
                 return false;
             }
 
             IntPtr property = IOHIDDeviceGetProperty(device, key);
-            if (property != IntPtr.Zero && CfTypeIdComparer.GetValue(CoreFoundationNative.CFNumberGetTypeID()) == CfTypeIdComparer.GetValue(CoreFoundationNative.CFGetTypeID(property))) {
+            if (property != IntPtr.Zero && CFTypeId.ToInt(CoreFoundation.CFNumberGetTypeID()) == CFTypeId.ToInt(CoreFoundation.CFGetTypeID(property))) {
                 IntPtr buffer = Marshal.AllocHGlobal(8);
                 // 4 is CoreFoundation's signed 64-bit number type, which matches the 8-byte
                 // buffer.
-                success = CoreFoundationNative.CFNumberGetValue(property, 4, buffer);
+                success = CoreFoundation.CFNumberGetValue(property, 4, buffer);
                 value = Marshal.ReadInt64(buffer);
                 Marshal.FreeHGlobal(buffer);
             }
@@ -581,7 +581,7 @@ internal static class HidApi {
         // GetBytes uses the machine's byte order, which is the order CFNumberCreate reads from
         // memory.
         Marshal.Copy(BitConverter.GetBytes(value), 0, buffer, 4);
-        IntPtr number = CoreFoundationNative.CFNumberCreate(CoreFoundationNative.DefaultAllocator, 3, buffer);
+        IntPtr number = CoreFoundation.CFNumberCreate(CoreFoundation.Null, 3, buffer);
         // CFNumberCreate has already copied the bytes, so the buffer can be freed before the
         // number is used.
         Marshal.FreeHGlobal(buffer);
@@ -590,7 +590,7 @@ internal static class HidApi {
         if (number != IntPtr.Zero) {
             IOHIDDeviceSetProperty(device, key, number);
             // Balances the Create. The device keeps its own reference to whatever it stores.
-            CoreFoundationNative.CFRelease(number);
+            CoreFoundation.CFRelease(number);
         }
     }
 
@@ -600,12 +600,12 @@ internal static class HidApi {
     public static void SetInt64Property(IntPtr device, IntPtr key, long value) {
         IntPtr buffer = Marshal.AllocHGlobal(8);
         Marshal.Copy(BitConverter.GetBytes(value), 0, buffer, 8);
-        IntPtr number = CoreFoundationNative.CFNumberCreate(CoreFoundationNative.DefaultAllocator, 4, buffer);
+        IntPtr number = CoreFoundation.CFNumberCreate(CoreFoundation.Null, 4, buffer);
         Marshal.FreeHGlobal(buffer);
 
         if (number != IntPtr.Zero) {
             IOHIDDeviceSetProperty(device, key, number);
-            CoreFoundationNative.CFRelease(number);
+            CoreFoundation.CFRelease(number);
         }
     }
 

@@ -1,4 +1,4 @@
-internal class HidAxisElement : HidElement
+internal class HidAxisState : HidItem
 {
 	public readonly bool IsSigned;
 
@@ -58,7 +58,7 @@ internal class HidAxisElement : HidElement
 		}
 	}
 
-	public HidAxisElement(byte reportId, ushort usagePage, ushort usage, int dataIndex, int bitSize, int logicalMin, int logicalMax, int physicalMin, int physicalMax, uint units, uint unitsExp, int reportIndex, bool isAxisButton)
+	public HidAxisState(byte reportId, ushort usagePage, ushort usage, int dataIndex, int bitSize, int logicalMin, int logicalMax, int physicalMin, int physicalMax, uint units, uint unitsExp, int reportIndex, bool isAxisButton)
 		: base(reportId, usagePage, usage, dataIndex, bitSize)
 	{
 		LogicalMin = logicalMin;

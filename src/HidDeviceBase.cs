@@ -14,9 +14,8 @@ internal abstract class HidDeviceBase : IDisposable, IUpdateTarget {
 
     protected bool IsOpen { get { return deviceHandle != IntPtr.Zero; } }
 
-    [System.Runtime.CompilerServices.SpecialName]
-    public int GetAxisCount() {
-        return (int)descriptor.numFfAxes;
+    public int motorCount {
+        get { return (int)descriptor.numFfAxes; }
     }
 
     public HidDeviceBase(IntPtr deviceReference, FFDeviceCapabilities info) {

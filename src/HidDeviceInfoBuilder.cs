@@ -51,7 +51,7 @@ internal static class HidDeviceInfoBuilder {
             Dictionary<string, object> resultElementProperties = new Dictionary<string, object>();
             resultElementProperties.Add("UsagePage", usagePage);
             resultElementProperties.Add("Usage", usage);
-            resultElementProperties.Add("ElementCookie", HidNativeApi.IOHIDElementGetCookie(element).Value);
+            resultElementProperties.Add("ElementCookie", HidNativeApi.GetElementCookieObject(element).Value);
             resultElementProperties.Add("ElementRefPtr", element);
             resultElementProperties.Add("Name", CoreFoundationHelper.ReadCfString(HidNativeApi.IOHIDElementGetName(element)));
             resultElementProperties.Add("HasNullState", HidNativeApi.IOHIDElementHasNullState(element));
@@ -79,25 +79,25 @@ internal static class HidDeviceInfoBuilder {
         return resultElements;
     }
 
-    public static void AddStringProperty(IntPtr device, Dictionary<string, object> output, string key, CfString cfKey, bool alwaysAdd = false) {
+    public static void AddStringProperty(IntPtr device, Dictionary<string, object> output, string key, CFKeyResolver cfKey, bool alwaysAdd = false) {
 
-        if(device == IntPtr.Zero || output == null || key == null || key == string.Empty || cfKey == null || CfString.ToHandle(cfKey) == IntPtr.Zero) throw new ArgumentNullException();
+        if(device == IntPtr.Zero || output == null || key == null || key == string.Empty || cfKey == null || CFKeyResolver.ToHandle(cfKey) == IntPtr.Zero) throw new ArgumentNullException();
 
-        IntPtr cf = HidNativeApi.IOHIDDeviceGetProperty(device, CfString.ToHandle(cfKey));
+        IntPtr cf = HidNativeApi.IOHIDDeviceGetProperty(device, CFKeyResolver.ToHandle(cfKey));
         // A missing or non-string value adds an empty string when alwaysAdd is set; otherwise the
         // key is left out.
-        if(cf == IntPtr.Zero || CFTypeId.ToInt(CoreFoundation.CFGetTypeID(cf)) != CfString.CFStringGetTypeID()) {
+        if(cf == IntPtr.Zero || CFTypeId.ToInt(CoreFoundation.CFGetTypeID(cf)) != CFKeyResolver.CFStringGetTypeID()) {
             if(alwaysAdd) output.Add(key, string.Empty);
             return;
         }
-        output.Add(key, CfString.CopyToString(cf));
+        output.Add(key, CFKeyResolver.CopyToString(cf));
     }
 
-    public static void AddNumberProperty(IntPtr device, Dictionary<string, object> output, string key, CfString cfKey, bool alwaysAdd = false) {
+    public static void AddNumberProperty(IntPtr device, Dictionary<string, object> output, string key, CFKeyResolver cfKey, bool alwaysAdd = false) {
 
-        if(device == IntPtr.Zero || output == null || key == null || key == string.Empty || cfKey == null || CfString.ToHandle(cfKey) == IntPtr.Zero) throw new ArgumentNullException();
+        if(device == IntPtr.Zero || output == null || key == null || key == string.Empty || cfKey == null || CFKeyResolver.ToHandle(cfKey) == IntPtr.Zero) throw new ArgumentNullException();
 
-        IntPtr cf = HidNativeApi.IOHIDDeviceGetProperty(device, CfString.ToHandle(cfKey));
+        IntPtr cf = HidNativeApi.IOHIDDeviceGetProperty(device, CFKeyResolver.ToHandle(cfKey));
         if(cf == IntPtr.Zero || CFTypeId.ToInt(CoreFoundation.CFGetTypeID(cf)) != CFTypeId.ToInt(CoreFoundation.CFNumberGetTypeID())) {
             // The default is a boxed long so it matches the type of values that are read.
             if(alwaysAdd) output.Add(key, (long)0);

@@ -28,7 +28,7 @@ internal sealed class HidDeviceMonitor : IDisposable
 
 	public static bool IsEnabled => isEnabled;
 
-	public static bool Is64BitProcess => IntPtr.Size == 8;
+	public static bool Is64Bit => IntPtr.Size == 8;
 
 	private IntPtr hidManager = IntPtr.Zero;
 
@@ -243,14 +243,14 @@ internal sealed class HidDeviceMonitor : IDisposable
 				IntPtr usagePageNumber = CoreFoundation.CFNumberCreate(CoreFoundation.Null, 9, usagePagePtr);
 				if (usagePageNumber != IntPtr.Zero)
 				{
-					CoreFoundation.CFDictionarySetValue(dictionary, CfString.ToHandle(DeviceProperties.DeviceUsagePage), usagePageNumber);
+					CoreFoundation.CFDictionarySetValue(dictionary, CFKeyResolver.ToHandle(DeviceProperties.DeviceUsagePage), usagePageNumber);
 					CoreFoundation.CFRelease(usagePageNumber);
 					if (usage > 0)
 					{
 						IntPtr usageNumber = CoreFoundation.CFNumberCreate(CoreFoundation.Null, 9, usagePtr);
 						if (usageNumber != IntPtr.Zero)
 						{
-							CoreFoundation.CFDictionarySetValue(dictionary, CfString.ToHandle(DeviceProperties.DeviceUsage), usageNumber);
+							CoreFoundation.CFDictionarySetValue(dictionary, CFKeyResolver.ToHandle(DeviceProperties.DeviceUsage), usageNumber);
 							CoreFoundation.CFRelease(usageNumber);
 						}
 						else

@@ -2,7 +2,7 @@
 /// Base for one control element of a HID report. The fields are fixed at construction, and Clear
 /// must put the element back to its idle state.
 /// </summary>
-internal abstract class HidElement
+internal abstract class HidItem
 {
 	public readonly ushort UsagePage;
 
@@ -16,7 +16,7 @@ internal abstract class HidElement
 
 	public abstract void Clear();
 
-	public HidElement(byte reportId, ushort usagePage, ushort usage, int dataIndex, int bitSize)
+	public HidItem(byte reportId, ushort usagePage, ushort usage, int dataIndex, int bitSize)
 	{
 		ReportId = reportId;
 		UsagePage = usagePage;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// Sorts a device's elements into the first X axis, the first Y axis, other axes and buttons,
+/// Sorts a device's elements into the first X axis, the first Y axis, other axes and hat switches,
 /// keeping each element in one group only.
 /// </summary>
 internal sealed class HidInputRouter {
@@ -31,7 +31,7 @@ internal sealed class HidInputRouter {
 
     /// <summary>
     /// Returns true only when the element was stored in one of the groups; unsupported pages and
-    /// non-button, non-fixed-range elements are dropped.
+    /// non-hat, non-fixed-range elements are dropped.
     /// </summary>
     public bool RouteElement(HidElement b) {
         HidUsage usagePage_usage = b.Usage;
@@ -73,7 +73,7 @@ internal sealed class HidInputRouter {
                 otherElements.Add(b);
                 flag = true;
             }
-        } else if (HidUsageFilter.IsButton(usagePage, usage)) { // is button
+        } else if (HidUsageFilter.IsHatSwitch(usagePage, usage)) { // is hat switch
             filteredElements.Add(b);
             flag = true;
         }
@@ -81,7 +81,7 @@ internal sealed class HidInputRouter {
     }
 
     /// <summary>
-    /// Builds a new list ordered X, Y, other axes, then buttons; it throws after Release because
+    /// Builds a new list ordered X, Y, other axes, then hat switches; it throws after Release because
     /// the lists are null.
     /// </summary>
     public List<HidElement> GetAllElements() {
@@ -119,7 +119,7 @@ internal sealed class HidInputRouter {
     }
 
     /// <summary>
-    /// Counts axes only; buttons are excluded, so this is at most OtherElementCount + 2.
+    /// Counts axes only; hat switches are excluded, so this is at most OtherElementCount + 2.
     /// </summary>
     public int ElementCount { // total number of axes
         get { return otherElements.Count + (xAxisElement == null ? 0 : 1) + (yAxisElement == null ? 0 : 1); }

@@ -52,7 +52,7 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
         for(int i = 0; i < deviceElements.Count; i++) {
             var element = deviceElements[i];
             var usagePage = unchecked((ushort)element.Usage.UsagePage);
-            var usage = unchecked((uint)element.Usage.UsageId);
+            var usage = unchecked((uint)element.Usage.Usage);
 
             // Check if element is a top-level device, is a joystick page
             if(usagePage == 1) { // Generic Desktop
@@ -73,7 +73,7 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
             HidElement element = elementList[i];
 
             var usagePage = unchecked((uint)element.Usage.UsagePage);
-            var usage = unchecked((uint)element.Usage.UsageId);
+            var usage = unchecked((uint)element.Usage.Usage);
             var childElements = element.Children;
             // An element with children is treated as a collection and descended into. Because of
             // this, the pointer branch below is reached only with an empty child list.
@@ -113,7 +113,7 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
                         // Rumble is enabled only for Xbox 360 driver classes. Any other FF device
                         // falls through with no vibration controller, which sets hasError.
                         if((IOKitNative.IOObjectConformsTo(device.ServiceHandle, "Xbox360ControllerClass") || IOKitNative.IOObjectConformsTo(device.ServiceHandle, "Wireless360Controller"))) {
-                            if(ffCaps.NumFfAxes == 0) {
+                            if(ffCaps.numFfAxes == 0) {
                                 Rewired.Logger.LogWarning("Detected a force-feedback capable XBox-compatible gamepad with an invalid motor count. Vibration will be disabled. Make you have installed the latest version of 360Controller driver.");
                             } else {
                                 forceFeedbackDevice = new VibrationController(ffDeviceRef, ffCaps);
@@ -347,16 +347,16 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
         if(forceFeedbackDevice != null) forceFeedbackDevice.Update(); // Update FF effect list
     }
 
-    public override FeedbackDriverKind SourceType() {
-        return FeedbackDriverKind.Hid;
+    public override FeedbackDriverKind CurrentReport {
+        get { return FeedbackDriverKind.Hid; }
     }
 
-    public override Rewired.InputSource InputSource2() { return (Rewired.InputSource)3; }
+    public override Rewired.InputSource InputSource { get { return (Rewired.InputSource)3; } }
     /// <summary>
-    /// The axis count is the size of the flat elements list, which also holds buttons.
+    /// The buttons are the flat elements list.
     /// </summary>
-    public override int AxisCount2() { return Elements.Count; }
-    public override int ButtonCount2() {
+    public override int ButtonCount { get { return Elements.Count; } }
+    public override int AxisCount { get {
         int count = 0;
         for(int i = 0; i < CollectionCount; i++) {
             HidInputRouter multiaxisController = multiAxisControllers[i];
@@ -365,8 +365,8 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
             count += multiaxisController.ElementCount;
         }
         return count;
-    }
-    public override int HatCount2() {
+    } }
+    public override int HatCount { get {
         int count = 0;
         for(int i = 0; i < CollectionCount; i++) {
             HidInputRouter multiaxisController = multiAxisControllers[i];
@@ -374,17 +374,17 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
             count += multiaxisController.FilteredElementCount;
         }
         return count;
-    }
-    public override int FfMotorCount() {
+    } }
+    public override int VibrationMotorCount { get {
         if(forceFeedbackDevice == null) return 0;
-        return forceFeedbackDevice.MotorCount;
-    }
-    public override bool HasForceFeedback() {
+        return forceFeedbackDevice.motorCount;
+    } }
+    public override bool SupportsVibration { get {
         // Vibration requires the FF device to implement IDeviceFeedback, so a missing device
         // (null) also returns false.
         if(!(forceFeedbackDevice is IDeviceFeedback)) return false;
         return true;
-    }
+    } }
 
     public override void SetVibration(int motorIndex, float level, bool stopOthers) {
         if(!SupportsVibration) return;
@@ -405,7 +405,7 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
         // list. An element matching several lookups is reported only once, through the first one
         // that matches.
         while(queue.TryReadNextValue(ref value)) {
-            uint usage = value.ElementCookie;
+            uint usage = value.ElementRefId;
             int v = value.IntegerValue;
 
             HidElement element;

@@ -39,6 +39,8 @@ internal abstract class HidJoystickBase : IUpdateLoopListener, Controller2, IDis
 
 	public abstract int BallCount { get; }
 
+	public abstract int VibrationMotorCount { get; }
+
 	public abstract void SetVibration(int motorIndex, float level, bool stopOtherMotors);
 
 	public abstract void StopVibration();
@@ -103,27 +105,27 @@ internal abstract class HidJoystickBase : IUpdateLoopListener, Controller2, IDis
 		{
 			return false;
 		}
-		if (GetVendorId() != other.GetVendorId())
+		if (VendorId != other.VendorId)
 		{
 			return false;
 		}
-		if (GetProductId() != other.GetProductId())
+		if (ProductId != other.ProductId)
 		{
 			return false;
 		}
-		if (GetRegistryEntryId() != other.GetRegistryEntryId())
+		if (Version != other.Version)
 		{
 			return false;
 		}
-		if (GetProductName() != other.GetProductName())
+		if (SerialNumber != other.SerialNumber)
 		{
 			return false;
 		}
-		if (GetSerialNumber() != other.GetSerialNumber())
+		if (ProductName != other.ProductName)
 		{
 			return false;
 		}
-		if (GetManufacturerName() != other.GetManufacturerName())
+		if (ManufacturerName != other.ManufacturerName)
 		{
 			return false;
 		}
@@ -131,7 +133,7 @@ internal abstract class HidJoystickBase : IUpdateLoopListener, Controller2, IDis
 		{
 			return false;
 		}
-		if (compareLocation && GetLocationId() != other.GetLocationId())
+		if (compareLocation && LocationId != other.LocationId)
 		{
 			return false;
 		}
@@ -139,62 +141,59 @@ internal abstract class HidJoystickBase : IUpdateLoopListener, Controller2, IDis
 	}
 
 	[SpecialName]
-	public int GetInstanceId()
+	public int SystemId
 	{
-		return InstanceId;
+		get { return InstanceId; }
 	}
 
 	[SpecialName]
-	public string GetHardwareIdentifier()
+	public string HardwareIdentifier
 	{
 		// The serial, vendor and product are concatenated without separators, so different splits
 		// of the same digits can produce the same identifier.
-		return InputTools.FormatHardwareIdentifierString(string.Format("{0}{1}{2}{3}{4}", ReInput.currentPlatform.ToString(), InputSource, GetSerialNumber(), GetVendorId(), GetProductId()));
+		get { return InputTools.FormatHardwareIdentifierString(string.Format("{0}{1}{2}{3}{4}", ReInput.currentPlatform.ToString(), InputSource, SerialNumber, VendorId, ProductId)); }
 	}
 
 	[SpecialName]
-	public uint GetDeviceId()
+	public uint SourceHandle
 	{
-		return device.DeviceId;
+		get { return device.ServiceHandle; }
 	}
 
 	[SpecialName]
-	public DeviceConnectionType GetConnectionType()
+	public DeviceConnectionType ConnectionType
 	{
-		return device.ConnectionType;
+		get { return device.ConnectionType; }
 	}
 
 	[SpecialName]
-	public string GetSerialNumber()
+	public string ProductName
 	{
-		// Returns device.ProductName; GetProductName returns device.SerialNumber. Because
-		// IsSameDevice and the hardware identifier call these getters, swapping them changes
-		// matching and identifiers.
-		return device.ProductName;
+		get { return device.ProductName; }
 	}
 
 	[SpecialName]
-	public string GetManufacturerName()
+	public string ManufacturerName
 	{
-		return device.ManufacturerName;
+		get { return device.ManufacturerName; }
 	}
 
 	[SpecialName]
-	public int GetVendorId()
+	public int VendorId
 	{
-		return device.VendorId;
+		get { return device.VendorId; }
 	}
 
 	[SpecialName]
-	public int GetProductId()
+	public int ProductId
 	{
-		return device.ProductId;
+		get { return device.ProductId; }
 	}
 
 	[SpecialName]
-	public Guid GetInstanceGuid()
+	public Guid InstanceGuid
 	{
-		return device.UniqueGuid;
+		get { return device.UniqueGuid; }
 	}
 
 	[SpecialName]
@@ -204,15 +203,15 @@ internal abstract class HidJoystickBase : IUpdateLoopListener, Controller2, IDis
 	}
 
 	[SpecialName]
-	public Controller.Extension GetExtension()
+	public Controller.Extension Extension
 	{
-		return device.Extension;
+		get { return device.Extension; }
 	}
 
 	[SpecialName]
-	public string GetProductName()
+	public string SerialNumber
 	{
-		return device.SerialNumber;
+		get { return device.SerialNumber; }
 	}
 
 	[SpecialName]
@@ -225,9 +224,9 @@ internal abstract class HidJoystickBase : IUpdateLoopListener, Controller2, IDis
 	/// Returns device.VersionNumber, and IsSameDevice compares devices by this value.
 	/// </summary>
 	[SpecialName]
-	public long GetRegistryEntryId()
+	public long Version
 	{
-		return device.VersionNumber;
+		get { return device.VersionNumber; }
 	}
 
 	[SpecialName]
@@ -243,9 +242,9 @@ internal abstract class HidJoystickBase : IUpdateLoopListener, Controller2, IDis
 	}
 
 	[SpecialName]
-	public long GetLocationId()
+	public long LocationId
 	{
-		return device.LocationId;
+		get { return device.LocationId; }
 	}
 
 	public int InstanceIndex
@@ -331,11 +330,11 @@ internal abstract class HidJoystickBase : IUpdateLoopListener, Controller2, IDis
 	/// </summary>
 	public static int CompareDevices(HidJoystickBase first, HidJoystickBase second)
 	{
-		if (first.GetLocationId() > second.GetLocationId())
+		if (first.LocationId > second.LocationId)
 		{
 			return 1;
 		}
-		if (first.GetLocationId() < second.GetLocationId())
+		if (first.LocationId < second.LocationId)
 		{
 			return -1;
 		}

@@ -180,10 +180,10 @@ internal static class HidProperties {
     public static CFKeyResolver DeviceClass {
         get {
             // A cached resolver is rebuilt when it is null or when its
-            // ZoayPrSVHdzIVUpuBShJXWmlGLvC flag is set, so callers never receive an instance with
+            // IsDisposed flag is set, so callers never receive an instance with
             // that flag raised. Every getter below repeats this check; a new key must follow the
             // same pattern or it will hand back a resolver that this one would have replaced.
-            if (DeviceClassInstance == null || DeviceClassInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (DeviceClassInstance == null || DeviceClassInstance.IsDisposed) {
                 // The old instance is overwritten without any call on it, so the new resolver is
                 // built from the same constant string and stands in for the old one from here on.
                 DeviceClassInstance = new CFKeyResolver(DeviceClassKey);
@@ -193,7 +193,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver Transport {
         get {
-            if (TransportInstance == null || TransportInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (TransportInstance == null || TransportInstance.IsDisposed) {
                 TransportInstance = new CFKeyResolver(TransportKey);
             }
             return TransportInstance;
@@ -201,7 +201,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver VendorId {
         get {
-            if (VendorIdInstance == null || VendorIdInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (VendorIdInstance == null || VendorIdInstance.IsDisposed) {
                 VendorIdInstance = new CFKeyResolver(VendorIdKey);
             }
             return VendorIdInstance;
@@ -209,7 +209,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver VendorIdSource {
         get {
-            if (VendorIdSourceInstance == null || VendorIdSourceInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (VendorIdSourceInstance == null || VendorIdSourceInstance.IsDisposed) {
                 VendorIdSourceInstance = new CFKeyResolver(VendorIdSourceKey);
             }
             return VendorIdSourceInstance;
@@ -217,7 +217,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver ProductId {
         get {
-            if (ProductIdInstance == null || ProductIdInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ProductIdInstance == null || ProductIdInstance.IsDisposed) {
                 ProductIdInstance = new CFKeyResolver(ProductIdKey);
             }
             return ProductIdInstance;
@@ -225,7 +225,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver VersionNumber {
         get {
-            if (VersionNumberInstance == null || VersionNumberInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (VersionNumberInstance == null || VersionNumberInstance.IsDisposed) {
                 VersionNumberInstance = new CFKeyResolver(VersionNumberKey);
             }
             return VersionNumberInstance;
@@ -233,7 +233,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver Manufacturer {
         get {
-            if (ManufacturerInstance == null || ManufacturerInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ManufacturerInstance == null || ManufacturerInstance.IsDisposed) {
                 ManufacturerInstance = new CFKeyResolver(ManufacturerKey);
             }
             return ManufacturerInstance;
@@ -241,7 +241,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver Product {
         get {
-            if (ProductInstance == null || ProductInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ProductInstance == null || ProductInstance.IsDisposed) {
                 ProductInstance = new CFKeyResolver(ProductKey);
             }
             return ProductInstance;
@@ -249,7 +249,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver SerialNumber {
         get {
-            if (SerialNumberInstance == null || SerialNumberInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (SerialNumberInstance == null || SerialNumberInstance.IsDisposed) {
                 SerialNumberInstance = new CFKeyResolver(SerialNumberKey);
             }
             return SerialNumberInstance;
@@ -257,7 +257,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver CountryCode {
         get {
-            if (CountryCodeInstance == null || CountryCodeInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (CountryCodeInstance == null || CountryCodeInstance.IsDisposed) {
                 CountryCodeInstance = new CFKeyResolver(CountryCodeKey);
             }
             return CountryCodeInstance;
@@ -265,7 +265,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver StandardType {
         get {
-            if (StandardTypeInstance == null || StandardTypeInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (StandardTypeInstance == null || StandardTypeInstance.IsDisposed) {
                 StandardTypeInstance = new CFKeyResolver(StandardTypeKey);
             }
             return StandardTypeInstance;
@@ -273,7 +273,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver LocationId {
         get {
-            if (LocationIdInstance == null || LocationIdInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (LocationIdInstance == null || LocationIdInstance.IsDisposed) {
                 LocationIdInstance = new CFKeyResolver(LocationIdKey);
             }
             return LocationIdInstance;
@@ -281,7 +281,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver DeviceUsage {
         get {
-            if (DeviceUsageInstance == null || DeviceUsageInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (DeviceUsageInstance == null || DeviceUsageInstance.IsDisposed) {
                 DeviceUsageInstance = new CFKeyResolver(DeviceUsageKey);
             }
             return DeviceUsageInstance;
@@ -289,7 +289,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver DeviceUsagePage {
         get {
-            if (DeviceUsagePageInstance == null || DeviceUsagePageInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (DeviceUsagePageInstance == null || DeviceUsagePageInstance.IsDisposed) {
                 DeviceUsagePageInstance = new CFKeyResolver(DeviceUsagePageKey);
             }
             return DeviceUsagePageInstance;
@@ -297,7 +297,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver DeviceUsagePairs {
         get {
-            if (DeviceUsagePairsInstance == null || DeviceUsagePairsInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (DeviceUsagePairsInstance == null || DeviceUsagePairsInstance.IsDisposed) {
                 DeviceUsagePairsInstance = new CFKeyResolver(DeviceUsagePairsKey);
             }
             return DeviceUsagePairsInstance;
@@ -305,7 +305,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver PrimaryUsage {
         get {
-            if (PrimaryUsageInstance == null || PrimaryUsageInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (PrimaryUsageInstance == null || PrimaryUsageInstance.IsDisposed) {
                 PrimaryUsageInstance = new CFKeyResolver(PrimaryUsageKey);
             }
             return PrimaryUsageInstance;
@@ -313,7 +313,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver PrimaryUsagePage {
         get {
-            if (PrimaryUsagePageInstance == null || PrimaryUsagePageInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (PrimaryUsagePageInstance == null || PrimaryUsagePageInstance.IsDisposed) {
                 PrimaryUsagePageInstance = new CFKeyResolver(PrimaryUsagePageKey);
             }
             return PrimaryUsagePageInstance;
@@ -321,7 +321,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver MaxInputReportSize {
         get {
-            if (MaxInputReportSizeInstance == null || MaxInputReportSizeInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (MaxInputReportSizeInstance == null || MaxInputReportSizeInstance.IsDisposed) {
                 MaxInputReportSizeInstance = new CFKeyResolver(MaxInputReportSizeKey);
             }
             return MaxInputReportSizeInstance;
@@ -329,7 +329,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver MaxOutputReportSize {
         get {
-            if (MaxOutputReportSizeInstance == null || MaxOutputReportSizeInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (MaxOutputReportSizeInstance == null || MaxOutputReportSizeInstance.IsDisposed) {
                 MaxOutputReportSizeInstance = new CFKeyResolver(MaxOutputReportSizeKey);
             }
             return MaxOutputReportSizeInstance;
@@ -337,7 +337,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver MaxFeatureReportSize {
         get {
-            if (MaxFeatureReportSizeInstance == null || MaxFeatureReportSizeInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (MaxFeatureReportSizeInstance == null || MaxFeatureReportSizeInstance.IsDisposed) {
                 MaxFeatureReportSizeInstance = new CFKeyResolver(MaxFeatureReportSizeKey);
             }
             return MaxFeatureReportSizeInstance;
@@ -345,7 +345,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver ReportInterval {
         get {
-            if (ReportIntervalInstance == null || ReportIntervalInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ReportIntervalInstance == null || ReportIntervalInstance.IsDisposed) {
                 ReportIntervalInstance = new CFKeyResolver(ReportIntervalKey);
             }
             return ReportIntervalInstance;
@@ -353,7 +353,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver SampleInterval {
         get {
-            if (SampleIntervalInstance == null || SampleIntervalInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (SampleIntervalInstance == null || SampleIntervalInstance.IsDisposed) {
                 SampleIntervalInstance = new CFKeyResolver(SampleIntervalKey);
             }
             return SampleIntervalInstance;
@@ -361,7 +361,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver ReportDescriptor {
         get {
-            if (ReportDescriptorInstance == null || ReportDescriptorInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ReportDescriptorInstance == null || ReportDescriptorInstance.IsDisposed) {
                 ReportDescriptorInstance = new CFKeyResolver(ReportDescriptorKey);
             }
             return ReportDescriptorInstance;
@@ -369,7 +369,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver Reset {
         get {
-            if (ResetInstance == null || ResetInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ResetInstance == null || ResetInstance.IsDisposed) {
                 ResetInstance = new CFKeyResolver(ResetKey);
             }
             return ResetInstance;
@@ -377,7 +377,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver KeyboardLanguage {
         get {
-            if (KeyboardLanguageInstance == null || KeyboardLanguageInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (KeyboardLanguageInstance == null || KeyboardLanguageInstance.IsDisposed) {
                 KeyboardLanguageInstance = new CFKeyResolver(KeyboardLanguageKey);
             }
             return KeyboardLanguageInstance;
@@ -385,7 +385,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver AltHandlerId {
         get {
-            if (AltHandlerIdInstance == null || AltHandlerIdInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (AltHandlerIdInstance == null || AltHandlerIdInstance.IsDisposed) {
                 AltHandlerIdInstance = new CFKeyResolver(AltHandlerIdKey);
             }
             return AltHandlerIdInstance;
@@ -393,7 +393,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver BuiltIn {
         get {
-            if (BuiltInInstance == null || BuiltInInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (BuiltInInstance == null || BuiltInInstance.IsDisposed) {
                 BuiltInInstance = new CFKeyResolver(BuiltInKey);
             }
             return BuiltInInstance;
@@ -401,7 +401,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver DisplayIntegrated {
         get {
-            if (DisplayIntegratedInstance == null || DisplayIntegratedInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (DisplayIntegratedInstance == null || DisplayIntegratedInstance.IsDisposed) {
                 DisplayIntegratedInstance = new CFKeyResolver(DisplayIntegratedKey);
             }
             return DisplayIntegratedInstance;
@@ -409,7 +409,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver ProductIdMask {
         get {
-            if (ProductIdMaskInstance == null || ProductIdMaskInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ProductIdMaskInstance == null || ProductIdMaskInstance.IsDisposed) {
                 ProductIdMaskInstance = new CFKeyResolver(ProductIdMaskKey);
             }
             return ProductIdMaskInstance;
@@ -417,7 +417,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver ProductIdArray {
         get {
-            if (ProductIdArrayInstance == null || ProductIdArrayInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ProductIdArrayInstance == null || ProductIdArrayInstance.IsDisposed) {
                 ProductIdArrayInstance = new CFKeyResolver(ProductIdArrayKey);
             }
             return ProductIdArrayInstance;
@@ -425,7 +425,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver HidPowerOnDelayNs {
         get {
-            if (HidPowerOnDelayNsInstance == null || HidPowerOnDelayNsInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (HidPowerOnDelayNsInstance == null || HidPowerOnDelayNsInstance.IsDisposed) {
                 HidPowerOnDelayNsInstance = new CFKeyResolver(HidPowerOnDelayNsKey);
             }
             return HidPowerOnDelayNsInstance;
@@ -433,7 +433,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver Elements {
         get {
-            if (ElementsInstance == null || ElementsInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ElementsInstance == null || ElementsInstance.IsDisposed) {
                 ElementsInstance = new CFKeyResolver(ElementsKey);
             }
             return ElementsInstance;
@@ -441,7 +441,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver ElementCookie {
         get {
-            if (ElementCookieInstance == null || ElementCookieInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ElementCookieInstance == null || ElementCookieInstance.IsDisposed) {
                 ElementCookieInstance = new CFKeyResolver(ElementCookieKey);
             }
             return ElementCookieInstance;
@@ -449,7 +449,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver Type {
         get {
-            if (TypeInstance == null || TypeInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (TypeInstance == null || TypeInstance.IsDisposed) {
                 TypeInstance = new CFKeyResolver(TypeKey);
             }
             return TypeInstance;
@@ -457,7 +457,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver CollectionType {
         get {
-            if (CollectionTypeInstance == null || CollectionTypeInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (CollectionTypeInstance == null || CollectionTypeInstance.IsDisposed) {
                 CollectionTypeInstance = new CFKeyResolver(CollectionTypeKey);
             }
             return CollectionTypeInstance;
@@ -465,7 +465,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver Usage {
         get {
-            if (UsageInstance == null || UsageInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (UsageInstance == null || UsageInstance.IsDisposed) {
                 UsageInstance = new CFKeyResolver(UsageKey);
             }
             return UsageInstance;
@@ -473,7 +473,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver UsagePage {
         get {
-            if (UsagePageInstance == null || UsagePageInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (UsagePageInstance == null || UsagePageInstance.IsDisposed) {
                 UsagePageInstance = new CFKeyResolver(UsagePageKey);
             }
             return UsagePageInstance;
@@ -481,7 +481,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver Min {
         get {
-            if (MinInstance == null || MinInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (MinInstance == null || MinInstance.IsDisposed) {
                 MinInstance = new CFKeyResolver(MinKey);
             }
             return MinInstance;
@@ -489,7 +489,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver Max {
         get {
-            if (MaxInstance == null || MaxInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (MaxInstance == null || MaxInstance.IsDisposed) {
                 MaxInstance = new CFKeyResolver(MaxKey);
             }
             return MaxInstance;
@@ -497,7 +497,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver ScaledMin {
         get {
-            if (ScaledMinInstance == null || ScaledMinInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ScaledMinInstance == null || ScaledMinInstance.IsDisposed) {
                 ScaledMinInstance = new CFKeyResolver(ScaledMinKey);
             }
             return ScaledMinInstance;
@@ -505,7 +505,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver ScaledMax {
         get {
-            if (ScaledMaxInstance == null || ScaledMaxInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ScaledMaxInstance == null || ScaledMaxInstance.IsDisposed) {
                 ScaledMaxInstance = new CFKeyResolver(ScaledMaxKey);
             }
             return ScaledMaxInstance;
@@ -513,7 +513,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver Size {
         get {
-            if (SizeInstance == null || SizeInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (SizeInstance == null || SizeInstance.IsDisposed) {
                 SizeInstance = new CFKeyResolver(SizeKey);
             }
             return SizeInstance;
@@ -521,7 +521,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver ReportSize {
         get {
-            if (ReportSizeInstance == null || ReportSizeInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ReportSizeInstance == null || ReportSizeInstance.IsDisposed) {
                 ReportSizeInstance = new CFKeyResolver(ReportSizeKey);
             }
             return ReportSizeInstance;
@@ -529,7 +529,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver ReportCount {
         get {
-            if (ReportCountInstance == null || ReportCountInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ReportCountInstance == null || ReportCountInstance.IsDisposed) {
                 ReportCountInstance = new CFKeyResolver(ReportCountKey);
             }
             return ReportCountInstance;
@@ -537,7 +537,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver ReportId {
         get {
-            if (ReportIdInstance == null || ReportIdInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ReportIdInstance == null || ReportIdInstance.IsDisposed) {
                 ReportIdInstance = new CFKeyResolver(ReportIdKey);
             }
             return ReportIdInstance;
@@ -545,7 +545,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver IsArray {
         get {
-            if (IsArrayInstance == null || IsArrayInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (IsArrayInstance == null || IsArrayInstance.IsDisposed) {
                 IsArrayInstance = new CFKeyResolver(IsArrayKey);
             }
             return IsArrayInstance;
@@ -553,7 +553,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver IsRelative {
         get {
-            if (IsRelativeInstance == null || IsRelativeInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (IsRelativeInstance == null || IsRelativeInstance.IsDisposed) {
                 IsRelativeInstance = new CFKeyResolver(IsRelativeKey);
             }
             return IsRelativeInstance;
@@ -561,7 +561,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver IsWrapping {
         get {
-            if (IsWrappingInstance == null || IsWrappingInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (IsWrappingInstance == null || IsWrappingInstance.IsDisposed) {
                 IsWrappingInstance = new CFKeyResolver(IsWrappingKey);
             }
             return IsWrappingInstance;
@@ -569,7 +569,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver IsNonLinear {
         get {
-            if (IsNonLinearInstance == null || IsNonLinearInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (IsNonLinearInstance == null || IsNonLinearInstance.IsDisposed) {
                 IsNonLinearInstance = new CFKeyResolver(IsNonLinearKey);
             }
             return IsNonLinearInstance;
@@ -577,7 +577,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver HasPreferredState {
         get {
-            if (HasPreferredStateInstance == null || HasPreferredStateInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (HasPreferredStateInstance == null || HasPreferredStateInstance.IsDisposed) {
                 HasPreferredStateInstance = new CFKeyResolver(HasPreferredStateKey);
             }
             return HasPreferredStateInstance;
@@ -585,7 +585,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver HasNullState {
         get {
-            if (HasNullStateInstance == null || HasNullStateInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (HasNullStateInstance == null || HasNullStateInstance.IsDisposed) {
                 HasNullStateInstance = new CFKeyResolver(HasNullStateKey);
             }
             return HasNullStateInstance;
@@ -593,7 +593,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver Flags {
         get {
-            if (FlagsInstance == null || FlagsInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (FlagsInstance == null || FlagsInstance.IsDisposed) {
                 FlagsInstance = new CFKeyResolver(FlagsKey);
             }
             return FlagsInstance;
@@ -601,7 +601,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver Unit {
         get {
-            if (UnitInstance == null || UnitInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (UnitInstance == null || UnitInstance.IsDisposed) {
                 UnitInstance = new CFKeyResolver(UnitKey);
             }
             return UnitInstance;
@@ -609,7 +609,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver UnitExponent {
         get {
-            if (UnitExponentInstance == null || UnitExponentInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (UnitExponentInstance == null || UnitExponentInstance.IsDisposed) {
                 UnitExponentInstance = new CFKeyResolver(UnitExponentKey);
             }
             return UnitExponentInstance;
@@ -617,7 +617,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver Name {
         get {
-            if (NameInstance == null || NameInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (NameInstance == null || NameInstance.IsDisposed) {
                 NameInstance = new CFKeyResolver(NameKey);
             }
             return NameInstance;
@@ -625,7 +625,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver ValueLocation {
         get {
-            if (ValueLocationInstance == null || ValueLocationInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ValueLocationInstance == null || ValueLocationInstance.IsDisposed) {
                 ValueLocationInstance = new CFKeyResolver(ValueLocationKey);
             }
             return ValueLocationInstance;
@@ -633,7 +633,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver DuplicateIndex {
         get {
-            if (DuplicateIndexInstance == null || DuplicateIndexInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (DuplicateIndexInstance == null || DuplicateIndexInstance.IsDisposed) {
                 DuplicateIndexInstance = new CFKeyResolver(DuplicateIndexKey);
             }
             return DuplicateIndexInstance;
@@ -641,7 +641,7 @@ internal static class HidProperties {
     }
     public static CFKeyResolver ParentCollection {
         get {
-            if (ParentCollectionInstance == null || ParentCollectionInstance.ZoayPrSVHdzIVUpuBShJXWmlGLvC) {
+            if (ParentCollectionInstance == null || ParentCollectionInstance.IsDisposed) {
                 ParentCollectionInstance = new CFKeyResolver(ParentCollectionKey);
             }
             return ParentCollectionInstance;

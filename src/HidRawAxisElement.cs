@@ -4,7 +4,7 @@ using Rewired.HID;
 /// Returns RawValue unscaled. With all-zero ranges the base falls back to 0..65535, so a cleared
 /// element reads 32768.
 /// </summary>
-internal class HidRawAxisElement : HidAxisElement
+internal class HidRawAxisElement : HidAxisState
 {
 	public override int Value => (int)RawValue;
 

@@ -9,7 +9,7 @@ internal sealed class HidReportListener : IDisposable {
 
     private IntPtr runLoop;
     private Rewired.Utils.Classes.Data.NativeBuffer buffer;
-    private HidNativeApi.NativeInputReportCallback callback;
+    private HidNativeApi.InputReportCallback callback;
 
     private bool started;
     private bool disposed;
@@ -64,7 +64,7 @@ internal sealed class HidReportListener : IDisposable {
             if (buffer == null) buffer = new Rewired.Utils.Classes.Data.NativeBuffer(bufferSize);
             // The delegate is kept in a field so it stays reachable while native code holds a
             // pointer to it.
-            if (callback == null) callback = new HidNativeApi.NativeInputReportCallback(OnInputReport);
+            if (callback == null) callback = new HidNativeApi.InputReportCallback(OnInputReport);
             return true;
         } catch (Exception) { }
         return false;
@@ -146,7 +146,7 @@ internal sealed class HidReportListener : IDisposable {
     /// <summary>
     /// The callback is static because Mono AOT can only marshal static methods to native code.
     /// </summary>
-    [MonoPInvokeCallback(typeof(HidNativeApi.NativeInputReportCallback))]
+    [MonoPInvokeCallback(typeof(HidNativeApi.InputReportCallback))]
     private static void OnInputReport(IntPtr context, int result, IntPtr sender, DeviceProperties.HidReportType type, uint reportId, IntPtr report, CfIndex reportLength) {
 
         if (result != 0) return;

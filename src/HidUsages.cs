@@ -2,7 +2,7 @@
 /// Answers questions about raw HID report fields. The outer methods pick a page, and the nested
 /// classes decide per usage.
 /// </summary>
-internal class HidUsages
+internal class HidUsageFilter
 {
     /// <summary>
     /// Page numbers are compared directly with the page a device reports, so changing a value stops
@@ -87,6 +87,40 @@ internal class HidUsages
             return false;
         }
         return usage == 57;
+    }
+
+    public static bool IsSupportedUsagePage(ushort usagePage)
+    {
+        return HasAxes(usagePage) || IsButtonPage(usagePage);
+    }
+
+    public static bool IsSupportedUsage(ushort usagePage, ushort usage)
+    {
+        return IsAxisUsage(usagePage, usage) || IsButtonUsage(usagePage, usage) || IsHatSwitch(usagePage, usage);
+    }
+
+    /// <summary>
+    /// The known ranged elements: every axis usage.
+    /// </summary>
+    public static bool IsMinMaxSigned(ushort usagePage, ushort usage)
+    {
+        return IsAxisUsage(usagePage, usage);
+    }
+
+    /// <summary>
+    /// A button wider than one bit reports a range (pressure) rather than on/off.
+    /// </summary>
+    public static bool IsMinMaxLessThanOrEqualToZero(ushort usagePage, ushort usage)
+    {
+        return IsButtonUsage(usagePage, usage);
+    }
+
+    /// <summary>
+    /// Pedal axes (simulation accelerator, brake, clutch) rest at zero like an axis button.
+    /// </summary>
+    public static bool GetFilter(ushort usagePage, ushort usage)
+    {
+        return usagePage == SimulationPage && usage >= 196 && usage <= 198;
     }
 
     /// <summary>

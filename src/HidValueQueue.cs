@@ -32,7 +32,7 @@ internal sealed class HidValueQueue : IDisposable {
             // The depth is cast to int, so values above int.MaxValue wrap negative.
             queueRef = HidNativeApi.IOHIDQueueCreate(CoreFoundation.Null, hidDeviceRef, CfIndex.FromInt((int)queueDepth), 0);
             if (queueRef != IntPtr.Zero) {
-                HidNativeApi.AssociateQueue(hidDeviceRef, queueRef);
+                HidNativeApi.SetNativeIntProperty(hidDeviceRef, queueRef);
             }
         } catch {
             Logger.LogWarning("Error creating HID queue!");

@@ -3,7 +3,7 @@ using System;
 /// <summary>
 /// Exposes the native handle behind an object. It may be IntPtr.Zero.
 /// </summary>
-internal interface IHandleOwner
+internal interface ICfHandle
 {
 	IntPtr Handle { get; }
 }

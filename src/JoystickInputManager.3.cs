@@ -13,7 +13,7 @@ using Rewired.OSX;
 /// IDs stable across reconnects. Device callbacks only queue events under eventLock, and all
 /// controller state changes happen inside Update.
 /// </summary>
-class JoystickInputManager : PlatformInputManager {
+class JoystickInput : PlatformInputManager {
 	private ConfigVars configVars;
 	private HidDeviceMonitor deviceMonitor;
 	private int joystickCount;
@@ -29,7 +29,7 @@ class JoystickInputManager : PlatformInputManager {
 	private readonly bool deviceMonitorOption;
 	private Func<BridgedControllerHWInfo, HardwareJoystickMap_InputManager> getHardwareMap;
 	private Func<int> getNextRewiredId;
-	public JoystickInputManager(ConfigVars vars, bool monitorOption, Func<BridgedControllerHWInfo, HardwareJoystickMap_InputManager> hardwareMapProvider, Func<int> rewiredIdProvider, SystemSleepHelper sleep) {
+	public JoystickInput(ConfigVars vars, bool monitorOption, Func<BridgedControllerHWInfo, HardwareJoystickMap_InputManager> hardwareMapProvider, Func<int> rewiredIdProvider, SystemSleepHelper sleep) {
 		eventLock = new object();
 		configVars = vars;
 		getHardwareMap = hardwareMapProvider;
@@ -40,6 +40,10 @@ class JoystickInputManager : PlatformInputManager {
 		inputDataUpdateDelegate = UpdateControllerData;
 		joysticks = new List<JoystickController>();
 	}
+	[CustomObfuscation(rename = false)]
+	public override int deviceCount { get { return joystickCount; } }
+	[CustomObfuscation(rename = false)]
+	public override IInputSource inputSource { get { return null; } }
 	[CustomObfuscation(rename = false)]
 	public override PlatformInputManager primaryInputManager { get { return primaryManager; } }
 	[CustomObfuscation(rename = false)]
@@ -109,6 +113,9 @@ class JoystickInputManager : PlatformInputManager {
 		refreshPending = true;
 		devicesReady = false;
 		if (_SystemDeviceDisconnectedEvent != null) { _SystemDeviceDisconnectedEvent(); }
+	}
+	[CustomObfuscation(rename = false)]
+	public override void SetUnityJoystickId(int joystickId, int unityJoystickId) {
 	}
 	[CustomObfuscation(rename = false)]
 	public override IUnifiedMouseSource GetUnifiedMouseSource() {
@@ -945,12 +952,12 @@ class JoystickInputManager : PlatformInputManager {
 			info.hardwareHatCount = hardwareHatCount;
 			info.hw_productName = rawDevice.ProductName;
 			info.hw_productId = rawDevice.ProductId;
-			info.hw_manufacturer = rawDevice.Manufacturer;
+			info.hw_manufacturer = rawDevice.ManufacturerName;
 			info.hw_serialNumber = rawDevice.SerialNumber;
 			info.hw_vendorId = rawDevice.VendorId;
 			info.hw_version = (int)rawDevice.Version;
 			info.hw_supportsVibration = rawDevice.SupportsVibration;
-			info.hw_localVibrationMotorCount = (rawDevice != null) ? rawDevice.BallCount : 0;
+			info.hw_localVibrationMotorCount = (rawDevice != null) ? rawDevice.VibrationMotorCount : 0;
 		}
 		private void FillInfo(BridgedController controller) {
 			FillInfo(controller as BridgedControllerHWInfo);
@@ -1230,7 +1237,7 @@ class JoystickInputManager : PlatformInputManager {
 					identities[i].HardwareButtonCount = joystick.hardwareButtonCount;
 					identities[i].HardwareHatCount = joystick.hardwareHatCount;
 					identities[i].ProductName = joystick.rawDevice.ProductName;
-					identities[i].Manufacturer = joystick.rawDevice.Manufacturer;
+					identities[i].Manufacturer = joystick.rawDevice.ManufacturerName;
 					identities[i].SerialNumber = joystick.rawDevice.SerialNumber;
 					identities[i].VendorId = joystick.rawDevice.VendorId;
 					identities[i].ProductId = joystick.rawDevice.ProductId;
@@ -1245,7 +1252,7 @@ class JoystickInputManager : PlatformInputManager {
 		}
 		public void AddIdentity(JoystickController joystick) {
 			identities.Add(new ControllerIdentity {
-				RewiredId = joystick.rewiredId, InputManagerId = joystick.inputManagerId, StickCount = joystick.stickCount, HardwareAxisCount = joystick.hardwareAxisCount, HardwareButtonCount = joystick.hardwareButtonCount, HardwareHatCount = joystick.hardwareHatCount, ProductName = joystick.rawDevice.ProductName, Manufacturer = joystick.rawDevice.Manufacturer, SerialNumber = joystick.rawDevice.SerialNumber, VendorId = joystick.rawDevice.VendorId, ProductId = joystick.rawDevice.ProductId, Version = (long)joystick.rawDevice.Version, SourceHandle = joystick.rawDevice.SourceHandle, PlatformCode = joystick.rawDevice.InstanceIndex
+				RewiredId = joystick.rewiredId, InputManagerId = joystick.inputManagerId, StickCount = joystick.stickCount, HardwareAxisCount = joystick.hardwareAxisCount, HardwareButtonCount = joystick.hardwareButtonCount, HardwareHatCount = joystick.hardwareHatCount, ProductName = joystick.rawDevice.ProductName, Manufacturer = joystick.rawDevice.ManufacturerName, SerialNumber = joystick.rawDevice.SerialNumber, VendorId = joystick.rawDevice.VendorId, ProductId = joystick.rawDevice.ProductId, Version = (long)joystick.rawDevice.Version, SourceHandle = joystick.rawDevice.SourceHandle, PlatformCode = joystick.rawDevice.InstanceIndex
 			});
 			RemoveDuplicates(joystick.rewiredId, identities.Count - 1);
 		}
@@ -1285,14 +1292,14 @@ class JoystickInputManager : PlatformInputManager {
 					if (Version != joystick.rawDevice.Version) { return false; }
 					if (SerialNumber != joystick.rawDevice.SerialNumber) { return false; }
 					if (ProductName != joystick.rawDevice.ProductName) { return false; }
-					if (Manufacturer != joystick.rawDevice.Manufacturer) { return false; }
+					if (Manufacturer != joystick.rawDevice.ManufacturerName) { return false; }
 					return true;
 				} else if (mode == MatchMode.Approximate) {
 					if (VendorId != joystick.rawDevice.VendorId) { return false; }
 					if (ProductId != joystick.rawDevice.ProductId) { return false; }
 					if (Version != joystick.rawDevice.Version) { return false; }
 					if (ProductName != joystick.rawDevice.ProductName) { return false; }
-					if (Manufacturer != joystick.rawDevice.Manufacturer) { return false; }
+					if (Manufacturer != joystick.rawDevice.ManufacturerName) { return false; }
 					return true;
 				} else { throw new NotImplementedException(); }
 			}

@@ -197,7 +197,7 @@ internal sealed class JoystickManager : IDisposable, IJoystickElementListener
 			if(info == null) continue;
 			// A device already active is matched by GUID and instance id, so the existing joystick
 			// object is kept and the fresh device info is disposed.
-			int index = FindJoystickIndex(_activeJoysticks, info.DeviceGuid, info.DeviceInstanceId);
+			int index = FindJoystickIndex(_activeJoysticks, info.UniqueGuid, info.LocationId);
 			if(index >= 0)
 			{
 				info.Dispose();
@@ -222,7 +222,7 @@ internal sealed class JoystickManager : IDisposable, IJoystickElementListener
 
 	List<MacHidDevice> GetHidDevices()
 	{
-		IoKitInitializer.EnsureInitialized();
+		IoKitInitializer.Initialize();
 
 		var joysticks = GetHIDDeviceInfoForUsage(kHIDPage_GenericDesktop, kHIDUsage_GD_Joystick, false);
 		var gamePads = GetHIDDeviceInfoForUsage(kHIDPage_GenericDesktop, kHIDUsage_GD_GamePad, false);
@@ -261,14 +261,14 @@ internal sealed class JoystickManager : IDisposable, IJoystickElementListener
 			// A device counts as a duplicate when another entry already has the same ServiceId and
 			// Index, stored in the UsagePage and Usage fields; the later one is disposed and
 			// removed, and lists processed earlier claim the pair first.
-			if(usages.FindIndex(x => x.UsagePage == devices[i].ServiceId && x.Usage == devices[i].Index) >= 0)
+			if(usages.FindIndex(x => x.UsagePage == devices[i].ServiceHandle && x.Usage == devices[i].Index) >= 0)
 			{
 				devices[i].Dispose();
 				devices.RemoveAt(i);
 			}
 			else
 			{
-				usages.Add(new DeviceUsage(devices[i].ServiceId, devices[i].Index));
+				usages.Add(new DeviceUsage(devices[i].ServiceHandle, devices[i].Index));
 			}
 		}
 	}
@@ -293,8 +293,8 @@ internal sealed class JoystickManager : IDisposable, IJoystickElementListener
 		IntPtr usagePageNum = CoreFoundation.CFNumberCreate(CoreFoundation.Null, kCFNumberIntType, (IntPtr)tempUsagePage);
 		IntPtr usageNum = CoreFoundation.CFNumberCreate(CoreFoundation.Null, kCFNumberIntType, (IntPtr)(tempUsagePage + 1));
 
-		CoreFoundation.CFDictionarySetValue(ioHIDDeviceMatchingDictionary, CfString.ToHandle(DeviceProperties.DeviceUsagePage), usagePageNum);
-		CoreFoundation.CFDictionarySetValue(ioHIDDeviceMatchingDictionary, CfString.ToHandle(DeviceProperties.DeviceUsage), usageNum);
+		CoreFoundation.CFDictionarySetValue(ioHIDDeviceMatchingDictionary, CFKeyResolver.ToHandle(DeviceProperties.DeviceUsagePage), usagePageNum);
+		CoreFoundation.CFDictionarySetValue(ioHIDDeviceMatchingDictionary, CFKeyResolver.ToHandle(DeviceProperties.DeviceUsage), usageNum);
 
 		CoreFoundation.CFRelease(usagePageNum);
 		CoreFoundation.CFRelease(usageNum);
@@ -359,11 +359,11 @@ internal sealed class JoystickManager : IDisposable, IJoystickElementListener
 		if(deviceInfo == null) return;
 		try
 		{
-			if(deviceInfo.Variant == MacHidDevice.DeviceVariant.Default)
+			if(deviceInfo.Variant == FeedbackMode.None)
 			{
 				// Exclusion checks apply only to the default variant; other variants skip them.
-				if(limitToControllers && deviceInfo.DeviceInstanceId == 0L) return;
-				if(IoKitInitializer.IsExcludedDevice((ushort)deviceInfo.VendorId, (ushort)deviceInfo.ProductId)) return;
+				if(limitToControllers && deviceInfo.LocationId == 0L) return;
+				if(IoKitInitializer.IsIgnoredDevice((ushort)deviceInfo.VendorId, (ushort)deviceInfo.ProductId)) return;
 			}
 
 			bool hasElements = false;
@@ -374,7 +374,7 @@ internal sealed class JoystickManager : IDisposable, IJoystickElementListener
 			for(int i = 0; i < deviceInfo.ElementCount; i++)
 			{
 				HidElement element = deviceInfo.Elements[i];
-				if(element.Usage.UsagePage != usagePage || element.Usage.UsageId != usage) continue;
+				if(element.Usage.UsagePage != usagePage || element.Usage.Usage != usage) continue;
 				MacHidDevice elementDevice = MacHidDevice.Create(ioHIDDevice, i);
 				if(elementDevice == null) continue;
 				elements.Add(elementDevice);
@@ -412,7 +412,7 @@ internal sealed class JoystickManager : IDisposable, IJoystickElementListener
 
 		// Devices that are not generic-desktop joysticks are still accepted when HID drivers are
 		// on, but only if a specific driver is found for them.
-		bool isNotJoystick = device.UsagePage != kHIDPage_GenericDesktop || !HidUsageFilter.GenericDesktop.IsJoystick(device.Usage);
+		bool isNotJoystick = device.PrimaryUsagePage != kHIDPage_GenericDesktop || !HidUsageFilter.GenericDesktop.IsJoystick(device.PrimaryUsage);
 		if(isNotJoystick && !useHidDrivers) return null;
 
 		try
@@ -534,8 +534,8 @@ internal sealed class JoystickManager : IDisposable, IJoystickElementListener
 		{
 			var j = joysticks[i];
 			if(j == null) continue;
-			if(j.DeviceInstanceId != instanceId) continue;
-			if(j.DeviceGuid != deviceGuid) continue;
+			if(j.LocationId != instanceId) continue;
+			if(j.InstanceGuid != deviceGuid) continue;
 			return i;
 		}
 		return -1;

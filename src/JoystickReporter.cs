@@ -105,7 +105,7 @@ sealed class JoystickReporter : IElementIdentifierTool {
         str += "\n";
         // Only Joystick reports expose sticks (collections). Custom-driver devices are read
         // directly through their own getters below.
-        if(info.Device.CurrentReport == FeedbackDriverKind.Joystick) {
+        if(info.Device.CurrentReport == FeedbackDriverKind.Hid) {
             AddLine("Stick Count", ((HidJoystick)info.Device).CollectionCount);
         }
         AddLine("Axis Count", info.Device.AxisCount);
@@ -114,7 +114,7 @@ sealed class JoystickReporter : IElementIdentifierTool {
         str += "\n";
         // Stick and button values shown here are the ones pushed in through AxisChanged, not
         // polled from the device.
-        if(info.Device.CurrentReport == FeedbackDriverKind.Joystick) {
+        if(info.Device.CurrentReport == FeedbackDriverKind.Hid) {
             int numSticks = ((HidJoystick)info.Device).CollectionCount;
             for(int i = 0; i < numSticks; i++) {
                 // Sticks is created in JoystickInfo only when StickCount > 0, and then numSticks
@@ -155,18 +155,18 @@ sealed class JoystickReporter : IElementIdentifierTool {
         } else if(info.Device.CurrentReport == FeedbackDriverKind.HidCustomDriver) {
             var hid = (CustomHidJoystick)info.Device;
             for(int i = 0; i < hid.AxisCount; i++) {
-                float value = hid.GetAxis(i);
+                float value = hid.GetAxisValue(i);
                 string title = i.ToString();
                 // GetAxisRaw can throw for some axes. The scaled value is still shown so one bad
                 // axis does not stop the rest of the screen.
                 try {
-                    AddLine(title, value.ToString() + " (" + hid.GetAxisRaw(i).ToString() + ")");
+                    AddLine(title, value.ToString() + " (" + hid.GetAxisRawValue(i).ToString() + ")");
                 } catch {
                     AddLine(title, "FAILED! Axis value = " + value.ToString());
                 }
             }
             for(int i = 0; i < hid.HatCount; i++) {
-                int value = hid.GetHat(i);
+                int value = hid.GetHatValue(i);
                 string title = "Hat " + i.ToString();
                 AddLine(title, value);
             }
@@ -210,7 +210,7 @@ sealed class JoystickReporter : IElementIdentifierTool {
             string active = "";
             int length = hid.ButtonCount;
             for(int i = 0; i < length; i++) {
-                if(hid.GetButton(i)) {
+                if(hid.GetButtonValue(i)) {
                     if(active != "") active += ", ";
                     active += i.ToString();
                 }
@@ -319,7 +319,7 @@ sealed class JoystickReporter : IElementIdentifierTool {
             this.Device = device;
             // Only Joystick reports can be cast to HidJoystick. Every other kind gets 0 sticks and
             // a null Sticks array.
-            StickCount = device.CurrentReport == FeedbackDriverKind.Joystick ? ((HidJoystick)device).CollectionCount : 0;
+            StickCount = device.CurrentReport == FeedbackDriverKind.Hid ? ((HidJoystick)device).CollectionCount : 0;
             AxisCount = device.AxisCount;
             HatCount = device.HatCount;
             ButtonCount = device.ButtonCount;
@@ -332,7 +332,7 @@ sealed class JoystickReporter : IElementIdentifierTool {
             // Each hat counts as 8 elements here, so a device with 12 buttons and 1 hat gives
             // ElementCount 12 + 1 * 8 = 20.
             ElementCount = ButtonCount + HatCount * 8;
-            if(StickCount > 0 && device.CurrentReport == FeedbackDriverKind.Joystick) {
+            if(StickCount > 0 && device.CurrentReport == FeedbackDriverKind.Hid) {
                 Sticks = new StickInfo[StickCount];
                 for(int i = 0; i < StickCount; i++) {
                     Sticks[i] = new StickInfo(((HidJoystick)device).GetCollection(i));

@@ -53,31 +53,31 @@ internal class MotionPoseState : ElementBase {
         }
         timestamp = elementEvent.Timestamp;
 
-        Position.x = elementEvent.Motion.PositionX;
-        Position.y = elementEvent.Motion.PositionY;
-        Position.z = elementEvent.Motion.PositionZ;
+        Position.x = elementEvent.MotionState.GravityX;
+        Position.y = elementEvent.MotionState.GravityY;
+        Position.z = elementEvent.MotionState.GravityZ;
 
-        Velocity.x = elementEvent.Motion.VelocityX;
-        Velocity.y = elementEvent.Motion.VelocityY;
-        Velocity.z = elementEvent.Motion.VelocityZ;
+        Velocity.x = elementEvent.MotionState.UserAccelerationX;
+        Velocity.y = elementEvent.MotionState.UserAccelerationY;
+        Velocity.z = elementEvent.MotionState.UserAccelerationZ;
 
-        Acceleration.x = elementEvent.Motion.AccelerationX;
-        Acceleration.y = elementEvent.Motion.AccelerationY;
-        Acceleration.z = elementEvent.Motion.AccelerationZ;
+        Acceleration.x = elementEvent.MotionState.AccelerationX;
+        Acceleration.y = elementEvent.MotionState.AccelerationY;
+        Acceleration.z = elementEvent.MotionState.AccelerationZ;
 
-        Orientation.x = elementEvent.Motion.OrientationX;
-        Orientation.y = elementEvent.Motion.OrientationY;
-        Orientation.z = elementEvent.Motion.OrientationZ;
-        Orientation.w = elementEvent.Motion.OrientationW;
+        Orientation.x = elementEvent.MotionState.AttitudeX;
+        Orientation.y = elementEvent.MotionState.AttitudeY;
+        Orientation.z = elementEvent.MotionState.AttitudeZ;
+        Orientation.w = elementEvent.MotionState.AttitudeW;
 
         // Raw deltas summed without time weighting; IntegratedOffset below is the time-weighted
         // variant.
-        AccumulatedOffset.x += elementEvent.Motion.DeltaX;
-        AccumulatedOffset.y += elementEvent.Motion.DeltaY;
-        AccumulatedOffset.z += elementEvent.Motion.DeltaZ;
+        AccumulatedOffset.x += elementEvent.MotionState.RotationRateX;
+        AccumulatedOffset.y += elementEvent.MotionState.RotationRateY;
+        AccumulatedOffset.z += elementEvent.MotionState.RotationRateZ;
 
-        IntegratedOffset.x += (float)(elementEvent.Motion.DeltaX * deltaTime);
-        IntegratedOffset.y += (float)(elementEvent.Motion.DeltaY * deltaTime);
-        IntegratedOffset.z += (float)(elementEvent.Motion.DeltaZ * deltaTime);
+        IntegratedOffset.x += (float)(elementEvent.MotionState.RotationRateX * deltaTime);
+        IntegratedOffset.y += (float)(elementEvent.MotionState.RotationRateY * deltaTime);
+        IntegratedOffset.z += (float)(elementEvent.MotionState.RotationRateZ * deltaTime);
     }
 }

@@ -46,13 +46,13 @@ internal sealed class NativeControllerAdapter : ExtensionUpdater {
         {
             return false;
         }
-        return _device.GetNativeController().IsVisible;
+        return _device.GetNativeController().IsConnected;
     }
 
     public GCControllerPlayerIndex GetNativePlayerIndex() {
         // Cast straight from the device value with no range check, so unknown values pass through
         // unchanged.
-        return (GCControllerPlayerIndex)_device.NativePlayerIndex;
+        return (GCControllerPlayerIndex)_device.playerIndex;
     }
 
     public IntPtr GetNativeDevicePointer() {
@@ -74,18 +74,18 @@ internal sealed class NativeControllerAdapter : ExtensionUpdater {
     }
 
     public string GetSfSymbolsName(RWControllerElementIdentifier elementIdentifier, uint elementIndex) {
-        return _device.GetSfSymbolsName(elementIdentifier, elementIndex);
+        return _device.GetElementName(elementIdentifier, elementIndex);
     }
 
     public string GetUnmappedSfSymbolsName(RWControllerElementIdentifier elementIdentifier, uint elementIndex) {
-        return _device.GetUnmappedSfSymbolsName(elementIdentifier, elementIndex);
+        return _device.GetElementNameFromSource(elementIdentifier, elementIndex);
     }
 
     public string GetLocalizedName(RWControllerElementIdentifier elementIdentifier, uint elementIndex) {
-        return _device.GetLocalizedName(elementIdentifier, elementIndex);
+        return _device.GetElementDisplayName(elementIdentifier, elementIndex);
     }
 
     public string GetUnmappedLocalizedName(RWControllerElementIdentifier elementIdentifier, uint elementIndex) {
-        return _device.GetUnmappedLocalizedName(elementIdentifier, elementIndex);
+        return _device.GetElementDisplayNameFromSource(elementIdentifier, elementIndex);
     }
 }

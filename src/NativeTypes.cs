@@ -1,18 +1,18 @@
 using System;
 
-internal struct PositionVector {
+internal struct MotionVector {
     public double X;
     public double Y;
     public double Z;
 }
 
-internal struct DirectionVector {
+internal struct MotionRotationRate {
     public double X;
     public double Y;
     public double Z;
 }
 
-internal struct DoubleVector4 {
+internal struct ButtonStateData {
     public double X;
     public double Y;
     public double Z;

@@ -7,6 +7,7 @@ static class PlatformNativeBridge
 static class NativeEventBridge
 {
 }
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 sealed partial class ElementIdentifierTool : Rewired.Interfaces.IElementIdentifierTool
 {
 	Rewired.Internal.GUIText guiText;
@@ -106,6 +107,7 @@ class ScreenLayoutAlternate : ScreenMetricsSource
 	readonly int baseOrientation;
 	public uint Flags;
 }
+#endif
 static class IOKitNative
 {
 	public const string IOKitLibraryPath = "/System/Library/Frameworks/IOKit.framework/IOKit";
@@ -176,6 +178,7 @@ static class IOKitNative
 	[Rewired.CustomObfuscation(rename = false)]
 	public static extern bool IOObjectConformsTo(uint @object, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)] string className);
 }
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 struct DeviceInfoRecord
 {
 	/// <summary>
@@ -199,6 +202,7 @@ struct DeviceInfoRecord
 	public StructLayoutConstants.FourByteBlock ColorShadow;
 	public StructLayoutConstants.FourByteBlock ColorBackground;
 }
+#endif
 /// <summary>
 /// Read | Write gives 3.
 /// </summary>

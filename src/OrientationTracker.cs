@@ -39,11 +39,11 @@ internal class OrientationTracker {
     }}
     
     public void ResetState() {
-        this.ResetRotation();
+        this.ResetOrientation();
         this.hasLastTimestamp = false;
     }
     
-    public void ResetRotation() {
+    public void ResetOrientation() {
         this.rotation = UnityEngine.Quaternion.identity;
         this.isCorrecting = false;
     }

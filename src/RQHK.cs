@@ -1,4 +1,11 @@
 /// <summary>
+/// A HID joystick as the element listeners see it: they only pass it on and compare it.
+/// </summary>
+internal interface Controller2
+{
+}
+
+/// <summary>
 /// elementType tells the single callback which kind of element changed, so one handler serves
 /// buttons, axes and hats.
 /// </summary>

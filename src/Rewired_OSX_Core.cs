@@ -14,6 +14,10 @@ internal struct CFTypeId {
         return typeId.value.ToInt32();
     }
 
+    public static int ToInt(CFTypeId typeId) {
+        return typeId;
+    }
+
     public override bool Equals(object obj) {
         if(obj == null) return false;
         if(!(obj is CFTypeId)) return false;
@@ -38,6 +42,23 @@ internal struct CoreFoundationSymbol {
 
     public static implicit operator IntPtr(CoreFoundationSymbol symbol) {
         return symbol.handle;
+    }
+}
+
+internal static class CoreFoundationSymbols {
+
+    /// <summary>
+    /// Opens the library and reads the exported variable's value (such as the CFStringRef that
+    /// kCFRunLoopDefaultMode holds).
+    /// </summary>
+    public static CoreFoundationSymbol GetSymbol(string libraryPath, string symbolName) {
+        IntPtr library = NativeDynamicLoader.DlOpen(libraryPath, 0);
+        if (library == IntPtr.Zero) throw new Exception("Unable to open library: " + libraryPath);
+        try {
+            return new CoreFoundationSymbol(NativeDynamicLoader.GetSymbolPointer(library, symbolName), symbolName);
+        } finally {
+            NativeDynamicLoader.DlClose(library);
+        }
     }
 }
 
@@ -479,7 +500,7 @@ internal struct HidValue {
 
         if(element != IntPtr.Zero) {
             try {
-                resultValue = (uint)HidNativeApi.GetElementRefId(element);
+                resultValue = HidNativeApi.GetElementCookieObject(element).Value;
             } catch {}
         }
     }

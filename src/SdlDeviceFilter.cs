@@ -12,7 +12,7 @@ using System.Text.RegularExpressions;
 /// <summary>
 /// Reads the SDL ignore lists from the environment and decides which controllers to skip.
 /// </summary>
-internal static class SdlDeviceFilter
+internal static class IoKitInitializer
 {
     private const ushort ValveVendorId = unchecked((ushort)0x28de);
 

@@ -1,11 +1,11 @@
 using UnityEngine;
 
-class TouchpadState : ControllerStateBase
+class TouchpadState : ElementBase
 {
 	private TouchSlot[] touches;
 	private int nextTouchId;
 	public readonly System.IntPtr nativeHandle;
-	public readonly ControllerFlags deviceInfo;
+	public readonly TouchPadStaticProperties deviceInfo;
 
 	/// <summary>
 	/// Indexes outside the slot array are ignored; a position of exactly (0,0) is treated as a lift
@@ -61,16 +61,16 @@ class TouchpadState : ControllerStateBase
 	public TouchpadState(System.IntPtr p)
 	{
 		nativeHandle = p;
-		deviceInfo = TouchDeviceFactory.GetFlags(p);
+		deviceInfo = GameControllerNative.RWTouchPad_GetStaticProperties(p);
 		// The slot count comes from the device flags value.
-		touches = new TouchSlot[(int)deviceInfo.Value];
+		touches = new TouchSlot[(int)deviceInfo.Flags];
 		for(int i = 0; i < touches.Length; i++)
 		{
 			touches[i] = TouchSlot.Empty;
 		}
 	}
 
-	public bool IsTouchActive(int i)
+	public bool IsTouching(int i)
 	{
 		if( (i < 0) || (i >= touches.Length) )
 		{
@@ -91,7 +91,7 @@ class TouchpadState : ControllerStateBase
 	/// <summary>
 	/// Takes a touch id, not a slot index; returns -1 when no slot holds it.
 	/// </summary>
-	public int FindTouchIndex(int i)
+	public int GetIndexByTouchId(int i)
 	{
 		for(int j = 0; j < touches.Length; j++)
 		{
@@ -103,11 +103,11 @@ class TouchpadState : ControllerStateBase
 		return -1;
 	}
 
-	public override void Reset()
+	public override void Update()
 	{
 	}
 
-	public override void ClearTouches()
+	public override void Reset()
 	{
 		for(int i = 0; i < touches.Length; i++)
 		{
@@ -115,10 +115,10 @@ class TouchpadState : ControllerStateBase
 		}
 	}
 
-	public override void UpdateFromSensor(ref UpdateData rawEventData)
+	public override void HandleEvent(ref ControllerElementEvent rawEventData)
 	{
-		lastTimestamp = rawEventData.timestamp;
-		SetTouch(rawEventData.touch.index, new Vector2(rawEventData.touch.x, rawEventData.touch.y));
+		timestamp = rawEventData.Timestamp;
+		SetTouch(rawEventData.TouchpadState.TouchId, new Vector2(rawEventData.TouchpadState.X, rawEventData.TouchpadState.Y));
 	}
 
 	private class TouchSlot

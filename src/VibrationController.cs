@@ -265,16 +265,9 @@ internal class VibrationController : HidDeviceBase, IDeviceFeedback
         }
     }
 
-    protected override void Finalize()
+    ~VibrationController()
     {
-        try
-        {
-            Release(false);
-        }
-        finally
-        {
-            base.Finalize();
-        }
+        Release(false);
     }
 
     protected override void Release(bool disposing)

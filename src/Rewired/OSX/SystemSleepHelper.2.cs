@@ -15,8 +15,8 @@ namespace Rewired.OSX {
         const string SpRzStr = "Controller Input";
         static IntPtr IOPMAssertion_kIOReturnSuccess = IntPtr.Zero;
         static readonly bool isElCap;
-        static readonly CfString sleepAssertionActivity;
-        static readonly CfString preventUserIdleDisplaySleep;
+        static readonly CFKeyResolver sleepAssertionActivity;
+        static readonly CFKeyResolver preventUserIdleDisplaySleep;
 
         double lstSysActTm;
         double lstCrtSysActTm;
@@ -25,7 +25,7 @@ namespace Rewired.OSX {
         bool disposed;
 
         static SystemSleepHelper() {
-            sleepAssertionActivity = new CfString(SpRzStr);
+            sleepAssertionActivity = new CFKeyResolver(SpRzStr);
 
             var os = Environment.OSVersion.Version;
             // Version 10.7 and later use an IOKit power assertion; older systems fall back to a
@@ -33,7 +33,7 @@ namespace Rewired.OSX {
             isElCap = os.Major > 10 || os.Major == 10 && os.Minor >= 7;
 
             // Left null on older systems, which never take the assertion path.
-            if(isElCap) preventUserIdleDisplaySleep = new CfString("PreventUserIdleDisplaySleep");
+            if(isElCap) preventUserIdleDisplaySleep = new CFKeyResolver("PreventUserIdleDisplaySleep");
         }
 
         [DllImport("/System/Library/Frameworks/CoreServices.framework/Frameworks/OSServices.framework/OSServices", EntryPoint = "UpdateSystemActivity", CallingConvention = CallingConvention.Cdecl)]
@@ -92,7 +92,7 @@ namespace Rewired.OSX {
                 return;
 
             // A timeout of 0 asks for no timeout, so the assertion lasts until it is released.
-            if(IOPMAssertionCreateWithDescription(CfString.ToHandle(preventUserIdleDisplaySleep), CfString.ToHandle(sleepAssertionActivity), IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0.0d, IntPtr.Zero, out sysSlpAstId) == IOPMAssertion_kIOReturnSuccess)
+            if(IOPMAssertionCreateWithDescription(CFKeyResolver.ToHandle(preventUserIdleDisplaySleep), CFKeyResolver.ToHandle(sleepAssertionActivity), IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0.0d, IntPtr.Zero, out sysSlpAstId) == IOPMAssertion_kIOReturnSuccess)
                 hadSleepAst = true;
         }
 

@@ -8,7 +8,7 @@ using Utils;
 /// A HID hat switch reporting direction in hundredths of a degree, in 45-degree steps, or -1 when
 /// released.
 /// </summary>
-internal class HidHatSwitchItem : HidItem
+internal class HidHatState : HidItem
 {
 	public readonly int LogicalMinimum;
 
@@ -51,7 +51,7 @@ internal class HidHatSwitchItem : HidItem
 		}
 	}
 
-	public HidHatSwitchItem(byte reportId, ushort usagePage, ushort usage, int dataIndex, int bitSize, int logicalMin, int logicalMax, int physicalMin, int physicalMax, uint units, uint unitsExp, int reportIndex) : base(reportId, usagePage, usage, dataIndex, bitSize)
+	public HidHatState(byte reportId, ushort usagePage, ushort usage, int dataIndex, int bitSize, int logicalMin, int logicalMax, int physicalMin, int physicalMax, uint units, uint unitsExp, int reportIndex) : base(reportId, usagePage, usage, dataIndex, bitSize)
 	{
 		LogicalMinimum = logicalMin;
 		LogicalMaximum = logicalMax;

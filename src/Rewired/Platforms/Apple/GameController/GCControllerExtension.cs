@@ -7,6 +7,7 @@ using Rewired.Interfaces;
 using Rewired.Platforms;
 using Rewired.Platforms.Apple.GameController;
 using Rewired.Platforms.Apple.GameController.Native;
+using Rewired.ControllerExtensions;
 
 namespace Rewired.Platforms.Apple.GameController {
     /// <summary>
@@ -379,5 +380,65 @@ namespace Rewired.Platforms.Apple.GameController {
         internal override Controller.Extension Clone() {
             return new GCControllerGenericExtension(this);
         }
+    }
+
+    /// <summary>
+    /// DualShock 4 extension: the members forward to the backend, which also receives the
+    /// device's element events through the base class.
+    /// </summary>
+    internal class GCControllerDualShock4Extension : GCControllerExtension, IDualShock4Extension
+    {
+        internal DualShock4Backend Backend {
+            get {
+                return (DualShock4Backend)(GetSource() as ExtensionSource).Source;
+            }
+        }
+
+        internal GCControllerDualShock4Extension(DualShock4Backend source) : base(new ExtensionSource(source)) { }
+
+        /// <summary>
+        /// Copy constructor.
+        /// </summary>
+        protected GCControllerDualShock4Extension(GCControllerDualShock4Extension other) : base(other) {}
+
+        /// <summary>
+        /// Selects the backend's per-loop orientation tracker.
+        /// </summary>
+        internal override void UpdateData(UpdateLoopType updateType) { Backend.SetUpdateLoop(updateType); }
+
+        internal override void SourceUpdated(IControllerExtensionSource source) { }
+
+        internal override Controller.Extension Clone() {
+            return new GCControllerDualShock4Extension(this);
+        }
+
+        public Vector3 GetAccelerometerValue() { return Backend.GetAccelerometerValue(); }
+        public Vector3 GetGyroscopeValue() { return Backend.GetGyroscopeValue(); }
+        public Quaternion GetOrientation() { return Backend.GetOrientation(); }
+        public void SetLightColor(Color color) { Backend.SetLightColor(color); }
+        public int touchCount { get { return Backend.touchCount; } }
+        public bool IsTouching(int index) { return Backend.IsTouching(index); }
+        public int GetTouchId(int index) { return Backend.GetTouchId(index); }
+        public bool GetTouchPosition(int index, out Vector2 position) { return Backend.GetTouchPosition(index, out position); }
+    }
+
+    /// <summary>
+    /// DualSense extension: the DualShock 4 members plus the adaptive triggers.
+    /// </summary>
+    internal class GCControllerDualSenseExtension : GCControllerDualShock4Extension, IDualSenseExtension
+    {
+        internal GCControllerDualSenseExtension(DualSenseBackend source) : base(source) { }
+
+        /// <summary>
+        /// Copy constructor.
+        /// </summary>
+        protected GCControllerDualSenseExtension(GCControllerDualSenseExtension other) : base(other) {}
+
+        internal override Controller.Extension Clone() {
+            return new GCControllerDualSenseExtension(this);
+        }
+
+        public bool SetTriggerEffect(DualSenseTriggerType trigger, IDualSenseTriggerEffect effect) { return ((DualSenseBackend)Backend).SetTriggerEffect(trigger, effect); }
+        public DualSenseTriggerEffectStates GetTriggerEffectStates() { return ((DualSenseBackend)Backend).GetTriggerEffectStates(); }
     }
 }
