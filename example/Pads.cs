@@ -1,0 +1,32 @@
+using MacStubs;
+
+/// <summary>
+/// The virtual devices the start plugs in.
+/// </summary>
+internal static class Pads
+{
+    public const uint ButtonCookie = 20;
+    public const uint StickXCookie = 2;
+    public const uint HatCookie = 10;
+
+    /// <summary>
+    /// A USB gamepad: two sticks (X, Y, Z, Rz), a hat and twelve buttons in one Generic Desktop
+    /// gamepad collection.
+    /// </summary>
+    public static VirtualHidDevice Gamepad(string name, long locationId)
+    {
+        VirtualHidDevice pad = new VirtualHidDevice { VendorId = 0x046d, ProductId = 0xc216, VersionNumber = 0x0110, Product = name, Manufacturer = "Logitech", SerialNumber = "SN" + locationId, LocationId = locationId };
+        pad.Elements.Add(new VirtualHidElement { Type = HidElementType.Collection, UsagePage = 1, Usage = 5, Cookie = 1 });
+        uint[] axes = { 0x30, 0x31, 0x32, 0x35 };
+        for (uint i = 0; i < axes.Length; i++)
+        {
+            pad.Elements.Add(new VirtualHidElement { Type = HidElementType.Misc, UsagePage = 1, Usage = axes[i], Min = 0, Max = 255, Cookie = StickXCookie + i, ParentCookie = 1, ReportSize = 8 });
+        }
+        pad.Elements.Add(new VirtualHidElement { Type = HidElementType.Misc, UsagePage = 1, Usage = 0x39, Min = 0, Max = 7, Cookie = HatCookie, ParentCookie = 1, ReportSize = 4, Flags = HidElementFlags.NullState });
+        for (uint i = 0; i < 12; i++)
+        {
+            pad.Elements.Add(new VirtualHidElement { Type = HidElementType.Button, UsagePage = 9, Usage = i + 1, Min = 0, Max = 1, Cookie = ButtonCookie + i, ParentCookie = 1, ReportSize = 1 });
+        }
+        return pad;
+    }
+}
