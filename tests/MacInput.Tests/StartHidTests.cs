@@ -1,0 +1,181 @@
+using System;
+using MacStubs;
+using Rewired;
+using Rewired.Data;
+using Rewired.Utils.Classes.Utility;
+using Xunit;
+
+// Jobs 2, 3, 6 and 7 through the start: AppleInputManager with the HID back end, run by the host loop.
+public class StartHidTests
+{
+    public StartHidTests()
+    {
+        Native.Ensure();
+    }
+
+    private static HostLoop StartHid()
+    {
+        return new HostLoop(new ConfigVars { useAppleGameController = false });
+    }
+
+    [Fact]
+    public void PadConnectsDisconnectsAndKeepsItsIdsAcrossAReconnect()
+    {
+        uint pad = VirtualHid.Plug(Pads.Gamepad("Job2 Pad", 0x31000000));
+        using (HostLoop host = StartHid())
+        {
+            try
+            {
+                host.Frame();
+                BridgedController c = Assert.Single(host.Connected);
+                Assert.Equal("Job2 Pad", c.hw_productName);
+                Assert.Equal(0x046d, c.hw_vendorId);
+                Assert.Equal(0xc216, c.hw_productId);
+                Assert.Equal(4, c.hardwareAxisCount);
+                Assert.Equal(12, c.hardwareButtonCount);
+                Assert.Equal(1, c.hardwareHatCount);
+                Assert.Equal("Job2 Pad", c.gameHardwareMap.controllerName);
+                int rewiredId = c.sourceJoystick.rewiredId;
+                int slot = c.sourceJoystick.inputManagerId;
+
+                VirtualHid.Unplug(pad);
+                host.Frame();
+                Assert.Empty(host.Connected);
+                Assert.Contains("disconnected rewiredId " + rewiredId, host.Events);
+
+                VirtualHid.Plug(pad);
+                host.Frame();
+                c = Assert.Single(host.Connected);
+                Assert.Equal(rewiredId, c.sourceJoystick.rewiredId);
+                Assert.Equal(slot, c.sourceJoystick.inputManagerId);
+            }
+            finally
+            {
+                VirtualHid.Unplug(pad);
+            }
+        }
+    }
+
+    [Fact]
+    public void AxesButtonsAndHatReachTheDataUpdater()
+    {
+        uint pad = VirtualHid.Plug(Pads.Gamepad("Job3 Pad", 0x32000000));
+        using (HostLoop host = StartHid())
+        {
+            try
+            {
+                host.Frame();
+                BridgedController c = Assert.Single(host.Connected);
+                VirtualHid.SetValue(pad, Pads.ButtonCookie + 11, 1);
+                VirtualHid.SetValue(pad, Pads.StickXCookie, 255);
+                VirtualHid.SetValue(pad, Pads.StickXCookie + 1, 0);
+                VirtualHid.SetValue(pad, Pads.HatCookie, 4);
+                host.Frame();
+                ControllerDataUpdater data = host.Read(c);
+                Assert.True(data.buttonValues[11]);
+                Assert.False(data.buttonValues[0]);
+                Assert.Equal(1f, data.axisValues[0], 2);
+                Assert.Equal(-1f, data.axisValues[1], 2);
+                // The hat reads as four buttons after the twelve (up, right, down, left): 4 is down.
+                Assert.True(data.buttonValues[14]);
+                Assert.False(data.buttonValues[12]);
+
+                VirtualHid.SetValue(pad, Pads.ButtonCookie + 11, 0);
+                host.Frame();
+                Assert.False(host.Read(c).buttonValues[11]);
+            }
+            finally
+            {
+                VirtualHid.Unplug(pad);
+            }
+        }
+    }
+
+    [Fact]
+    public void UnknownControllerIdLeavesTheDataEmpty()
+    {
+        uint pad = VirtualHid.Plug(Pads.Gamepad("Unknown Id Pad", 0x33000000));
+        using (HostLoop host = StartHid())
+        {
+            try
+            {
+                host.Frame();
+                VirtualHid.SetValue(pad, Pads.ButtonCookie, 1);
+                host.Frame();
+                ControllerDataUpdater data = new ControllerDataUpdater(InputSource.Joystick, 4, 16);
+                host.Manager.GetInputDataUpdateDelegate()(7, data);
+                Assert.False(data.hasReceivedInput);
+                Assert.DoesNotContain(true, data.buttonValues);
+            }
+            finally
+            {
+                VirtualHid.Unplug(pad);
+            }
+        }
+    }
+
+    [Fact]
+    public void InputHoldsOffSleepOnlyWhileItArrives()
+    {
+        // On this OS version the helper takes its UpdateSystemActivity path: at most one ping per
+        // 30 seconds, and only for input newer than the last ping.
+        uint pad = VirtualHid.Plug(Pads.Gamepad("Job6 Pad", 0x34000000));
+        using (HostLoop host = StartHid())
+        {
+            try
+            {
+                Stopwatch.Global.elapsedSeconds = 10000;
+                host.Frames(2);
+                int pings = VirtualHid.SystemActivityCount;
+                Assert.Empty(VirtualHid.GetPowerAssertions());
+
+                VirtualHid.SetValue(pad, Pads.ButtonCookie, 1);
+                host.Frame();
+                Assert.Equal(pings + 1, VirtualHid.SystemActivityCount);
+
+                Stopwatch.Global.elapsedSeconds = 10010;
+                VirtualHid.SetValue(pad, Pads.ButtonCookie, 0);
+                host.Frame();
+                Assert.Equal(pings + 1, VirtualHid.SystemActivityCount);
+
+                // The input at 10010 is pinged once 30 seconds have passed; then nothing without input.
+                Stopwatch.Global.elapsedSeconds = 10100;
+                host.Frames(2);
+                Assert.Equal(pings + 2, VirtualHid.SystemActivityCount);
+                Stopwatch.Global.elapsedSeconds = 10200;
+                host.Frames(2);
+                Assert.Equal(pings + 2, VirtualHid.SystemActivityCount);
+
+                VirtualHid.SetValue(pad, Pads.ButtonCookie, 1);
+                host.Frame();
+                Assert.Equal(pings + 3, VirtualHid.SystemActivityCount);
+            }
+            finally
+            {
+                VirtualHid.Unplug(pad);
+            }
+        }
+    }
+
+    [Fact]
+    public void IgnoredDeviceNeverConnects()
+    {
+        uint pad = VirtualHid.Plug(Pads.Gamepad("Ignored Pad", 0x35000000));
+        try
+        {
+            Environment.SetEnvironmentVariable("SDL_GAMECONTROLLER_IGNORE_DEVICES", "0x046d/0xc216");
+            IoKitInitializer.LoadIgnoreEnvironment();
+            using (HostLoop host = StartHid())
+            {
+                host.Frames(2);
+                Assert.Empty(host.Connected);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SDL_GAMECONTROLLER_IGNORE_DEVICES", null);
+            IoKitInitializer.LoadIgnoreEnvironment();
+            VirtualHid.Unplug(pad);
+        }
+    }
+}
