@@ -35,7 +35,7 @@ internal static class Program
         }
     }
 
-    private static void Run(HostLoop host, int frames)
+    internal static void Run(HostLoop host, int frames)
     {
         for (int i = 0; i < frames; i++)
         {
