@@ -29,4 +29,18 @@ internal static class Pads
         }
         return pad;
     }
+
+    /// <summary>
+    /// The gamepad as the Xbox 360 driver shows it: its IOKit class and two force-feedback motors.
+    /// </summary>
+    public static VirtualHidDevice Xbox360Pad(string name, long locationId)
+    {
+        VirtualHidDevice pad = Gamepad(name, locationId);
+        pad.VendorId = 0x045e;
+        pad.ProductId = 0x028e;
+        pad.ClassName = "Xbox360ControllerClass";
+        pad.HasForceFeedback = true;
+        pad.MotorCount = 2;
+        return pad;
+    }
 }

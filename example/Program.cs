@@ -12,6 +12,7 @@ internal static class Program
     {
         Stubs.Install(typeof(AppleInputManager).Assembly);
         RunHidGamepad();
+        RunHidVibration();
         return 0;
     }
 
@@ -33,6 +34,29 @@ internal static class Program
             VirtualHid.Plug(pad);
             Run(host, 2);
         }
+        VirtualHid.Unplug(pad);
+    }
+
+    private static void RunHidVibration()
+    {
+        Console.WriteLine("== HID vibration (Xbox 360 driver pad) ==");
+        uint pad = VirtualHid.Plug(Pads.Xbox360Pad("Example 360 Pad", 0x15100000));
+        using (HostLoop host = new HostLoop(new ConfigVars { useAppleGameController = false }))
+        {
+            Run(host, 1);
+            BridgedController c = host.Connected[0];
+            Console.WriteLine("  supports vibration: " + c.hw_supportsVibration + ", motors: " + c.hw_localVibrationMotorCount);
+            c.sourceJoystick.SetVibration(0.5f, 0);
+            c.sourceJoystick.SetVibration(1f, 1);
+            Run(host, 1);
+            c.sourceJoystick.StopVibration();
+            Run(host, 1);
+            System.Threading.Thread.Sleep(100);
+        }
+        // Commands: 0 enable motors, 1 set motors [left, right], 2 LED, 3 power off.
+        foreach (ForceFeedbackEscape e in VirtualHid.GetEscapes(pad)) Console.WriteLine("  escape " + e.Command + " [" + string.Join(", ", e.Data) + "]");
+        Console.WriteLine("  force-feedback devices still open: " + VirtualHid.GetForceFeedbackDeviceCount(pad));
+        VirtualHid.Unplug(pad);
     }
 
     internal static void Run(HostLoop host, int frames)
