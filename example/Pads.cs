@@ -1,4 +1,5 @@
 using MacStubs;
+using Rewired.Platforms.Apple.GameController.Native;
 
 /// <summary>
 /// The virtual devices the start plugs in.
@@ -42,5 +43,34 @@ internal static class Pads
         pad.HasForceFeedback = true;
         pad.MotorCount = 2;
         return pad;
+    }
+
+    /// <summary>
+    /// An extended gamepad on the GameController bridge: face buttons, shoulders, menu, d-pad,
+    /// two sticks, triggers, two motors.
+    /// </summary>
+    public static VirtualGameController.Descriptor ExtendedGamepad(RWControllerProfileSubType subType)
+    {
+        RWControllerElementIdentifier[] ids =
+        {
+            RWControllerElementIdentifier.A, RWControllerElementIdentifier.B, RWControllerElementIdentifier.X, RWControllerElementIdentifier.Y,
+            RWControllerElementIdentifier.LeftShoulder, RWControllerElementIdentifier.RightShoulder, RWControllerElementIdentifier.Menu,
+            RWControllerElementIdentifier.DPadUp, RWControllerElementIdentifier.DPadRight, RWControllerElementIdentifier.DPadDown, RWControllerElementIdentifier.DPadLeft,
+            RWControllerElementIdentifier.LeftStickX, RWControllerElementIdentifier.LeftStickY, RWControllerElementIdentifier.RightStickX, RWControllerElementIdentifier.RightStickY,
+            RWControllerElementIdentifier.LeftTrigger, RWControllerElementIdentifier.RightTrigger,
+            RWControllerElementIdentifier.LeftStick, RWControllerElementIdentifier.RightStick, RWControllerElementIdentifier.DPad
+        };
+        uint[] elements = new uint[30];
+        for (int i = 0; i < ids.Length; i++) elements[i] = (uint)ids[i];
+        return new VirtualGameController.Descriptor
+        {
+            PrimaryProfileType = (uint)RWControllerProfileTypeFlags.ExtendedGamepad,
+            SupportedProfileTypes = (uint)(RWControllerProfileTypeFlags.ExtendedGamepad | RWControllerProfileTypeFlags.Generic),
+            ProfileSubType = (uint)subType,
+            SupportedMotors = (uint)(RWControllerHapticsMotorFlags.Default | RWControllerHapticsMotorFlags.Handles | RWControllerHapticsMotorFlags.LeftHandle | RWControllerHapticsMotorFlags.RightHandle),
+            MotorCount = 2,
+            PlayerIndex = -1,
+            SupportedElements = elements
+        };
     }
 }

@@ -13,6 +13,7 @@ internal static class Program
         Stubs.Install(typeof(AppleInputManager).Assembly);
         RunHidGamepad();
         RunHidVibration();
+        GameControllerMode.Run();
         return 0;
     }
 

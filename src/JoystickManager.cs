@@ -412,6 +412,9 @@ internal sealed class JoystickManager : IDisposable, IJoystickElementListener
 
 		// Devices that are not generic-desktop joysticks are still accepted when HID drivers are
 		// on, but only if a specific driver is found for them.
+		// Pads that the GameController back end handles are left to it.
+		if(includeExtraDisconnectedJoystickInfo && JoyConHelper.IsUsableDevice(device.DeviceRef, (ushort)device.VendorId, (ushort)device.ProductId)) return null;
+
 		bool isNotJoystick = device.PrimaryUsagePage != kHIDPage_GenericDesktop || !HidUsageFilter.GenericDesktop.IsJoystick(device.PrimaryUsage);
 		if(isNotJoystick && !useHidDrivers) return null;
 

@@ -409,6 +409,14 @@ internal sealed class MacHidDevice : IUpdateLoopListener, IDisposable
 		return result;
 	}
 
+	public IntPtr DeviceRef
+	{
+		get
+		{
+			return this.deviceRef;
+		}
+	}
+
 	public uint ServiceHandle
 	{
 		get
