@@ -11,6 +11,7 @@ internal static class Program
     private static int Main(string[] args)
     {
         Stubs.Install(typeof(AppleInputManager).Assembly);
+        if (args.Length > 0 && args[0] == "reporter") { ReporterMode.Run(); return 0; }
         RunHidGamepad();
         RunHidVibration();
         GameControllerMode.Run();
