@@ -31,7 +31,8 @@ namespace MacStubs
             public uint TouchpadMaxTouches;
             public bool HasDualSenseAdaptiveTriggers;
             public int PlayerIndex;
-            public IntPtr HidDevice;
+            /// <summary>The service id of the virtual HID device this pad also is (VirtualHid.Plug), 0 for none.</summary>
+            public UIntPtr HidService;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 30)]
             public uint[] SupportedElements;
         }

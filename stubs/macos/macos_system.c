@@ -621,6 +621,12 @@ EXPORT void *IOHIDDeviceCreate(void *allocator, uintptr_t service)
     return d;
 }
 
+/* The service a device object was created from (the bridge stand-in asks it which virtual pad a HID device is). */
+EXPORT uint32_t IOHIDDeviceGetService(void *device)
+{
+    return device ? ((Device *)device)->device->service : 0;
+}
+
 EXPORT int32_t IOHIDDeviceOpen(void *device, uint32_t options)
 {
     Device *d = device;

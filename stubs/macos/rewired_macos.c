@@ -1,4 +1,6 @@
 // Stand-in for the native GameController bridge library that GameControllerNative.cs imports, plus control calls (RWStub_*) that plug in virtual pads.
+#define _GNU_SOURCE
+#include <dlfcn.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -120,7 +122,7 @@ typedef struct {
     uint32_t touchpadMaxTouches;
     int32_t hasDualSenseAdaptiveTriggers;
     int32_t playerIndex;
-    void *hidDevice;
+    uintptr_t hidService; /* the virtual HID device (IOKit service) this pad also is, 0 for none */
     uint32_t supportedElements[SUPPORTED_ELEMENT_COUNT];
 } PadDescriptor;
 
@@ -164,7 +166,7 @@ typedef struct Pad {
     ControllerInfo info;
     char gcController; /* its address is the pad's GC controller pointer */
     ControllerStatus status;
-    void *hidDevice;
+    uintptr_t hidService;
     int announced, removed, removalReported;
     Element elements[ELEMENT_ORDER_COUNT];
     uint32_t elementCount;
@@ -433,10 +435,29 @@ EXPORT void *RWController_GetGCControllerPointer(void *controller)
     return pad ? &pad->gcController : NULL;
 }
 
+/* The service of an IOHIDDeviceRef, asked of the IOKit stand-in beside this library. */
+static uintptr_t ServiceOf(void *hidDevice)
+{
+    static uint32_t (*getService)(void *);
+    if (!getService)
+    {
+        Dl_info self;
+        char path[4096];
+        if (!dladdr((void *)ServiceOf, &self)) return 0;
+        snprintf(path, sizeof path, "%s", self.dli_fname);
+        char *slash = strrchr(path, '/');
+        strcpy(slash ? slash + 1 : path, "libmacos_system.so");
+        void *lib = dlopen(path, RTLD_NOW | RTLD_NOLOAD);
+        if (lib) getService = (uint32_t (*)(void *))dlsym(lib, "IOHIDDeviceGetService");
+    }
+    return getService ? getService(hidDevice) : 0;
+}
+
 EXPORT int32_t RWController_GetSupportsHidDevice(void *hidDevice)
 {
-    for (uint32_t i = 0; hidDevice && i < padCount; i++)
-        if (!pads[i]->removed && pads[i]->hidDevice == hidDevice) return 1;
+    uintptr_t service = hidDevice ? ServiceOf(hidDevice) : 0;
+    for (uint32_t i = 0; service && i < padCount; i++)
+        if (!pads[i]->removed && pads[i]->hidService == service) return 1;
     return 0;
 }
 
@@ -649,7 +670,7 @@ EXPORT uint32_t RWStub_AddController(const PadDescriptor *d, const char *product
     info->stickCount = typeCounts[TYPE_STICK];
     info->dpadCount = typeCounts[TYPE_DPAD];
     pad->status.gcControllerPlayerIndex = d->playerIndex;
-    pad->hidDevice = d->hidDevice;
+    pad->hidService = d->hidService;
     pad->motion.requiresManualActivation = d->motionRequiresManualActivation != 0;
     pad->motion.hasGravityAndUserAcceleration = d->motionHasGravityAndUserAcceleration != 0;
     pad->motion.hasAttitude = d->motionHasAttitude != 0;

@@ -110,6 +110,32 @@ public class GameControllerTests
     }
 
     [Fact]
+    public void HidLeavesOutThePadsTheGameControllerBackEndHandles()
+    {
+        uint shared = VirtualHid.Plug(Pads.Gamepad("Shared Pad", 0x73000000));
+        uint hidOnly = VirtualHid.Plug(Pads.Gamepad("HID Only Pad", 0x74000000));
+        VirtualGameController.Descriptor descriptor = Pads.ExtendedGamepad(RWControllerProfileSubType.Xbox);
+        descriptor.HidService = (System.UIntPtr)shared;
+        uint pad = VirtualGameController.Add(descriptor, "Shared Pad", "Xbox Wireless Controller");
+        try
+        {
+            using (HostLoop host = StartWithGameController())
+            {
+                host.Frame();
+                Assert.Equal(2, host.Connected.Count);
+                Assert.Single(host.Connected, c => c.hw_productName == "Shared Pad" && c.inputManagerSource == (InputSource)29);
+                Assert.Single(host.Connected, c => c.hw_productName == "HID Only Pad" && c.inputManagerSource == InputSource.Joystick);
+            }
+        }
+        finally
+        {
+            VirtualGameController.Remove(pad);
+            VirtualHid.Unplug(shared);
+            VirtualHid.Unplug(hidOnly);
+        }
+    }
+
+    [Fact]
     public void BackEndThatCannotStartLeavesHidRunningAndTurnsTheFlagOff()
     {
         uint hidPad = VirtualHid.Plug(Pads.Gamepad("Fallback Pad", 0x71000000));
