@@ -13,6 +13,7 @@ internal static class Program
         Stubs.Install(typeof(AppleInputManager).Assembly);
         if (args.Length > 0 && args[0] == "reporter") { ReporterMode.Run(); return 0; }
         RunHidGamepad();
+        EnhancedMode.Run();
         RunHidVibration();
         GameControllerMode.Run();
         return 0;

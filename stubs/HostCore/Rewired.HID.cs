@@ -1,8 +1,10 @@
 // Stand-in for the host input system's core assembly: HID devices and HID drivers (namespaces Rewired.HID, Rewired.HID.Drivers).
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using Rewired.Config;
 using Rewired.HID;
+using Rewired.Interfaces;
 
 namespace Rewired.HID
 {
@@ -71,13 +73,13 @@ namespace Rewired.HID
         }
     }
 
-    /// <summary>Axis value in the driver's axis range.</summary>
+    /// <summary>The axis's raw report value, in the logical range its hidInfo gives.</summary>
     public class HIDAxis : HIDControllerElement
     {
         public int rawValue;
     }
 
-    /// <summary>Hat value in the driver's hat units, or the centred value.</summary>
+    /// <summary>The hat's raw report value, in the logical range its hidInfo gives; outside it, centred.</summary>
     public class HIDHat : HIDControllerElement
     {
         public int rawValue;
@@ -267,6 +269,124 @@ namespace Rewired.HID.Drivers
                 this.vendorId = vendorId;
                 this.productId = productId;
                 this.create = create;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The one concrete driver: it claims the pad VendorId/ProductId (Register) and reads this
+    /// fixed input report (InputReportLength bytes):
+    ///   byte 0     report id 1
+    ///   bytes 1-4  axes X, Y, Z, Rz, one signed byte each (-128..127, 0 at rest)
+    ///   bytes 5-6  buttons 1-16, one bit each (bit 0 of byte 5 is button 1)
+    ///   byte 7     hat in the low nibble: 0..7 clockwise from up in 45-degree steps, 8..15 centred
+    /// Other reports are ignored. Setting vibration through its controller extension writes the
+    /// output report (OutputReportLength bytes): byte 0 report id 2, bytes 1-2 the levels of
+    /// motors 0 and 1 (0..255).
+    /// </summary>
+    public sealed class ReportPadDriver : HIDDeviceDriver
+    {
+        public const int VendorId = 0x7e57;
+        public const int ProductId = 0x0005;
+        public const int InputReportLength = 8;
+        public const int OutputReportLength = 3;
+        private static readonly ushort[] axisUsages = { 0x30, 0x31, 0x32, 0x35 };
+
+        public ReportPadDriver(InitArgs initArgs) : base(initArgs)
+        {
+            axes = new HIDAxis[axisUsages.Length];
+            for (int i = 0; i < axes.Length; i++)
+            {
+                axes[i] = new HIDAxis { reportId = 1, hidInfo = new HIDControllerElement.HIDInfo { usagePage = 1, usage = axisUsages[i], dataIndex = 1 + i, bitSize = 8, logicalMin = -128, logicalMax = 127 } };
+            }
+            buttons = new HIDButton[16];
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                buttons[i] = new HIDButton();
+            }
+            hats = new HIDHat[] { new HIDHat { reportId = 1, rawValue = 8, hidInfo = new HIDControllerElement.HIDInfo { usagePage = 1, usage = 0x39, dataIndex = 7, bitSize = 4, logicalMax = 7 } } };
+            VibrationMotorCount = 2;
+        }
+
+        /// <summary>Registers the driver for its vendor and product id, once.</summary>
+        public static void Register()
+        {
+            if (FindDriverId(VendorId, ProductId) == DriverType.None)
+            {
+                Register(VendorId, ProductId, args => new ReportPadDriver(args));
+            }
+        }
+
+        public override void ParseInputReport(IntPtr report, int reportLength, double timestamp)
+        {
+            if (reportLength < InputReportLength || Marshal.ReadByte(report, 0) != 1)
+            {
+                return;
+            }
+            for (int i = 0; i < axes.Length; i++)
+            {
+                axes[i].rawValue = Marshal.ReadByte(report, 1 + i);
+            }
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                buttons[i].rawValue = (Marshal.ReadByte(report, 5 + i / 8) & (1 << (i % 8))) != 0;
+                buttons[i].timestamp = timestamp;
+            }
+            hats[0].rawValue = Marshal.ReadByte(report, 7) & 0x0f;
+        }
+
+        public override Controller.Extension CreateControllerExtension()
+        {
+            return new VibrationExtension(initArgs.writeOutputReportThroughHandler);
+        }
+
+        /// <summary>The pad's controller extension: the host sets its vibration here.</summary>
+        public sealed class VibrationExtension : Controller.Extension
+        {
+            private readonly Func<OutputReport, bool> writeOutputReport;
+            private readonly byte[] report = { 2, 0, 0 };
+
+            public VibrationExtension(Func<OutputReport, bool> writeOutputReport) : base((IControllerExtensionSource)null)
+            {
+                this.writeOutputReport = writeOutputReport;
+            }
+
+            private VibrationExtension(VibrationExtension other) : base(other)
+            {
+                writeOutputReport = other.writeOutputReport;
+            }
+
+            /// <summary>Sets motor 0 or 1 to a level 0..1 and writes the output report; false if it was not written.</summary>
+            public bool SetVibration(int motorIndex, float level)
+            {
+                report[1 + motorIndex] = (byte)Math.Round(Math.Clamp(level, 0f, 1f) * 255f);
+                IntPtr buffer = Marshal.AllocHGlobal(report.Length);
+                try
+                {
+                    Marshal.Copy(report, 0, buffer, report.Length);
+                    return writeOutputReport(new OutputReport(buffer, report.Length));
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(buffer);
+                }
+            }
+
+            internal override void ResetNative()
+            {
+            }
+
+            internal override void UpdateData(UpdateLoopType updateLoop)
+            {
+            }
+
+            internal override void SourceUpdated(IControllerExtensionSource source)
+            {
+            }
+
+            internal override Controller.Extension Clone()
+            {
+                return new VibrationExtension(this);
             }
         }
     }
