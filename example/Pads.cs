@@ -73,4 +73,21 @@ internal static class Pads
             SupportedElements = elements
         };
     }
+
+    /// <summary>
+    /// The extended gamepad with a light, motion sensors (gravity, user acceleration, rotation rate)
+    /// and one touchpad for two fingers; the DualSense subtype also has the adaptive triggers.
+    /// </summary>
+    public static VirtualGameController.Descriptor SensorGamepad(RWControllerProfileSubType subType)
+    {
+        VirtualGameController.Descriptor pad = ExtendedGamepad(subType);
+        pad.HasLight = true;
+        pad.HasMotion = true;
+        pad.MotionHasGravityAndUserAcceleration = true;
+        pad.MotionHasRotationRate = true;
+        pad.TouchpadCount = 1;
+        pad.TouchpadMaxTouches = 2;
+        pad.HasDualSenseAdaptiveTriggers = subType == RWControllerProfileSubType.DualSense;
+        return pad;
+    }
 }

@@ -16,6 +16,7 @@ internal static class Program
         EnhancedMode.Run();
         RunHidVibration();
         GameControllerMode.Run();
+        ExtensionMode.Run();
         return 0;
     }
 
