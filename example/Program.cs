@@ -17,6 +17,7 @@ internal static class Program
         RunHidVibration();
         GameControllerMode.Run();
         ExtensionMode.Run();
+        PlayerIndexMode.Run();
         return 0;
     }
 

@@ -35,8 +35,8 @@ internal class GameControllerAssigner : IControllerAssigner {
         if(!ReInput.pluginConfigVars.values.TryGetValue("assignJoysticksBySystemId", out useNativeIdBasedAssignment)) return false;
         if(!useNativeIdBasedAssignment) return false;
         
-        // Joystick must be from OSX driver
-        if(controller.inputSource != InputSource.OSX) return false;
+        // Joystick must be from the GameController back end
+        if(controller.inputSource != InputSource.AppleGCController) return false;
 
         return true;
     }
@@ -56,8 +56,8 @@ internal class GameControllerAssigner : IControllerAssigner {
     }
 
     /// <summary>
-    /// The controller is silently left alone unless it is an OSX joystick whose extension is a
-    /// GCControllerExtension.
+    /// The controller is silently left alone unless it is a GameController joystick whose
+    /// extension is a GCControllerExtension.
     /// </summary>
     public void AssignController(ControllerType controllerType, Controller controller) {
         if(!CanHandleAssignment(controllerType, controller)) return;

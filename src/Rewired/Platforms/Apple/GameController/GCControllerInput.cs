@@ -42,19 +42,20 @@ namespace Rewired.Platforms.Apple.GameController {
 
             if (autoAssignJoysticks && assignJoysticksBySystemId) {
                 // Slots One to Four map to players 0 to 3, limited by how many players exist; with
-                // 2 players only One and Two are mapped.
+                // 2 players only One and Two are mapped. Written straight into the table: this runs
+                // before ReInput is ready, where the public setter's reassignment would throw.
                 int playerCount = ReInput.players.playerCount;
                 if (playerCount >= 1) {
-                    ControllerAssignment.SetPlayerForNativePlayerIndex(GCControllerPlayerIndex.One, 0);
+                    _nativePlayerIndexPlayerIds[GCControllerPlayerIndex.One] = 0;
                 }
                 if (playerCount >= 2) {
-                    ControllerAssignment.SetPlayerForNativePlayerIndex(GCControllerPlayerIndex.Two, 1);
+                    _nativePlayerIndexPlayerIds[GCControllerPlayerIndex.Two] = 1;
                 }
                 if (playerCount >= 3) {
-                    ControllerAssignment.SetPlayerForNativePlayerIndex(GCControllerPlayerIndex.Three, 2);
+                    _nativePlayerIndexPlayerIds[GCControllerPlayerIndex.Three] = 2;
                 }
                 if (playerCount >= 4) {
-                    ControllerAssignment.SetPlayerForNativePlayerIndex(GCControllerPlayerIndex.Four, 3);
+                    _nativePlayerIndexPlayerIds[GCControllerPlayerIndex.Four] = 3;
                 }
             }
         }
