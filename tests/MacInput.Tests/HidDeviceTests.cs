@@ -53,6 +53,30 @@ public class HidDeviceTests
     }
 
     [Fact]
+    public void AxisWithAnUnusableRangeUsesItsBitSizeAndWrapsNegativeReadings()
+    {
+        VirtualHidDevice pad = Pads.Gamepad("Range Pad", 0x25000000);
+        pad.Elements.Add(new VirtualHidElement { Type = HidElementType.Misc, UsagePage = 1, Usage = 0x36, Min = 5, Max = 5, Cookie = 40, ParentCookie = 1, ReportSize = 8 });
+        uint service = VirtualHid.Plug(pad);
+        try
+        {
+            MacHidDevice device = MacHidDevice.Create(service, -1);
+            HidElement slider = device.Elements[0].Children.Find(e => e.Cookie == 40);
+            Assert.Equal(0, slider.MinValue);
+            Assert.Equal(255, slider.MaxValue);
+            Assert.Equal(255, slider.ApplyWrap(-1));
+            // A usable declared range is kept and never wrapped.
+            HidElement x = device.Elements[0].Children.Find(e => e.Cookie == Pads.StickXCookie);
+            Assert.Equal(-1, x.ApplyWrap(-1));
+            device.Dispose();
+        }
+        finally
+        {
+            VirtualHid.Unplug(service);
+        }
+    }
+
+    [Fact]
     public void ValueChangeReachesTheListenerWhenTheRunLoopRuns()
     {
         uint pad = VirtualHid.Plug(Pads.Gamepad("Queue Pad", 0x23000000));

@@ -2,6 +2,7 @@ using System;
 using MacStubs;
 using Rewired;
 using Rewired.Data;
+using Rewired.Platforms.Apple.GameController.Native;
 using Rewired.Utils.Classes.Utility;
 using Xunit;
 
@@ -80,15 +81,67 @@ public class StartHidTests
                 Assert.True(data.buttonValues[14]);
                 Assert.False(data.buttonValues[12]);
 
+                // Released button; the hat's null value (outside 0..7) reads as centred.
                 VirtualHid.SetValue(pad, Pads.ButtonCookie + 11, 0);
+                VirtualHid.SetValue(pad, Pads.HatCookie, 8);
                 host.Frame();
-                Assert.False(host.Read(c).buttonValues[11]);
+                data = host.Read(c);
+                Assert.False(data.buttonValues[11]);
+                Assert.DoesNotContain(true, data.buttonValues);
             }
             finally
             {
                 VirtualHid.Unplug(pad);
             }
         }
+    }
+
+    [Fact]
+    public void SlotsAreSharedByTheBackEndsAndARememberedSlotIsOnlyReclaimedWhenFree()
+    {
+        uint a = VirtualHid.Plug(Pads.Gamepad("Slot Pad A", 0x36000000));
+        uint gc = VirtualGameController.Add(Pads.ExtendedGamepad(RWControllerProfileSubType.Xbox), "Slot GC Pad", "Xbox Wireless Controller");
+        uint c = 0;
+        try
+        {
+            using (HostLoop host = new HostLoop(new ConfigVars { useAppleGameController = true }))
+            {
+                // The GameController back end runs first, so its pad takes slot 0.
+                host.Frame();
+                Assert.Equal(0, SlotOf(host, "Slot GC Pad"));
+                Assert.Equal(1, SlotOf(host, "Slot Pad A"));
+
+                VirtualHid.Unplug(a);
+                host.Frame();
+                c = VirtualHid.Plug(Pads.Gamepad("Slot Pad C", 0x37000000));
+                host.Frame();
+                Assert.Equal(1, SlotOf(host, "Slot Pad C"));
+
+                // A's remembered slot 1 is taken by C, so A gets the lowest free one.
+                VirtualHid.Plug(a);
+                host.Frame();
+                Assert.Equal(2, SlotOf(host, "Slot Pad A"));
+
+                // Data is routed by slot to the back end that owns the pad.
+                VirtualGameController.QueueElement(gc, (uint)RWControllerElementIdentifier.A, 1f, true, ReInput.realTime);
+                VirtualHid.SetValue(a, Pads.ButtonCookie + 1, 1);
+                host.Frame();
+                Assert.True(host.Read(host.Connected.Find(x => x.hw_productName == "Slot GC Pad")).buttonValues[0]);
+                Assert.True(host.Read(host.Connected.Find(x => x.hw_productName == "Slot Pad A")).buttonValues[1]);
+                Assert.DoesNotContain(true, host.Read(host.Connected.Find(x => x.hw_productName == "Slot Pad C")).buttonValues);
+            }
+        }
+        finally
+        {
+            VirtualHid.Unplug(a);
+            if (c != 0) VirtualHid.Unplug(c);
+            VirtualGameController.Remove(gc);
+        }
+    }
+
+    private static int SlotOf(HostLoop host, string name)
+    {
+        return host.Connected.Find(x => x.hw_productName == name).sourceJoystick.inputManagerId;
     }
 
     [Fact]
