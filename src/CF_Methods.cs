@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using Rewired;
 
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 internal static class CoreFoundationNative2 {
 	/// <summary>
 	/// Each CFRelease must balance exactly one ownership from a Create or Copy call or from
@@ -13,6 +14,7 @@ internal static class CoreFoundationNative2 {
 	[DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFRetain")]
 	internal static extern IntPtr CFRetain(IntPtr cf);
 }
+#endif
 
 internal static class CoreFoundationUuid {
 	/// <summary>

@@ -1,3 +1,4 @@
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 /// <summary>
 /// Flags for FFEffectStart. NoDownload uses the top bit, so the enum has to be uint to hold it.
 /// </summary>
@@ -5,12 +6,13 @@ internal enum EffectStartFlags : uint {
     Default = 0x00000001,
     NoDownload = 0x80000000,
 }
+#endif
 
 /// <summary>
 /// Bit flags that are meant to be ORed together. Silent uses the top bit, which an int-based enum
 /// could not hold.
 /// </summary>
-internal enum ControllerFlags : uint {
+internal enum ControllerFlags2 : uint {
    Connected = 0x00000001,
    Active =0x00000002,
    Polled = 0x00000004,
@@ -34,11 +36,13 @@ internal enum AxisDirection2 : int {
     Positive = 1,
 }
 
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 internal enum DeviceState : int {
     Idle = 0,
     Running = 1,
     Stopped = 2,
 }
+#endif
 
 /// <summary>
 /// Keys for FFDeviceSetForceFeedbackProperty and FFDeviceGetForceFeedbackProperty. The values are
@@ -56,6 +60,7 @@ internal enum CooperativeFlags : uint {
     Background        = 0x00000008,
 }
 
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 internal enum ControlLevel : uint {
     Normal     = 0x00000001,
     Priority    = 0x00000002,
@@ -75,6 +80,7 @@ internal enum EffectTypeFlags : uint {
     Friction = 0x00000400,
     CustomForce = 0x00000800,
 }
+#endif
 
 internal enum ServiceFlags : uint {
     Synchronous = 0x00000010,

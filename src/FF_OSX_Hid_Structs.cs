@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 /// <summary>
 /// The native call fills this in field order through the out parameter of
 /// FFDeviceGetForceFeedbackCapabilities. Reordering or resizing fields shifts every field after
@@ -39,6 +40,7 @@ internal static class HidTypes {
 		private byte Byte3;
 	}
 }
+#endif
 
 [StructLayout(LayoutKind.Sequential)]
 internal struct ElementSnapshot {

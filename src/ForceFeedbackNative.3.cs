@@ -167,6 +167,7 @@ internal static class FFConstants
     }
 }
 
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 /// <summary>
 /// Negative values are failures, so callers can test for failure with "&lt; 0"; S_FALSE is a
 /// success code that is not S_OK.
@@ -186,3 +187,4 @@ internal enum HResult : int {
     E_FAIL              = unchecked((int)0x80000008),   // Unspecified failure.
     E_ACCESSDENIED      = unchecked((int)0x80000009),	//	General access denied error.
 }
+#endif

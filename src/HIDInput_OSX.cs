@@ -1,5 +1,5 @@
 // Hat switch element that reports its value as an angle
-internal class HatElement : HidElement3
+internal class HatElement : HidItem
 {
     public readonly int logicalMinimum;
     public readonly int logicalMaximum;
@@ -62,6 +62,7 @@ internal class HatElement : HidElement3
     }
 }
 
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 internal delegate void ElementValueChangedHandler(HidElement2 joystick, int elementType, int stickIndex, int elementIndex, int value);
 
 internal interface IJoystickValueListener
@@ -81,3 +82,4 @@ internal enum DeviceKind : int
 }
 
 internal delegate void UpdateCallback();
+#endif

@@ -24,7 +24,7 @@ internal abstract class HidElementBase
     public abstract void Clear();
 }
 
-internal class AxisElement : HidElementBase
+internal class AxisElement2 : HidElementBase
 {
     public readonly int LogicalMin;
     public readonly int LogicalMax;
@@ -72,7 +72,7 @@ internal class AxisElement : HidElementBase
         }
     }
 
-    public AxisElement(byte reportId, ushort usagePage, ushort usage, int dataIndex, int bitSize, int logicalMin, int logicalMax, int physicalMin, int physicalMax, uint units, uint unitsExp, int reportIndex, bool isAxisButton) : base(reportId, usagePage, usage, dataIndex, bitSize)
+    public AxisElement2(byte reportId, ushort usagePage, ushort usage, int dataIndex, int bitSize, int logicalMin, int logicalMax, int physicalMin, int physicalMax, uint units, uint unitsExp, int reportIndex, bool isAxisButton) : base(reportId, usagePage, usage, dataIndex, bitSize)
     {
         LogicalMin = logicalMin;
         LogicalMax = logicalMax;
@@ -207,7 +207,7 @@ internal class AxisElement : HidElementBase
     }
 }
 
-internal class HidInfoAxisElement : AxisElement
+internal class HidInfoAxisElement : AxisElement2
 {
     /// <summary>
     /// Returns the raw Value with no scaling or sign extension.

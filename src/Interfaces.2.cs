@@ -3,6 +3,7 @@ using Rewired;
 using Rewired.Platforms.Apple.GameController;
 using Rewired.Platforms.Apple.GameController.Native;
 
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 internal delegate void DeviceRemovedHandler(IntPtr ioHIDDeviceRef);
 
 internal delegate void DeviceDisconnectHandler(IntPtr ioHIDDeviceRef);
@@ -12,11 +13,13 @@ internal delegate void DeviceDisconnectHandler(IntPtr ioHIDDeviceRef);
 /// raw reading.
 /// </summary>
 internal delegate void JoystickElementHandler(NativeJoystick joystick, NativeJoystickInfo.ElementType elementType, int stickIndex, int elementIndex, int value);
+#endif
 
-internal interface IInputSource : IDisposable {
+internal interface IInputSource2 : IDisposable {
     void Refresh();
 }
 
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 internal interface IHapticOutput {
     /// <summary>
     /// motorLevel is a float, and stopOtherMotors silences every motor but motorIndex.
@@ -59,3 +62,4 @@ internal interface IControllerElementLookup {
     /// </summary>
     bool TryGetElementIdentifier(ControllerElementType elementType, int elementIndex, out RWControllerElementIdentifier elementIdentifier, out uint index);
 }
+#endif

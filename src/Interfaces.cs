@@ -1,17 +1,19 @@
 using System;
 
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 internal interface IUpdatableResource : IDisposable {
 	int Priority {
 		get;
 	}
 	void Update();
 }
+#endif
 
 internal interface IJoystick : IHidDevice {
 	int ElementCount {
 		get;
 	}
-	ToggleState Elements {
+	FeedbackDriverKind Elements {
 		get;
 	}
 	Rewired.InputSource Source {
@@ -37,10 +39,11 @@ internal interface IJoystick : IHidDevice {
 	}
 	void SetVibration(int motorIndex, float motorLevel, bool stopOtherMotors);
 	void StopVibration();
-	void SetElementChangedDelegate(IElementChangeListener listener);
+	void SetElementChangedDelegate(IJoystickElementListener listener);
 	void UpdateValueOfAllElements();
 }
 
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 /// <summary>
 /// The axis and POV callbacks carry a stickIndex, while the button callback does not.
 /// </summary>
@@ -54,3 +57,4 @@ internal interface IElementChangeListener {
 	void ElementValueChanged_Pov(IJoystick joystick, int stickIndex, int povIndex, int value);
 	void ElementValueChanged_Button(IJoystick joystick, int buttonIndex, int value);
 }
+#endif

@@ -219,6 +219,7 @@ internal static class IoControlConstants
     }
 }
 
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 /// <summary>
 /// Default sequential layout keeps this field order, so reordering or retyping fields changes the
 /// memory layout seen by any native reader.
@@ -248,6 +249,7 @@ internal struct IoControlRequest
         return output;
     }
 }
+#endif
 
 /// <summary>
 /// A flag that starts disabled. It changes only through SetEnabled and raises no notification when

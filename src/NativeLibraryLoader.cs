@@ -1,8 +1,8 @@
-internal static class NativeLibraryLoader
+internal static class CoreFoundationSymbols
 {
-    public static NativeFunction LoadNativeFunction(string libraryName, string functionName)
+    public static CoreFoundationSymbol GetSymbol(string libraryName, string functionName)
     {
-        nint library = NativeLibrary.OpenLibrary(libraryName, 0);
+        nint library = NativeDynamicLoader.DlOpen(libraryName, 0);
 
         // A zero handle means the open failed.
         if (library == System.IntPtr.Zero)
@@ -13,15 +13,16 @@ internal static class NativeLibraryLoader
         nint function;
         try
         {
-            function = NativeLibrary.GetSymbol(library, functionName);
+            // The exported variables read this way (kCFRunLoopDefaultMode) hold the value the caller uses.
+            function = NativeDynamicLoader.GetSymbolPointer(library, functionName);
         }
         finally
         {
             // Runs even if the symbol lookup throws, so the library handle is released on both
             // paths.
-            NativeLibrary.CloseLibrary(library);
+            NativeDynamicLoader.DlClose(library);
         }
 
-        return new NativeFunction(function, functionName);
+        return new CoreFoundationSymbol(function, functionName);
     }
 }

@@ -202,7 +202,6 @@ struct DeviceInfoRecord
 	public StructLayoutConstants.FourByteBlock ColorShadow;
 	public StructLayoutConstants.FourByteBlock ColorBackground;
 }
-#endif
 /// <summary>
 /// Read | Write gives 3.
 /// </summary>
@@ -212,6 +211,7 @@ enum ChannelAccess : uint
 	Write = 0x00000002,
 }
 delegate void ActionCallback();
+#endif
 /// <summary>
 /// Unknown is -1, so the backing type must stay signed. Off and On map to 0 and 1.
 /// </summary>
@@ -250,6 +250,7 @@ enum PlatformFeatures : uint
 	/// </summary>
 	Persistent = 0x80000000,
 }
+#if OTHER_VERSIONS // copies of classes of other versions, left out of the build (see README)
 static class StructLayoutConstants
 {
 	/// <summary>
@@ -264,3 +265,4 @@ static class StructLayoutConstants
 		byte Byte3;
 	}
 }
+#endif

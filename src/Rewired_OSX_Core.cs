@@ -45,23 +45,6 @@ internal struct CoreFoundationSymbol {
     }
 }
 
-internal static class CoreFoundationSymbols {
-
-    /// <summary>
-    /// Opens the library and reads the exported variable's value (such as the CFStringRef that
-    /// kCFRunLoopDefaultMode holds).
-    /// </summary>
-    public static CoreFoundationSymbol GetSymbol(string libraryPath, string symbolName) {
-        IntPtr library = NativeDynamicLoader.DlOpen(libraryPath, 0);
-        if (library == IntPtr.Zero) throw new Exception("Unable to open library: " + libraryPath);
-        try {
-            return new CoreFoundationSymbol(NativeDynamicLoader.GetSymbolPointer(library, symbolName), symbolName);
-        } finally {
-            NativeDynamicLoader.DlClose(library);
-        }
-    }
-}
-
 internal static class CoreFoundation {
 
     [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", CallingConvention = CallingConvention.Cdecl)]
