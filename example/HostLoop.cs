@@ -27,11 +27,19 @@ internal sealed class HostLoop : IDisposable
 
     public void Frame()
     {
+        Tick();
+        Manager.Update(UpdateLoopType.Update);
+    }
+
+    /// <summary>
+    /// The start of every host frame: the run loop runs (device callbacks fire) and the clocks advance.
+    /// </summary>
+    public static void Tick()
+    {
         MacStubs.RunLoop.RunOnce();
         ReInput.absFrame++;
         ReInput.realTime += 1.0 / 60.0;
         ReInput.unscaledTime = ReInput.realTime;
-        Manager.Update(UpdateLoopType.Update);
     }
 
     public void Frames(int count)

@@ -41,10 +41,7 @@ internal static class ReporterMode
 
     private static void Frame(JoystickReporter tool, GUIText screen, string title)
     {
-        RunLoop.RunOnce();
-        ReInput.absFrame++;
-        ReInput.realTime += 1.0 / 60.0;
-        ReInput.unscaledTime = ReInput.realTime;
+        HostLoop.Tick();
         tool.Update();
         Console.WriteLine("-- frame " + ReInput.absFrame + ": " + title + " --");
         Console.WriteLine(screen.text);

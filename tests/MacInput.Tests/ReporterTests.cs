@@ -17,10 +17,7 @@ public class ReporterTests
     {
         ReInput.controllers.Keyboard.keysDownThisFrame.Clear();
         foreach (KeyCode key in keys) ReInput.controllers.Keyboard.keysDownThisFrame.Add(key);
-        RunLoop.RunOnce();
-        ReInput.absFrame++;
-        ReInput.realTime += 1.0 / 60.0;
-        ReInput.unscaledTime = ReInput.realTime;
+        HostLoop.Tick();
         tool.Update();
         ReInput.controllers.Keyboard.keysDownThisFrame.Clear();
         return screen.text;
