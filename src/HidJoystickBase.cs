@@ -149,9 +149,9 @@ internal abstract class HidJoystickBase : IUpdateLoopListener, Controller2, IDis
 	[SpecialName]
 	public string HardwareIdentifier
 	{
-		// The serial, vendor and product are concatenated without separators, so different splits
+		// The product name, vendor and product are concatenated without separators, so different splits
 		// of the same digits can produce the same identifier.
-		get { return InputTools.FormatHardwareIdentifierString(string.Format("{0}{1}{2}{3}{4}", ReInput.currentPlatform.ToString(), InputSource, SerialNumber, VendorId, ProductId)); }
+		get { return InputTools.FormatHardwareIdentifierString(string.Format("{0}{1}{2}{3}{4}", ReInput.currentPlatform.ToString(), InputSource, ProductName, VendorId, ProductId)); }
 	}
 
 	[SpecialName]

@@ -43,8 +43,6 @@ class JoystickInput : PlatformInputManager {
 	[CustomObfuscation(rename = false)]
 	public override int deviceCount { get { return joystickCount; } }
 	[CustomObfuscation(rename = false)]
-	public override IInputSource inputSource { get { return null; } }
-	[CustomObfuscation(rename = false)]
 	public override PlatformInputManager primaryInputManager { get { return primaryManager; } }
 	[CustomObfuscation(rename = false)]
 	public override InputSource inputSourceType { get { return InputSource.Joystick; } }
@@ -113,9 +111,6 @@ class JoystickInput : PlatformInputManager {
 		refreshPending = true;
 		devicesReady = false;
 		if (_SystemDeviceDisconnectedEvent != null) { _SystemDeviceDisconnectedEvent(); }
-	}
-	[CustomObfuscation(rename = false)]
-	public override void SetUnityJoystickId(int joystickId, int unityJoystickId) {
 	}
 	[CustomObfuscation(rename = false)]
 	public override IUnifiedMouseSource GetUnifiedMouseSource() {

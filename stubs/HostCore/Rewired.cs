@@ -788,7 +788,7 @@ namespace Rewired
 
         public abstract PlatformInputManager primaryInputManager { get; }
 
-        public abstract IInputSource inputSource { get; }
+        public virtual IInputSource inputSource => null;
 
         public abstract InputSource inputSourceType { get; }
 
@@ -806,7 +806,9 @@ namespace Rewired
 
         public abstract void SystemDeviceDisconnected();
 
-        public abstract void SetUnityJoystickId(int joystickId, int unityJoystickId);
+        public virtual void SetUnityJoystickId(int joystickId, int unityJoystickId)
+        {
+        }
 
         public abstract IUnifiedMouseSource GetUnifiedMouseSource();
 

@@ -23,6 +23,7 @@ public class StartHidTests
     public void PadConnectsDisconnectsAndKeepsItsIdsAcrossAReconnect()
     {
         uint pad = VirtualHid.Plug(Pads.Gamepad("Job2 Pad", 0x31000000));
+        uint twin = 0;
         using (HostLoop host = StartHid())
         {
             try
@@ -49,10 +50,18 @@ public class StartHidTests
                 c = Assert.Single(host.Connected);
                 Assert.Equal(rewiredId, c.sourceJoystick.rewiredId);
                 Assert.Equal(slot, c.sourceJoystick.inputManagerId);
+
+                // A second pad of the same model, with another serial, shares the hardware identifier.
+                twin = VirtualHid.Plug(Pads.Gamepad("Job2 Pad", 0x31100000));
+                host.Frame();
+                Assert.Equal(2, host.Connected.Count);
+                Assert.NotEqual(host.Connected[0].hw_serialNumber, host.Connected[1].hw_serialNumber);
+                Assert.Equal(host.Connected[0].hardwareIdentifier, host.Connected[1].hardwareIdentifier);
             }
             finally
             {
                 VirtualHid.Unplug(pad);
+                VirtualHid.Unplug(twin);
             }
         }
     }
