@@ -507,6 +507,8 @@ namespace Rewired.Utils.Classes.Data
         private readonly int sleepMilliseconds;
         private readonly bool dropNewest;
         private readonly Action<T> handler;
+        private readonly List<Thread> workers = new List<Thread>();
+        private readonly CancellationTokenSource stop = new CancellationTokenSource();
 
         public ThreadedMessageQueue(int threadCount, int maxQueueLength, int sleepMilliseconds, bool dropNewest, Action<T> handler)
         {
@@ -518,6 +520,7 @@ namespace Rewired.Utils.Classes.Data
             {
                 Thread worker = new Thread(Run);
                 worker.IsBackground = true;
+                workers.Add(worker);
                 worker.Start();
             }
         }
@@ -541,19 +544,41 @@ namespace Rewired.Utils.Classes.Data
 
         private void Run()
         {
-            foreach (T message in queue.GetConsumingEnumerable())
+            try
             {
-                handler(message);
-                if (sleepMilliseconds > 0)
+                foreach (T message in queue.GetConsumingEnumerable(stop.Token))
                 {
-                    Thread.Sleep(sleepMilliseconds);
+                    if (stop.IsCancellationRequested)
+                    {
+                        return;
+                    }
+                    handler(message);
+                    if (sleepMilliseconds > 0)
+                    {
+                        stop.Token.WaitHandle.WaitOne(sleepMilliseconds);
+                    }
                 }
+            }
+            catch (OperationCanceledException)
+            {
             }
         }
 
+        /// <summary>
+        /// Stops the workers: messages still waiting are dropped, and a handler that is running is
+        /// waited for (unless Dispose is called from a worker), so no handler runs after this returns.
+        /// </summary>
         public void Dispose()
         {
             queue.CompleteAdding();
+            stop.Cancel();
+            foreach (Thread worker in workers)
+            {
+                if (worker != Thread.CurrentThread)
+                {
+                    worker.Join();
+                }
+            }
         }
     }
 }

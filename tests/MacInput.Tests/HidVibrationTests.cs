@@ -46,7 +46,16 @@ public class HidVibrationTests
                 host.Frame();
                 Assert.Equal("1:0,0", WaitForEscapes(pad, 3)[2]);
                 Assert.Equal(1, VirtualHid.GetForceFeedbackDeviceCount(pad));
+
+                // A game quitting while the pad rumbles: values set over several frames, then the
+                // manager is disposed without waiting for the worker.
+                for (int i = 1; i <= 40; i++)
+                {
+                    c.sourceJoystick.SetVibration(i / 40f, 0);
+                    host.Frame();
+                }
             }
+            Thread.Sleep(50);
             List<string> escapes = WaitForEscapes(pad, 5);
             Assert.Equal(new[] { "0:1", "1:0,0" }, escapes.GetRange(escapes.Count - 2, 2));
             Assert.Equal(0, VirtualHid.GetForceFeedbackDeviceCount(pad));
