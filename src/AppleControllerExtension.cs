@@ -93,9 +93,9 @@ internal sealed class AppleControllerExtension : DualShock4Backend, ExtensionUpd
     public Vector3 GetGyroscopeValueRaw() {
         MotionPoseState report = device.GetMotionElement(0);
         if(report == null) return default(Vector3);
-        // Raw gyroscope reads AccumulatedOffset while the converted one reads IntegratedOffset, so
-        // the two come from different fields and need not agree after conversion.
-        return report.AccumulatedOffset;
+        // Raw gyroscope reads the same IntegratedOffset as the converted one, without the unit and
+        // axis conversion.
+        return report.IntegratedOffset;
     }
 
     public Vector3 GetGyroscopeValue() {
