@@ -719,6 +719,11 @@ internal class AppleGameControllerInputManager : PlatformInputManager {
             axisCount = hardwareAxisCount;
             buttonCount = hardwareButtonCount;
             GenerateJoystickIdentification();
+            if(joystickMap == null) {
+                // Without a map nothing can be read, so the wrapper is marked unusable.
+                Dispose();
+                return;
+            }
 
             controllerTypeGuid = joystickMap.hardwareMapIdentifier.guid;
             controllerName = joystickMap.controllerName;
