@@ -125,6 +125,7 @@ internal partial class AppleInputManager : Rewired.PlatformInputManager
                 // then the lowest free slot is used.
                 int num2 = ReclaimSlotId(item.SlotId);
                 item.SlotId = num2;
+                item.SetInputManagerId(sourceJoystick.inputManagerId);
             }
             else
             {
@@ -351,9 +352,9 @@ internal partial class AppleInputManager : Rewired.PlatformInputManager
         public Guid instanceGuid => source.instanceGuid;
 
         /// <summary>
-        /// Returns the instance GUID, not the source's persistent GUID.
+        /// Returns the source's persistent GUID.
         /// </summary>
-        public Guid persistentGuid => instanceGuid;
+        public Guid persistentGuid => source.persistentGuid;
 
         public Controller.Extension extension => source.extension;
 
