@@ -271,7 +271,7 @@ internal partial class AppleInputManager : PlatformInputManager
     {
         try
         {
-            AppleGameControllerInputManager gameControllerManager = new AppleGameControllerInputManager(configVars, getHardwareJoystickMap, getNewJoystickId, Rewired.Platforms.Platform.iOS, controllerChangeSink);
+            AppleGameControllerInputManager gameControllerManager = new AppleGameControllerInputManager(configVars, getHardwareJoystickMap, getNewJoystickId, Rewired.Platforms.Platform.OSX, controllerChangeSink);
             if (asPrimary)
             {
                 primaryManager = gameControllerManager;
