@@ -8,6 +8,10 @@ using System.Runtime.InteropServices;
 /// </summary>
 internal static class CoreFoundationDictionaryHelpers
 {
+	[DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
+	[return: MarshalAs(UnmanagedType.I1)]
+	private static extern bool CFBooleanGetValue(nint boolean);
+
 	public static void AddUIntValue(Dictionary<string, object> values, nint dictionary, string name, CfString key, bool addDefaultIfMissing = false)
 	{
 		// An empty name is rejected with the same ArgumentNullException as a null one.
@@ -148,7 +152,7 @@ internal static class CoreFoundationDictionaryHelpers
 			// A missing key gives false here, so no byte is read from a zero handle.
 			return false;
 		}
-		return Marshal.ReadByte(value) != 0;
+		return CFBooleanGetValue(value);
 	}
 
 	public static string GetStringValue(nint dictionary, CfString key, bool throwIfMissing = true)
@@ -222,7 +226,7 @@ internal static class CoreFoundationDictionaryHelpers
 		{
 			return false;
 		}
-		bool result = Marshal.ReadByte(boolean) != 0;
+		bool result = CFBooleanGetValue(boolean);
 		return result;
 	}
 
