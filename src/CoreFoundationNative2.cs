@@ -94,7 +94,8 @@ internal static class CoreFoundationNative2 {
 	public static IntPtr DefaultRunLoopMode {
 		get {
 			if(_kCFRunLoopDefaultMode == IntPtr.Zero) {
-				_kCFRunLoopDefaultMode = (IntPtr)NativeLibraryLoader.LoadNativeFunction("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", "kCFRunLoopDefaultMode");
+				IntPtr modeAddr = (IntPtr)NativeLibraryLoader.LoadNativeFunction("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", "kCFRunLoopDefaultMode");
+				if(modeAddr != IntPtr.Zero) _kCFRunLoopDefaultMode = Marshal.ReadIntPtr(modeAddr);
 			}
 			return _kCFRunLoopDefaultMode;
 		}
