@@ -140,9 +140,9 @@ internal static class CoreFoundationValues {
         IntPtr value = CoreFoundation.CFDictionaryGetValue(dict, key);
         if (value == IntPtr.Zero && throwIfNotFound)
             throw new Exception("Dictionary key \"" + key.Value + "\" not found!");
-        // The first byte at the value pointer is taken as the boolean. A null value counts as
+        // The boolean is read with CFBooleanGetValue. A null value counts as
         // false only when throwIfNotFound is false.
-        if (value == IntPtr.Zero || Marshal.ReadByte(value) == 0)
+        if (value == IntPtr.Zero || !CFBooleanGetValue(value))
             return false;
         return true;
     }
@@ -208,12 +208,16 @@ internal static class CoreFoundationValues {
     public static Boolean IsTrueBoolean(IntPtr value) {
         if (value == IntPtr.Zero || CoreFoundation.CFGetTypeID(value) != CoreFoundation.CFBooleanGetTypeID())
             return false;
-        // The first byte of the boolean object is taken as its value, as in GetBoolValue. It is
+        // The boolean object is read with CFBooleanGetValue, as in GetBoolValue. It is
         // reached only after the type ID confirms a CFBoolean.
-        if (Marshal.ReadByte(value) == 0)
+        if (!CFBooleanGetValue(value))
             return false;
         return true;
     }
+
+    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
+    [return: MarshalAs(UnmanagedType.I1)]
+    private static extern bool CFBooleanGetValue(IntPtr boolean);
 
     ///<summary>
     /// Gets a string from a CFString.  Returns as String.Empty if the value is not of type CFString.
