@@ -113,7 +113,7 @@ internal static class DictionaryInteropHelper {
         if (value == System.IntPtr.Zero && throwIfMissing) {
             throw new System.Exception("Dictionary key \"" + key.Name + "\" not found!");
         }
-        return System.Runtime.InteropServices.Marshal.ReadByte(value) != 0;
+        return CFBooleanGetValue(value);
     }
     public static string GetString(System.IntPtr cfDictionary, HidPropertyKey key, bool throwIfMissing = true) {
         if (cfDictionary == System.IntPtr.Zero || key == null || (System.IntPtr)key == System.IntPtr.Zero) {
@@ -160,7 +160,7 @@ internal static class DictionaryInteropHelper {
         if (boolean == System.IntPtr.Zero || CoreFoundationNative2.CFGetTypeID(boolean) != CoreFoundationNative2.CFBooleanGetTypeID()) {
             return false;
         }
-        bool result = System.Runtime.InteropServices.Marshal.ReadByte(boolean) != 0;
+        bool result = CFBooleanGetValue(boolean);
         return result;
     }
     public static string StringValue(System.IntPtr cfString) {
@@ -183,4 +183,7 @@ internal static class DictionaryInteropHelper {
         }
         return array;
     }
+    [System.Runtime.InteropServices.DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFBooleanGetValue")]
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.I1)]
+    private static extern bool CFBooleanGetValue(System.IntPtr boolean);
 }
