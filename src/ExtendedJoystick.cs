@@ -511,7 +511,7 @@ internal sealed class ExtendedJoystick : Device, System.IDisposable, HidElement2
 	// Is button pressure sensitive?
 	public override bool IsButtonPressureSensitive(int index)
 	{
-		if(index < 0 || index >= AxisCount) return false;
+		if(index < 0 || index >= ButtonCount) return false;
 		return Buttons[index].HasPreparsedCaps;
 	}
 	
@@ -544,7 +544,17 @@ internal sealed class ExtendedJoystick : Device, System.IDisposable, HidElement2
 	{
 		get
 		{
-			return buttons.Count;
+			int axisCount = 0;
+			for(int i = 0; i < CollectionCount; i++)
+			{
+				StickDefinition collection = collections[i];
+				if(collection == null) continue;
+				if(collection.XAxis != null) axisCount++;
+				if(collection.YAxis != null) axisCount++;
+				axisCount += collection.OtherAxisCount;
+			}
+			
+			return axisCount;
 		}
 	}
 
@@ -552,15 +562,7 @@ internal sealed class ExtendedJoystick : Device, System.IDisposable, HidElement2
 	{
 		get
 		{
-			int buttonCount = 0;
-			for(int i = 0; i < CollectionCount; i++)
-			{
-				StickDefinition collection = collections[i];
-				if(collection == null) continue;
-				buttonCount += collection.ButtonCount;
-			}
-			
-			return buttonCount;
+			return buttons.Count;
 		}
 	}
 
