@@ -152,7 +152,7 @@ internal class ForceFeedbackEffect : ForceEffectBase, IForceEffect {
         EffectParameters ffEffect = new EffectParameters();
         IntValueHolder ffPeriodic = new IntValueHolder();
         ffEffect.size = (uint)Marshal.SizeOf<EffectParameters>();
-        ffEffect.startDelay = uint.MaxValue;
+        ffEffect.startDelay = 0u;
         // Only axisValues[0] sets the magnitude, scaled to 0..10000: 0.25 gives 2500.
         ffPeriodic.Value = MathTools.Clamp((int)(axisValues[0] * 10000f), 0, 10000);
         // Pinned so the native call reads a fixed address through _effect; freed in finally once
