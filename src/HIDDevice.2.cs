@@ -630,7 +630,7 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
         if(_isDeviceOpen) return true;
 
         try {
-            var ret = IOHidNative.IOHIDDeviceOpen(deviceRef, 0);
+            var ret = IOHidNative.IOHIDDeviceOpen(deviceRef, options);
             if(ret != 0) return false;
             _isDeviceOpen = true;
             return true;
@@ -735,8 +735,8 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
         if (x.LogicalDeviceIndex < y.LogicalDeviceIndex) return -1;
 
         // No locationID, sort by additional ids
-        if (x.DeviceVariant != ControllerKind.None) {
-            if (x.DeviceVariant != y.DeviceVariant) return -1;
+        if (x.DeviceVariant != ControllerKind.None || y.DeviceVariant != ControllerKind.None) {
+            if (x.DeviceVariant != y.DeviceVariant) return x.DeviceVariant.CompareTo(y.DeviceVariant);
             if (x.ProductIndex >= 0 && y.ProductIndex < 0) return -1;
             if (y.ProductIndex >= 0 && x.ProductIndex < 0) return 1;
             return x.ProductIndex.CompareTo(y.ProductIndex);
