@@ -655,8 +655,8 @@ internal static class HidNativeApi {
         } else {
             uint value32;
             TryGetUInt32Property(device, keyResolver.Handle, out value32);
-            // Widening uint to long zero-extends, so the high bit does not become a sign.
-            value = value32;
+            // Reinterpreting as int sign-extends into long, so a 32-bit IntPtr accepts the bits.
+            value = unchecked((int)value32);
         }
 
         // Same ordering as in SetNativeIntProperty: keep the resolver alive through the native
