@@ -859,10 +859,10 @@ internal sealed class HidControllerDevice : IDisposableDevice, System.IDisposabl
     }
 
     private void UpdateConnectionType() {
-        string tempV1 = Transport;
+        string tempV1 = Transport ?? System.String.Empty;
         // Transport may be null according to its own summary, and calling Equals on null throws.
-        // This runs inside the constructor's try block, so a device with no Transport key fails to
-        // construct.
+        // A null Transport is treated as empty, so a device with no Transport key gets the Unknown
+        // connection type.
         if(tempV1.Equals("USB", System.StringComparison.OrdinalIgnoreCase)) {
             connection = ConnectionType.USB;
         } else if(tempV1.Equals("Bluetooth", System.StringComparison.OrdinalIgnoreCase) ||
