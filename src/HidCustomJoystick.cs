@@ -262,8 +262,7 @@ internal sealed class HidCustomJoystick : HidDevice, ForceEffect, IDisposableDev
 		int r = 0;
 		for (; r < axisCount; r++)
 		{
-			// A null axis report yields a null AxisState, so a later report for that slot would
-			// fail in UpdateAxes.
+			// A null axis report yields a null AxisState, so UpdateAxes skips that slot.
 			axes[r] = CreateAxisState(SourceDevice.Data.axes[r]);
 		}
 		int i = 0;
@@ -313,7 +312,10 @@ internal sealed class HidCustomJoystick : HidDevice, ForceEffect, IDisposableDev
 			{
 				for (int i = 0; i < axisCount; i++)
 				{
-					axes[i].RawData = (uint)SourceDevice.Data.axes[i].Value;
+					if (axes[i] != null)
+					{
+						axes[i].RawData = (uint)SourceDevice.Data.axes[i].Value;
+					}
 				}
 			}
 		}
