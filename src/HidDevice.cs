@@ -629,8 +629,8 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
     }
 
     /// <summary>
-    /// Sorts ascending by LocationID, then by logical index. After that, an Idle first argument
-    /// compares equal and differing kinds put the first argument first. A set controller index
+    /// Sorts ascending by LocationID, then by logical index. After that, differing kinds sort
+    /// ascending by kind value and two Idle devices compare equal. A set controller index
     /// sorts before an unset one; otherwise the indexes compare ascending.
     /// </summary>
     public static int CompareDevices(HidDevice a, HidDevice b) {
@@ -641,8 +641,8 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
         if(a.LogicalDeviceIndex > b.LogicalDeviceIndex) return 1;
         if(a.LogicalDeviceIndex < b.LogicalDeviceIndex) return -1;
         // For Steam controllers
+        if(a.Kind != b.Kind) return ((int)a.Kind).CompareTo((int)b.Kind);
         if(a.Kind == DeviceState.Idle) return 0;
-        if(a.Kind != b.Kind) return -1;
         if(a.ControllerIndex >= 0 && b.ControllerIndex < 0) return -1;
         if(b.ControllerIndex >= 0 && a.ControllerIndex < 0) return 1;
         return a.ControllerIndex.CompareTo(b.ControllerIndex);
