@@ -197,9 +197,10 @@ internal sealed class HidElement
 	private void InitializeRange()
 	{
 		// A reported range that is reversed or spans fewer than 2 steps is replaced by one derived
-		// from the report size. Because MinValue and MaxValue still read the dictionary at this
-		// point, the reported values are what get tested here.
-		if (MinValue > MaxValue || MaxValue - MinValue < 2L)
+		// from the report size. The reported values are read from the dictionary and tested here.
+		long reportedMin = (long)_values["Min"];
+		long reportedMax = (long)_values["Max"];
+		if (reportedMin > reportedMax || reportedMax - reportedMin < 2L)
 		{
 			if (BitSize > 1u && BitSize < 32u)
 			{
@@ -220,8 +221,8 @@ internal sealed class HidElement
 		}
 		else
 		{
-			_min = MinValue;
-			_max = MaxValue;
+			_min = reportedMin;
+			_max = reportedMax;
 		}
 	}
 
