@@ -201,13 +201,14 @@ internal sealed class HidElement
         // When the check fails the range is never computed, so MinValue and MaxValue keep reading
         // "Min" and "Max" straight from the table.
         if (!(CheckValueCaps((ushort)usagePage, (ushort)usageId,
-        out hasPreparsedCaps)))
+        out bool preparsedCaps)))
         {
             return;
         }
         // Must run before either flag is set: while both are false, MinValue and MaxValue still
         // read the table, which CalculateRange relies on.
         CalculateRange();
+        hasPreparsedCaps = preparsedCaps;
         if (hasPreparsedCaps)
         {
             return;
