@@ -168,11 +168,13 @@ internal sealed class HidElement {
 	/// 8-bit field become 0..255, or 0..65535 when the size is 1 or 32 and above.
 	/// </summary>
 	private void SetupRange() {
-		// Still reads the reported Min and Max here, since isSpecialUsage is not yet set when this
-		// runs from the constructor.
-		if (MinValue <= MaxValue && MaxValue - MinValue >= 2) {
-			minValue = MinValue;
-			maxValue = MaxValue;
+		// Reads the reported Min and Max from properties here, since the getters return the fields
+		// once hasNullStateUsage is set.
+		long reportedMin = (long)properties["Min"];
+		long reportedMax = (long)properties["Max"];
+		if (reportedMin <= reportedMax && reportedMax - reportedMin >= 2) {
+			minValue = reportedMin;
+			maxValue = reportedMax;
 			return;
 		}
 		if (BitSize > 1u && BitSize < 32) {
