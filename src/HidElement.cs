@@ -104,8 +104,7 @@ internal sealed class HidElement
 		{
 			unsignedMax = 1 << (int)reportSize;
 		}
-		// SetupRange runs while isButtonUsage is still false, so MinValue and MaxValue read the
-		// dictionary unless the usage is special.
+		// SetupRange reads the raw "Min" and "Max" entries from the dictionary.
 		if (IsInputUsage((ushort)dictionaryValueSafe, (ushort)dictionaryValueSafe2, out isSpecialUsage))
 		{
 			SetupRange();
@@ -196,10 +195,12 @@ internal sealed class HidElement
 	private void SetupRange()
 	{
 		// Keeps the reported range only when it is ordered and spans at least three values.
-		if (MinValue <= MaxValue && MaxValue - MinValue >= 2)
+		long reportedMin = (long)elementProperties["Min"];
+		long reportedMax = (long)elementProperties["Max"];
+		if (reportedMin <= reportedMax && reportedMax - reportedMin >= 2)
 		{
-			minValue = MinValue;
-			maxValue = MaxValue;
+			minValue = reportedMin;
+			maxValue = reportedMax;
 			return;
 		}
 		if (ReportSize > 1 && ReportSize < 32)
