@@ -39,7 +39,7 @@ internal sealed class HidElement2 {
 
     public bool HasNullState { get { return (bool)properties["HasNullState"]; } }
 
-    public bool HasPreferredState { get { return (bool)properties["HasNullState"]; } }
+    public bool HasPreferredState { get { return (bool)properties["HasPreferredState"]; } }
 
     public bool IsArray { get { return (bool)properties["IsArray"]; } }
 
