@@ -96,8 +96,8 @@ internal class AxisElement2 : HidElementBase
                 if (IsSigned)
                 {
                     Center = 0;
-                    LogicalMin = num * -1;
-                    LogicalMax = num - 1;
+                    LogicalMin = (num >> 1) * -1;
+                    LogicalMax = (num >> 1) - 1;
                 }
                 else
                 {
