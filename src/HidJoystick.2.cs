@@ -496,6 +496,7 @@ internal sealed class HidJoystick : JoystickDevice, IDisposable, IHidDevice, IDe
 		for (int i = 0; i < buttons.Count; i++)
 		{
 			int value = this.HidDescriptor.GetElementValue(buttons[i]);
+			value = buttons[i].IsSpecial ? this.NormalizeAxisValue(buttons[i], value, true) : (value > 0 ? 1 : 0);
 			this.elementChangedDelegate.ElementValueChanged_Button(this, i, value);
 		}
 		for (int i = 0; i < collections.Count; i++)
