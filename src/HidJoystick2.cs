@@ -56,7 +56,15 @@ internal sealed class HidJoystick2 : JoystickDevice, IDisposable, IHidDevice, ID
     }
 
     public int[] AxisValues {
-        get { return hatValues; }
+        get {
+            int[] values = new int[axisCount];
+            lock (axes) {
+                for (int i = 0; i < axisCount; i++) {
+                    if (axes[i] != null) values[i] = axes[i].Value;
+                }
+            }
+            return values;
+        }
     }
 
     public bool HasInputs {
@@ -232,6 +240,7 @@ internal sealed class HidJoystick2 : JoystickDevice, IDisposable, IHidDevice, ID
         // GetHatValue takes.
         lock (hatValues) {
             for (int i = 0; i < hatCount; i++) {
+                if (hats[i] == null) continue;
                 hats[i].RawValue = (uint)(hidDevice.Driver.hats[i].rawValue);
                 hatValues[i] = hats[i].Value;
             }
@@ -244,6 +253,7 @@ internal sealed class HidJoystick2 : JoystickDevice, IDisposable, IHidDevice, ID
         // Uses the same lock object as the axis getters.
         lock (axes) {
             for (int i = 0; i < axisCount; i++) {
+                if (axes[i] == null) continue;
                 axes[i].RawValue = (uint)(hidDevice.Driver.axes[i].rawValue);
             }
         }
