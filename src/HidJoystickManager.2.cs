@@ -196,6 +196,7 @@ internal sealed class HidJoystickManager : IDisposable, IJoystickInputListener {
         bool isNonStandardDevice = deviceInfo.usagePage != 1 || !HidUsages.GenericDesktop.IsGameControllerUsage(deviceInfo.usage);
         if(isNonStandardDevice && !_useEnhancedDeviceSupport) return null;
 
+        bool driverJoystickCreated = false;
         try {
 
             // First try to find a dedicated device driver for this device using the vendorId and productId.
@@ -222,6 +223,7 @@ internal sealed class HidJoystickManager : IDisposable, IJoystickInputListener {
                         // A null result is treated like any other driver failure and falls back to
                         // the generic joystick.
                         if(result == null) throw new Exception();
+                        driverJoystickCreated = true;
                         return result; // success
                     }
                 }
@@ -231,10 +233,11 @@ internal sealed class HidJoystickManager : IDisposable, IJoystickInputListener {
         } catch(Exception) {
             // Fall back to the generic joystick
         } finally {
-            // Runs on every exit from the try, including the returns above. A failure while
-            // reverting is swallowed so the generic path can still run.
+            // Runs on every exit from the try, including the returns above, and reverts unless a
+            // driver joystick was returned. A failure while reverting is swallowed so the generic
+            // path can still run.
             try {
-                deviceInfo.RevertElementsToRaw();
+                if(!driverJoystickCreated) deviceInfo.RevertElementsToRaw();
             } catch(Exception) {
             }
         }
