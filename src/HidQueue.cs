@@ -220,8 +220,8 @@ internal sealed class HidValueQueue:IDisposable
 
             // Create the queue object
             _queue = IOHidNative.IOHIDQueueCreate(CoreFoundationNative2.NullHandle, hidDeviceRef, (ArrayIndex)(int)size, 0u);
-            // A zero queue is not an error here. The instance is still built, with _queue left
-            // zero.
+            // A zero queue is an error here and construction fails.
+            if(_queue == IntPtr.Zero) throw new Exception("Could not create HID queue.");
             if(_queue != IntPtr.Zero) {
                 IOHidNative.RegisterQueue(hidDeviceRef, _queue);
             }
