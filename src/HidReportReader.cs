@@ -67,6 +67,9 @@ internal sealed class HidReportReader : IDisposable {
 
     private bool _disposedFlag;
 
+    private HidApi.InputReportCallback _inputReportCallback;
+    private CoreFoundationNative.RunLoopStopCallback _runLoopStopCallback;
+
     private SpinLock _lock = new SpinLock();
 
     #endregion
@@ -271,7 +274,7 @@ internal sealed class HidReportReader : IDisposable {
             HidApi.IOHIDDeviceRegisterInputReportCallback(deviceHandle, // IOHIDDeviceRef device
                                                           (nint)_reportBuffer, // uint8_t* report
                                                           CFNumericHelper.FromInt32(_reportBuffer.Length), // CFIndex reportLength
-                                                          new HidApi.InputReportCallback(OnReportReceived), // IOHIDReportCallback callback
+                                                          (_inputReportCallback = new HidApi.InputReportCallback(OnReportReceived)), // IOHIDReportCallback callback
                                                           new IntPtr((int)instanceId)); // void* context
             return true;
         } catch {
@@ -362,7 +365,7 @@ internal sealed class HidReportReader : IDisposable {
         PinnedGCHandle gchShouldStopSourceRegistration = new PinnedGCHandle(new CoreFoundationNative.CallbackContext {
             version = CFNumericHelper.FromInt32(0),
             info = new IntPtr((int)instanceId),
-            perform = Marshal.GetFunctionPointerForDelegate<CoreFoundationNative.RunLoopStopCallback>(new CoreFoundationNative.RunLoopStopCallback(RunLoopPerformRoutine))
+            perform = Marshal.GetFunctionPointerForDelegate<CoreFoundationNative.RunLoopStopCallback>(_runLoopStopCallback = new CoreFoundationNative.RunLoopStopCallback(RunLoopPerformRoutine))
         });
         try {
 
