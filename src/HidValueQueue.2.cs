@@ -92,7 +92,7 @@ internal sealed class HidValueQueue : IDisposable {
             HidElement element = cfHIDElements[i];
             this.AddElement(element);
             if(recursive) {
-                this.AddElements(element.Children);
+                this.AddElementsRecursive(element.Children, true);
             }
         }
     }
