@@ -15,6 +15,7 @@ internal sealed class JoystickElementInspector : Rewired.Interfaces.IElementIden
         _displayText = guiText;
 
         _joystickMgr = new MacHidMonitor(true, true, OnJoystickElementValueChanged, OnJoystickReconnected, OnJoystickPreDisconnect);
+        RequestRefresh();
     }
         
     public void Start() {}
@@ -189,7 +190,7 @@ internal sealed class JoystickElementInspector : Rewired.Interfaces.IElementIden
 
     private void OnJoystickElementValueChanged(HidDeviceReport joystick, int componentType, int stickIndex, int index, int value)
     {
-        if (joystick == null)
+        if (joystick == null || _deviceInfos == null)
         {
             return;
         }
@@ -267,8 +268,12 @@ internal sealed class JoystickElementInspector : Rewired.Interfaces.IElementIden
         }
         
         public void SetComponentValue(StickComponent component, int stickIndex, int index, int value) {
-            // Any stickIndex outside 0..stickCount-1 throws, including button reports; a device
-            // with no sticks (stickCount 0) therefore rejects every report routed here.
+            // Button reports are applied whatever their stickIndex; any other report with a
+            // stickIndex outside 0..stickCount-1 throws.
+            if (component == StickComponent.Button) {
+                SetButton(index, value);
+                return;
+            }
             if (stickIndex >= 0 && stickIndex < this.stickCount) {
                 StickState info = this.sticks[stickIndex];
                 // The case labels are offset by one from what each branch writes: component value
