@@ -511,7 +511,9 @@ internal sealed class JoystickFactory : JoystickBase, IDisposable, IHidDevice, I
         // the event path.
         for (int b = 0; b < this.buttonElements.Count; b++)
         {
-            int value = JoystickManager.GetElementValue(this.buttonElements[b]);
+            HidElement buttonElement = this.buttonElements[b];
+            int value = JoystickManager.GetElementValue(buttonElement);
+            value = buttonElement.IsSpecialUsage ? ScaleValueToRewired(buttonElement, value, true) : (value > 0 ? 1 : 0);
             this.deviceElementChanged.ElementValueChanged_Button(this, b, value);
         }
         for (int d = 0; d < this.deviceElements.Count; d++)
