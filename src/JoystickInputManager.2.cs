@@ -386,6 +386,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                         if (score >= minimumScore) {
                             joystick.CopyFrom(previousJoystick);
                             registry.RegisterJoystick(joystick);
+                            break;
                         }
                     }
                 }
