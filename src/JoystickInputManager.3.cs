@@ -282,11 +282,11 @@ class JoystickInput : PlatformInputManager {
 				for (int j = 0; j < previousCount; j++) {
 					JoystickController old = previous[j];
 					// The ContainsRewiredId check keeps one old rewiredId from being given to two
-					// current controllers. It is rechecked on each iteration, because
-					// CopyStateFrom may have just claimed that ID.
+					// current controllers.
 					if (old != null && !ContainsRewiredId(current, old.rewiredId) && joystick.MatchScore(old, strict) >= requiredScore) {
 						joystick.CopyStateFrom(old);
 						identityStore.AddOrUpdate(joystick);
+						break;
 					}
 				}
 			}
@@ -297,10 +297,9 @@ class JoystickInput : PlatformInputManager {
 			JoystickController joystick = current[i];
 			if (joystick != null && joystick.inputManagerId < 0) {
 				ControllerIdentityStore.ControllerIdentity identity = FindIdentity(joystick, current, mode);
-				// This return ends the whole pass, not just the current controller. Controllers
-				// later in the list that have no identity match are left for the next pass or for
-				// a fresh ID.
-				if (identity == null) { return; }
+				// A controller that has no identity match is skipped and left for the next pass or
+				// for a fresh ID. Later controllers in the list are still checked.
+				if (identity == null) { continue; }
 				int id = identity.InputManagerId;
 				if (id >= 0) {
 					// If the stored inputManagerId is taken, a free one is used and written back

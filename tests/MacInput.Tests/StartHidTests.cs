@@ -24,6 +24,7 @@ public class StartHidTests
     {
         uint pad = VirtualHid.Plug(Pads.Gamepad("Job2 Pad", 0x31000000));
         uint twin = 0;
+        uint newcomer = 0;
         using (HostLoop host = StartHid())
         {
             try
@@ -57,11 +58,22 @@ public class StartHidTests
                 Assert.Equal(2, host.Connected.Count);
                 Assert.NotEqual(host.Connected[0].hw_serialNumber, host.Connected[1].hw_serialNumber);
                 Assert.Equal(host.Connected[0].hardwareIdentifier, host.Connected[1].hardwareIdentifier);
+
+                // A pad never seen before, listed ahead of it, does not keep the returning pad from its ids.
+                VirtualHid.Unplug(pad);
+                host.Frame();
+                VirtualHidDevice other = Pads.Gamepad("Other Pad", 0x30000000);
+                other.ProductId = 0xc218;
+                newcomer = VirtualHid.Plug(other);
+                VirtualHid.Plug(pad);
+                host.Frame();
+                Assert.Equal(rewiredId, host.Connected.Find(x => x.hw_serialNumber == "SN" + 0x31000000).sourceJoystick.rewiredId);
             }
             finally
             {
                 VirtualHid.Unplug(pad);
                 VirtualHid.Unplug(twin);
+                VirtualHid.Unplug(newcomer);
             }
         }
     }
