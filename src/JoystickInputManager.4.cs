@@ -643,6 +643,8 @@ internal class JoystickInputManager : Rewired.PlatformInputManager
 			else
 			{
 				UpdateFromAnalogJoystick();
+				UpdateMappedAxes();
+				UpdateMappedButtons();
 			}
 		}
 
