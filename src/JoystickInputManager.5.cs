@@ -377,6 +377,7 @@ internal class JoystickInputManager : PlatformInputManager {
                 if (joystick.GetMatchScore(prevJoystick, exact) < requiredScore) continue;
                 joystick.CopyStateFrom(prevJoystick);
                 this.joystickRegistry.UpdateOrAddEntry(joystick);
+                break;
             }
         }
     }
@@ -388,9 +389,9 @@ internal class JoystickInputManager : PlatformInputManager {
             ManagedJoystick joystick = joystickList[i];
             if (joystick == null || joystick.inputManagerId >= 0) continue;
             JoystickRegistry.JoystickRecord record = FindRegistryEntry(joystick, joystickList, matchMode);
-            // Stops the whole pass at the first joystick with no registry match, so later
-            // joysticks in the list are not looked up in this pass.
-            if (record == null) return;
+            // A joystick with no registry match is skipped; later joysticks in the list are
+            // still looked up in this pass.
+            if (record == null) continue;
             int inputManagerId = record.InputManagerId;
             if (inputManagerId < 0) continue;
             // A remembered input manager id may now belong to another device; in that case a free
