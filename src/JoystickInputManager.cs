@@ -426,6 +426,7 @@ internal class JoystickInputManager : PlatformInputManager {
                 if (joystick.MatchScore(oldJoystick, hardwareIndexInclusive) < minScore) continue;
                 joystick.CopyFrom(oldJoystick);
                 _registry.UpdateRecord(joystick);
+                break;
             }
         }
     }
@@ -437,7 +438,7 @@ internal class JoystickInputManager : PlatformInputManager {
             if (joystick.inputManagerId >= 0) continue;
 
             JoystickRegistry.JoystickRecord record = FindRegistryRecord(joystick, joysticks, mode);
-            if (record == null) return;
+            if (record == null) continue;
 
             int inputManagerId = record.InputManagerId;
             if (inputManagerId < 0) continue;
@@ -1583,19 +1584,19 @@ internal class JoystickInputManager : PlatformInputManager {
             }
 
             public void SetHat(int index, int value, double timestamp) {
-                if (index < 0 || index >= AxisCount) {
-                    throw new ArgumentOutOfRangeException("index");
-                }
-                AxisValues[index].Value = value;
-                AxisValues[index].Timestamp = timestamp;
-            }
-
-            public void SetAxis(int index, int value, double timestamp) {
                 if (index < 0 || index >= HatCount) {
                     throw new ArgumentOutOfRangeException("index");
                 }
                 HatValues[index].Value = value;
                 HatValues[index].Timestamp = timestamp;
+            }
+
+            public void SetAxis(int index, int value, double timestamp) {
+                if (index < 0 || index >= AxisCount) {
+                    throw new ArgumentOutOfRangeException("index");
+                }
+                AxisValues[index].Value = value;
+                AxisValues[index].Timestamp = timestamp;
             }
 
             public void CopyFrom(Stick other) {
