@@ -78,14 +78,14 @@ internal sealed class JoystickInspector : IElementIdentifierTool {
         _log += "Current OSX device " + _index + ": " + joyInfo.joystick.ManufacturerName + "\n";
         _log += "(Press + or - to change monitored device id.)\n\n";
 
-        Log("Product Name", joyInfo.joystick.ManufacturerName);
+        Log("Product Name", joyInfo.joystick.ProductName);
         if(joyInfo.joystick.ConnectionType == DeviceConnectionType.Bluetooth) {
             Log("Connection Type", "Bluetooth");
         }
         if(isCustomDriver) Log("Using Custom Driver", "TRUE");
-        Log("Manufacturer", joyInfo.joystick.ProductName);
-        Log("Vendor Id", joyInfo.joystick.ProductId);
-        Log("Product Id", joyInfo.joystick.VendorId);
+        Log("Manufacturer", joyInfo.joystick.ManufacturerName);
+        Log("Vendor Id", joyInfo.joystick.VendorId);
+        Log("Product Id", joyInfo.joystick.ProductId);
         Log("Serial Number", joyInfo.joystick.DevicePath);
         _log += "\n";
         // Devices with Elements Off are read from the per-entry state filled by
@@ -237,8 +237,8 @@ internal sealed class JoystickInspector : IElementIdentifierTool {
         for(int i = 0; i < joysticks.Count; i++) {
             _joysticks.Add(new JoystickEntry(joysticks[i]));
             string message = "Found joystick! :\n";
-            message += "ProductName: \"" + joysticks[i].ManufacturerName + "\"\n";
-            message += "Manufacturer: \"" + joysticks[i].ProductName + "\"";
+            message += "ProductName: \"" + joysticks[i].ProductName + "\"\n";
+            message += "Manufacturer: \"" + joysticks[i].ManufacturerName + "\"";
             Rewired.Logger.Log(message);
         }
     }
