@@ -626,7 +626,7 @@ internal sealed class MacHidDevice : IDisposable, IHidDevice
         try
         {
             // IOHIDDeviceSetReport returns an IOReturn, and 0 means success.
-            return IOHidNative.IOHIDDeviceSetReport(_deviceRef, HidDeviceDescriptor.HidReportKind.Input, (CfIndex)d.reportId, d.buffer, (CfIndex)d.reportLength) == 0;
+            return IOHidNative.IOHIDDeviceSetReport(_deviceRef, HidDeviceDescriptor.HidReportKind.Output, (CfIndex)d.reportId, d.buffer, (CfIndex)d.reportLength) == 0;
         }
         catch
         {
