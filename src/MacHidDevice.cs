@@ -817,7 +817,7 @@ internal sealed class MacHidDevice : IUpdateLoopListener, IDisposable
 
 	private void DetectConnectionType()
 	{
-		string transport = this.Transport;
+		string transport = this.Transport ?? string.Empty;
 		if (transport.Equals("USB", StringComparison.OrdinalIgnoreCase))
 		{
 			this.connectionType = DeviceConnectionType.USB;
