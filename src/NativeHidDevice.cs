@@ -609,7 +609,7 @@ internal sealed class NativeHidDevice : IDisposable
 
 	void DetectConnectionType()
 	{
-		string connectionType = this.Transport;
+		string connectionType = this.Transport ?? string.Empty;
 		// Both Bluetooth variants map to Bluetooth, and any other transport string maps to
 		// Unknown.
 		if(connectionType.Equals("USB", StringComparison.OrdinalIgnoreCase))
@@ -778,9 +778,10 @@ internal sealed class NativeHidDevice : IDisposable
 			else
 			{
 				if(b.Kind == DeviceKind.Generic) return -1;
-				return -1;
+				return ((int)a.Kind).CompareTo((int)b.Kind);
 			}
 		}
+		if(b.Kind != DeviceKind.Generic) return 1;
 		return 0;
 	}
 
