@@ -12,17 +12,18 @@ internal static class NativeLibraryLoader
         var libraryHandle = DynamicLibrary.dlopen(libraryPath, 0);
         if (libraryHandle == IntPtr.Zero) throw new Exception("Unable to open library: " + libraryPath);
 
+        var functionHandle = IntPtr.Zero;
         try
         {
             // find the address of the function pointer
-            libraryHandle = DynamicLibrary.dlsym(
+            functionHandle = DynamicLibrary.dlsym(
                 libraryHandle, functionName);
         }
         finally
         {
             DynamicLibrary.dlclose(libraryHandle);
         }
-        return new NativeLibraryHandle(libraryHandle, functionName);
+        return new NativeLibraryHandle(functionHandle, functionName);
     }
 }
 
