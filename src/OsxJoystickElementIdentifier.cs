@@ -256,7 +256,7 @@ internal sealed class OsxJoystickElementIdentifier : Rewired.Interfaces.IElement
 	#region Events
 
 	private void OnElementValueChanged(IDeviceControl device, int elementType, int stickIndex, int elementIndex, int value) {
-		if (device == null) return;
+		if (device == null || this.miJoysticks == null) return;
 		for (int i = 0; i < this.miJoysticks.Count; i++) {
 			// Devices are matched by reference, and every matching entry is updated.
 			if (this.miJoysticks[i].Device != device) continue;
