@@ -42,20 +42,19 @@ namespace Rewired.Platforms.Apple.GameController {
 
             if (autoAssignJoysticks && assignJoysticksBySystemId) {
                 // Slots One to Four map to players 0 to 3, limited by how many players exist; with
-                // 2 players only One and Two are mapped. Written straight into the table: this runs
-                // before ReInput is ready, where the public setter's reassignment would throw.
+                // 2 players only One and Two are mapped.
                 int playerCount = ReInput.players.playerCount;
                 if (playerCount >= 1) {
-                    _nativePlayerIndexPlayerIds[GCControllerPlayerIndex.One] = 0;
+                    ControllerAssignment.SetPlayerForNativePlayerIndex(GCControllerPlayerIndex.One, 0);
                 }
                 if (playerCount >= 2) {
-                    _nativePlayerIndexPlayerIds[GCControllerPlayerIndex.Two] = 1;
+                    ControllerAssignment.SetPlayerForNativePlayerIndex(GCControllerPlayerIndex.Two, 1);
                 }
                 if (playerCount >= 3) {
-                    _nativePlayerIndexPlayerIds[GCControllerPlayerIndex.Three] = 2;
+                    ControllerAssignment.SetPlayerForNativePlayerIndex(GCControllerPlayerIndex.Three, 2);
                 }
                 if (playerCount >= 4) {
-                    _nativePlayerIndexPlayerIds[GCControllerPlayerIndex.Four] = 3;
+                    ControllerAssignment.SetPlayerForNativePlayerIndex(GCControllerPlayerIndex.Four, 3);
                 }
             }
         }
@@ -240,6 +239,7 @@ namespace Rewired.Platforms.Apple.GameController {
             
             static void AssignControllers()
             {
+                if (!ReInput.isReady) return;
                 // Auto assignment needs both flags; otherwise only the mapping table changes.
                 if (!assignJoysticksByNativePlayerIndex) return;
 
