@@ -79,8 +79,8 @@ internal class HidVariableItem : HidItem
 				if (IsSigned)
 				{
 					CenterValue = 0;
-					LogicalMinimum = range * -1;
-					LogicalMaximum = range - 1;
+					LogicalMinimum = (range >> 1) * -1;
+					LogicalMaximum = (range >> 1) - 1;
 				}
 				else
 				{
