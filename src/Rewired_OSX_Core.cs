@@ -321,11 +321,13 @@ internal sealed class HidElement {
         // GetIsSigned must run after _bitSize is set, because GetAssumeIsSigned returns false for
         // sizes of one bit or less. Both flags are readonly, so they can only be set here in the
         // constructor.
-        if(GetIsSigned(usagePage, usage, out _assumedSigned)) {
+        bool assumedSigned;
+        if(GetIsSigned(usagePage, usage, out assumedSigned)) {
             // CompStatMinMax runs while both flags are still false, so the MinValue and MaxValue
             // it reads are the raw "Min" and "Max" entries. Once a flag is set, those properties
             // return the computed limits instead.
             CompStatMinMax();
+            this._assumedSigned = assumedSigned;
             // An assumed-signed element keeps _isSigned false, but MinValue and MaxValue still
             // return the computed limits for it, because _assumedSigned is checked as well.
             if(!_assumedSigned) { // it's in our table of known elements

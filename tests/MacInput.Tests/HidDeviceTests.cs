@@ -57,6 +57,7 @@ public class HidDeviceTests
     {
         VirtualHidDevice pad = Pads.Gamepad("Range Pad", 0x25000000);
         pad.Elements.Add(new VirtualHidElement { Type = HidElementType.Misc, UsagePage = 1, Usage = 0x36, Min = 5, Max = 5, Cookie = 40, ParentCookie = 1, ReportSize = 8 });
+        pad.Elements.Add(new VirtualHidElement { Type = HidElementType.Button, UsagePage = 9, Usage = 13, Min = 0, Max = 255, Cookie = 41, ParentCookie = 1, ReportSize = 16 });
         uint service = VirtualHid.Plug(pad);
         try
         {
@@ -68,6 +69,11 @@ public class HidDeviceTests
             // A usable declared range is kept and never wrapped.
             HidElement x = device.Elements[0].Children.Find(e => e.Cookie == Pads.StickXCookie);
             Assert.Equal(-1, x.ApplyWrap(-1));
+            // So is that of a pressure button in a wider field.
+            HidElement pressure = device.Elements[0].Children.Find(e => e.Cookie == 41);
+            Assert.True(pressure.IsUnrangedUsage);
+            Assert.Equal(255, pressure.MaxValue);
+            Assert.Equal(-1, pressure.ApplyWrap(-1));
             device.Dispose();
         }
         finally
