@@ -258,9 +258,9 @@ internal sealed class AppleDualSenseController : DualSenseBackend, ExtensionUpda
     public Vector3 GetGyroscopeValueRaw() {
         var spData = native.GetMotionElement(0);
         if(spData == null) return new Vector3();
-        // The raw gyroscope reads AccumulatedOffset while the converted value reads
-        // IntegratedOffset, so the two are not the same quantity in different axes.
-        return spData.AccumulatedOffset;
+        // The raw gyroscope reads the same IntegratedOffset as the converted value, without the
+        // unit and axis conversion.
+        return spData.IntegratedOffset;
     }
 
     /// <summary>
