@@ -405,6 +405,7 @@ internal class AppleGameControllerInputManager : PlatformInputManager {
                 // pad that stayed connected.
                 joystick.CopyStateFrom(oldJoystick);
                 _controllerIdTracker.AddOrUpdateRecord(joystick);
+                break;
             }
         }
     }
