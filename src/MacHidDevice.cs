@@ -568,8 +568,7 @@ internal sealed class MacHidDevice : IUpdateLoopListener, IDisposable
 		{
 			return;
 		}
-		// Option 1 is chosen when seizeDevice is set, but OpenDevice passes 0 to the native open
-		// call.
+		// Option 1 is chosen when seizeDevice is set.
 		uint options = 0U;
 		if (this.seizeDevice)
 		{
@@ -845,7 +844,7 @@ internal sealed class MacHidDevice : IUpdateLoopListener, IDisposable
 		bool result;
 		try
 		{
-			if (HidNativeApi.IOHIDDeviceOpen(this.deviceRef, 0U) != 0)
+			if (HidNativeApi.IOHIDDeviceOpen(this.deviceRef, options) != 0)
 			{
 				result = false;
 			}
@@ -975,8 +974,8 @@ internal sealed class MacHidDevice : IUpdateLoopListener, IDisposable
 
 	/// <summary>
 	/// Orders devices by location, then by index. Two virtual pads of the same variant are ordered
-	/// by slot, with an assigned slot (&gt;= 0) before an unassigned one. Any other case where
-	/// first has a variant sorts first before second.
+	/// by slot, with an assigned slot (&gt;= 0) before an unassigned one. A device with a variant
+	/// sorts before one without, and different variants are ordered by variant.
 	/// </summary>
 	public static int Compare(MacHidDevice first, MacHidDevice second)
 	{
@@ -996,7 +995,7 @@ internal sealed class MacHidDevice : IUpdateLoopListener, IDisposable
 		{
 			return -1;
 		}
-		if (first.Variant != FeedbackMode.None)
+		if (first.Variant != FeedbackMode.None || second.Variant != FeedbackMode.None)
 		{
 			if (first.Variant == second.Variant)
 			{
@@ -1010,7 +1009,11 @@ internal sealed class MacHidDevice : IUpdateLoopListener, IDisposable
 				}
 				return first.Slot.CompareTo(second.Slot);
 			}
-			return -1;
+			if (second.Variant == FeedbackMode.None)
+			{
+				return -1;
+			}
+			return (first.Variant == FeedbackMode.None) ? 1 : first.Variant.CompareTo(second.Variant);
 		}
 		return 0;
 	}
