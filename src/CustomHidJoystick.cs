@@ -246,8 +246,7 @@ internal sealed partial class CustomHidJoystick : HidJoystickBase, IUpdateLoopLi
 		this.touchpads = this.device.Driver.touchpads;
 		for (int i = 0; i < this.axisCount; i++)
 		{
-			// A null axis descriptor leaves a null state in this slot. UpdateAxes would then throw
-			// on that index, so the descriptor has to supply every axis up to AxisCount.
+			// A null axis descriptor leaves a null state in this slot, which UpdateAxes skips.
 			this.axisStates[i] = this.CreateAxisState(this.device.Driver.axes[i]);
 		}
 		for (int j = 0; j < this.hatCount; j++)
@@ -290,6 +289,7 @@ internal sealed partial class CustomHidJoystick : HidJoystickBase, IUpdateLoopLi
 		{
 			for (int i = 0; i < this.hatCount; i++)
 			{
+				if (this.hatStates[i] == null) continue;
 				this.hatStates[i].RawValue = (uint)this.device.Driver.hats[i].rawValue;
 				// Written under the hatValues lock, which also guards hatStates, so a reader never
 				// sees a hat value from a half-applied report.
@@ -316,6 +316,7 @@ internal sealed partial class CustomHidJoystick : HidJoystickBase, IUpdateLoopLi
 			{
 				// Only the raw value is stored. Normalisation happens on read, so GetAxisRawValue
 				// and GetAxisValue see the same snapshot.
+				if (this.axisStates[i] == null) continue;
 				this.axisStates[i].RawValue = (uint)this.device.Driver.axes[i].rawValue;
 			}
 		}
