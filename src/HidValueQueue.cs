@@ -61,9 +61,7 @@ internal sealed class HidValueQueue : IDisposable {
         for (int i = 0; i < list.Count; i++) {
             HidElement element = list[i];
             AddElement(element);
-            // Recursion goes one level per call: children are added with the non-recursive
-            // overload.
-            if (recursive) AddElements(element.Children);
+            if (recursive) AddElements(element.Children, true);
         }
     }
 
