@@ -31,9 +31,8 @@ internal sealed class HidValueQueue : IDisposable {
 
             // The depth is cast to int, so values above int.MaxValue wrap negative.
             queueRef = HidNativeApi.IOHIDQueueCreate(CoreFoundation.Null, hidDeviceRef, CfIndex.FromInt((int)queueDepth), 0);
-            if (queueRef != IntPtr.Zero) {
-                HidNativeApi.SetNativeIntProperty(hidDeviceRef, queueRef);
-            }
+            if (queueRef == IntPtr.Zero) throw new Exception("Could not create HID queue.");
+            HidNativeApi.SetNativeIntProperty(hidDeviceRef, queueRef);
         } catch {
             Logger.LogWarning("Error creating HID queue!");
             Dispose();
