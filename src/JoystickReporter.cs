@@ -275,9 +275,8 @@ sealed class JoystickReporter : IElementIdentifierTool {
     /// object as controller. It does nothing for a null controller.
     /// </summary>
     private void AxisChanged(Controller2 controller, int elementType, int stickIndex, int index, int value) {
-        if(controller == null) return;
-        // This assumes joyInfoList already exists. A callback that arrives before the first
-        // refresh would find it null.
+        // A callback that arrives before the first refresh has no list to update.
+        if(controller == null || joyInfoList == null) return;
         for(int i = 0; i < joyInfoList.Count; i++) {
             if(ReferenceEquals(joyInfoList[i].Device, controller)) {
                 // SetElementValue throws on indices or elements that the stick layout did not
@@ -357,6 +356,11 @@ sealed class JoystickReporter : IElementIdentifierTool {
         }
 
         public void SetElementValue(StickElement type, int stickIndex, int index, int value) {
+            // Buttons belong to no stick, so their stick index is not checked.
+            if(type == StickElement.Button) {
+                SetCurrentButton(index, value);
+                return;
+            }
             // The stick index is checked against the count captured at construction, which also
             // guards a null Sticks when StickCount is 0.
             if(stickIndex < 0 || stickIndex >= this.StickCount) {
@@ -385,10 +389,6 @@ sealed class JoystickReporter : IElementIdentifierTool {
             }
             if(type == StickElement.POV) {
                 stick.SetPov(index, value);
-                return;
-            }
-            if(type == StickElement.Button) {
-                SetCurrentButton(index, value);
                 return;
             }
             // Any elementType number outside 0..4 from the callback ends up here.

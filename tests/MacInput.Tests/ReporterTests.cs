@@ -28,6 +28,7 @@ public class ReporterTests
     {
         uint first = VirtualHid.Plug(Pads.Gamepad("Job14 Pad A", 0x51000000));
         uint second = VirtualHid.Plug(Pads.Gamepad("Job14 Pad B", 0x52000000));
+        uint third = 0;
         GUIText screen = new GUIText();
         JoystickReporter tool = new JoystickReporter();
         try
@@ -54,12 +55,23 @@ public class ReporterTests
             text = Frame(tool, screen, KeyCode.Plus);
             Assert.Contains("Current OSX device 0: Job14 Pad A\n", text);
             Assert.Contains("Stick 0 Axis X: = 65536\n", text);
+
+            // A pad with buttons only has no stick, and its buttons still show.
+            VirtualHidDevice buttonsOnly = Pads.Gamepad("Job14 Buttons", 0x53000000);
+            buttonsOnly.Elements.RemoveAll(e => e.UsagePage == 1 && e.Usage != 5);
+            third = VirtualHid.Plug(buttonsOnly);
+            Frame(tool, screen);
+            VirtualHid.SetValue(third, Pads.ButtonCookie + 1, 1);
+            text = Frame(tool, screen, KeyCode.Minus);
+            Assert.Contains("Current OSX device 2: Job14 Buttons\n", text);
+            Assert.Contains("Buttons  = 1\n", text);
         }
         finally
         {
             tool.OnDestroy();
             VirtualHid.Unplug(first);
             VirtualHid.Unplug(second);
+            VirtualHid.Unplug(third);
         }
     }
 }
