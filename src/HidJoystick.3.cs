@@ -312,6 +312,7 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
         for(int i = 0; i < elements.Count; i++) { // buttons
             HidElement element = elements[i];
             int value = device.GetElementValue(element);
+            value = element.IsUnrangedUsage ? NormalizeAxisValue(element, value, true) : (value > 0 ? 1 : 0);
             elementListener.OnHatChanged(this, i, value);
         }
         for(int h = 0; h < multiAxisControllers.Count; h++) { // sticks
