@@ -101,8 +101,8 @@ internal class HidAxisState : HidItem
 				if (IsSigned)
 				{
 					CenterInputValue = 0;
-					LogicalMin = num * -1;
-					LogicalMax = num - 1;
+					LogicalMin = (num >> 1) * -1;
+					LogicalMax = (num >> 1) - 1;
 				}
 				else
 				{
