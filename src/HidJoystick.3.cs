@@ -313,25 +313,25 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
             HidElement element = elements[i];
             int value = device.GetElementValue(element);
             value = element.IsUnrangedUsage ? NormalizeAxisValue(element, value, true) : (value > 0 ? 1 : 0);
-            elementListener.OnHatChanged(this, i, value);
+            elementListener.ElementValueChanged_Button(this, i, value);
         }
         for(int h = 0; h < multiAxisControllers.Count; h++) { // sticks
             HidInputRouter controller = multiAxisControllers[h];
             if(controller.XAxisElement != null) { // x axis
                 HidElement element = controller.XAxisElement;
-                elementListener.OnButtonDown(this, h, NormalizeAxisValue(element, device.GetElementValue(element), false));
+                elementListener.ElementValueChanged_XAxis(this, h, NormalizeAxisValue(element, device.GetElementValue(element), false));
             }
             if(controller.YAxisElement != null) { // y axis
                 HidElement element = controller.YAxisElement;
-                elementListener.OnButtonUp(this, h, NormalizeAxisValue(element, device.GetElementValue(element), false));
+                elementListener.ElementValueChanged_YAxis(this, h, NormalizeAxisValue(element, device.GetElementValue(element), false));
             }
             for(int axisIndex = 0; axisIndex < controller.OtherElementCount; axisIndex++) { // axes
                 HidElement element = controller.GetOtherElement(axisIndex);
-                elementListener.OnAxisMoved(this, h, axisIndex, NormalizeAxisValue(element, device.GetElementValue(element), false));
+                elementListener.ElementValueChanged_OtherAxis(this, h, axisIndex, NormalizeAxisValue(element, device.GetElementValue(element), false));
             }
             for(int hatIndex = 0; hatIndex < controller.FilteredElementCount; hatIndex++) { // hats
                 HidElement element = controller.GetFilteredElement(hatIndex);
-                elementListener.OnAxisChanged(this, h, hatIndex, ConvertHatValue(element, device.GetElementValue(element)));
+                elementListener.ElementValueChanged_Pov(this, h, hatIndex, ConvertHatValue(element, device.GetElementValue(element)));
             }
         }
     }
@@ -415,25 +415,25 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
             // Check the stick x-axis
             if(FindXAxisElement(out sIndex, out element, usage)) {
                 int axisValue = NormalizeAxisValue(element, v, false);
-                elementListener.OnButtonDown(this, sIndex, axisValue);
+                elementListener.ElementValueChanged_XAxis(this, sIndex, axisValue);
             }
 
             // Check the stick y-axis
             else if(FindYAxisElement(out sIndex, out element, usage)) {
                 int axisValue = NormalizeAxisValue(element, v, false);
-                elementListener.OnButtonUp(this, sIndex, axisValue);
+                elementListener.ElementValueChanged_YAxis(this, sIndex, axisValue);
             }
 
             // Check the stick axes
             else if(FindAxisElement(out sIndex, out aIndex, out element, usage)) {
                 int axisValue = NormalizeAxisValue(element, v, false);
-                elementListener.OnAxisMoved(this, sIndex, aIndex, axisValue);
+                elementListener.ElementValueChanged_OtherAxis(this, sIndex, aIndex, axisValue);
             }
 
             // Check the POV axes
             else if(FindHatElement(out sIndex, out hIndex, out element, usage)) {
                 int axisValue = ConvertHatValue(element, v);
-                elementListener.OnAxisChanged(this, sIndex, hIndex, axisValue);
+                elementListener.ElementValueChanged_Pov(this, sIndex, hIndex, axisValue);
             }
 
             else {
@@ -453,10 +453,10 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
                 if(found) {
                     if(foundElement.IsUnrangedUsage) {
                         // is range element - normalize it
-                        elementListener.OnHatChanged(this, i, NormalizeAxisValue(foundElement, v, true));
+                        elementListener.ElementValueChanged_Button(this, i, NormalizeAxisValue(foundElement, v, true));
                     } else {
                         // Button
-                        elementListener.OnHatChanged(this, i, v > 0 ? 1 : 0);
+                        elementListener.ElementValueChanged_Button(this, i, v > 0 ? 1 : 0);
                     }
                 }
             }

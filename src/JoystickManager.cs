@@ -137,46 +137,46 @@ internal sealed class JoystickManager : IDisposable, IJoystickElementListener
 		}
 	}
 
-	public void OnButtonDown(Controller2 controller, int elementIndex, int value)
+	public void ElementValueChanged_XAxis(Controller2 controller, int stickIndex, int value)
 	{
 		if(_onElementChanged != null)
 		{
-			// The second argument encodes the event kind: 0 button down, 1 button up, 2 axis
-			// moved, 3 axis changed, 4 hat changed.
-			_onElementChanged(controller, 0, elementIndex, 0, value);
+			// The second argument encodes the element kind: 0 X axis, 1 Y axis, 2 other axis,
+			// 3 hat, 4 button.
+			_onElementChanged(controller, 0, stickIndex, 0, value);
 		}
 	}
 
-	public void OnButtonUp(Controller2 controller, int elementIndex, int value)
+	public void ElementValueChanged_YAxis(Controller2 controller, int stickIndex, int value)
 	{
 		if(_onElementChanged != null)
 		{
-			_onElementChanged(controller, 1, elementIndex, 0, value);
+			_onElementChanged(controller, 1, stickIndex, 0, value);
 		}
 	}
 
-	public void OnAxisMoved(Controller2 controller, int elementIndex, int subIndex, int value)
+	public void ElementValueChanged_OtherAxis(Controller2 controller, int stickIndex, int elementIndex, int value)
 	{
 		if(_onElementChanged != null)
 		{
-			_onElementChanged(controller, 2, elementIndex, subIndex, value);
+			_onElementChanged(controller, 2, stickIndex, elementIndex, value);
 		}
 	}
 
-	public void OnAxisChanged(Controller2 controller, int elementIndex, int subIndex, int value)
+	public void ElementValueChanged_Pov(Controller2 controller, int stickIndex, int elementIndex, int value)
 	{
 		if(_onElementChanged != null)
 		{
-			_onElementChanged(controller, 3, elementIndex, subIndex, value);
+			_onElementChanged(controller, 3, stickIndex, elementIndex, value);
 		}
 	}
 
-	public void OnHatChanged(Controller2 controller, int subIndex, int value)
+	public void ElementValueChanged_Button(Controller2 controller, int elementIndex, int value)
 	{
 		if(_onElementChanged != null)
 		{
-			// Hats have no element index, so 0 is passed and the hat is identified by subIndex.
-			_onElementChanged(controller, 4, 0, subIndex, value);
+			// Buttons belong to no stick, so 0 is passed as the stick index.
+			_onElementChanged(controller, 4, 0, elementIndex, value);
 		}
 	}
 

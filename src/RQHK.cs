@@ -12,18 +12,19 @@ internal interface Controller2
 internal delegate void JoystickElementHandler(Controller2 joystick, int elementType, int stickIndex, int elementIndex, int value);
 
 /// <summary>
-/// Button and hat events carry no value; only axis callbacks receive one.
+/// One callback per element kind: a stick's X and Y axes, its other axes and hats, and the
+/// buttons, which belong to no stick.
 /// </summary>
 internal interface IJoystickElementListener
 {
-  void OnButtonDown(Controller2 joystick, int stickIndex, int elementIndex)
+  void ElementValueChanged_XAxis(Controller2 joystick, int stickIndex, int value)
   ;
-  void OnButtonUp(Controller2 joystick, int stickIndex, int elementIndex)
+  void ElementValueChanged_YAxis(Controller2 joystick, int stickIndex, int value)
   ;
-  void OnAxisMoved(Controller2 joystick, int stickIndex, int elementIndex, int value)
+  void ElementValueChanged_OtherAxis(Controller2 joystick, int stickIndex, int elementIndex, int value)
   ;
-  void OnAxisChanged(Controller2 joystick, int stickIndex, int elementIndex, int value)
+  void ElementValueChanged_Pov(Controller2 joystick, int stickIndex, int elementIndex, int value)
   ;
-  void OnHatChanged(Controller2 joystick, int stickIndex, int elementIndex)
+  void ElementValueChanged_Button(Controller2 joystick, int elementIndex, int value)
   ;
 }
