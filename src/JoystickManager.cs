@@ -230,10 +230,10 @@ internal sealed class JoystickManager : IDisposable, IJoystickElementListener
 
 		// Remove any duplicates
 
-		var usages = new List<DeviceUsage>();
-		RemoveDuplicateDevices(joysticks, usages);
-		RemoveDuplicateDevices(gamePads, usages);
-		RemoveDuplicateDevices(multiAxisControllers, usages);
+		var keys = new List<DeviceKey>();
+		RemoveDuplicateDevices(joysticks, keys);
+		RemoveDuplicateDevices(gamePads, keys);
+		RemoveDuplicateDevices(multiAxisControllers, keys);
 
 		var list = new List<MacHidDevice>(joysticks.Count + gamePads.Count + multiAxisControllers.Count);
 		for(int i = 0; i < joysticks.Count; i++)
@@ -253,22 +253,22 @@ internal sealed class JoystickManager : IDisposable, IJoystickElementListener
 		return list;
 	}
 
-	static void RemoveDuplicateDevices(List<MacHidDevice> devices, List<DeviceUsage> usages)
+	static void RemoveDuplicateDevices(List<MacHidDevice> devices, List<DeviceKey> keys)
 	{
 		for(int i = devices.Count - 1; i >= 0; i--)
 		{
 			if(devices[i] == null) continue;
-			// A device counts as a duplicate when another entry already has the same ServiceId and
-			// Index, stored in the UsagePage and Usage fields; the later one is disposed and
-			// removed, and lists processed earlier claim the pair first.
-			if(usages.FindIndex(x => x.UsagePage == devices[i].ServiceHandle && x.Usage == devices[i].Index) >= 0)
+			// A device counts as a duplicate when another entry already has the same service and
+			// index; the later one is disposed and removed, and lists processed earlier claim the
+			// pair first.
+			if(keys.FindIndex(x => x.ServiceId == devices[i].ServiceHandle && x.LogicalDeviceIndex == devices[i].Index) >= 0)
 			{
 				devices[i].Dispose();
 				devices.RemoveAt(i);
 			}
 			else
 			{
-				usages.Add(new DeviceUsage(devices[i].ServiceHandle, devices[i].Index));
+				keys.Add(new DeviceKey(devices[i].ServiceHandle, devices[i].Index));
 			}
 		}
 	}
@@ -555,14 +555,14 @@ internal sealed class JoystickManager : IDisposable, IJoystickElementListener
 		_activeJoysticksCount = 0;
 	}
 
-	struct DeviceUsage
+	struct DeviceKey
 	{
-		public uint UsagePage;
-		public int Usage;
-		public DeviceUsage(uint usagePage, int usage)
+		public uint ServiceId;
+		public int LogicalDeviceIndex;
+		public DeviceKey(uint serviceId, int logicalDeviceIndex)
 		{
-			UsagePage = usagePage;
-			Usage = usage;
+			ServiceId = serviceId;
+			LogicalDeviceIndex = logicalDeviceIndex;
 		}
 	}
 }
