@@ -164,7 +164,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 	}
 
 	public Rewired.InputSource inputSourceType {
-		get { return (Rewired.InputSource)29; }
+		get { return Rewired.InputSource.OSX_GC; }
 	}
 
 	public System.Guid instanceGuid {

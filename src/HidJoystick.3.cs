@@ -352,7 +352,7 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
         get { return FeedbackDriverKind.Hid; }
     }
 
-    public override Rewired.InputSource InputSource { get { return (Rewired.InputSource)3; } }
+    public override Rewired.InputSource InputSource { get { return Rewired.InputSource.OSX; } }
     /// <summary>
     /// The buttons are the flat elements list.
     /// </summary>
