@@ -564,23 +564,23 @@ internal class JoystickInputManager : PlatformInputManager {
         [CustomObfuscation(rename = false)]
         public int inputManagerId { get { return _inputManagerId; } set { _inputManagerId = value; } }
         [CustomObfuscation(rename = false)]
-        public string name { get { return ControllerName != "Unknown Controller" ? ControllerName : SourceJoystick.FTlTATRFWlfRgFYhSFFiGwBhzdvB; } }
+        public string name { get { return ControllerName != "Unknown Controller" ? ControllerName : SourceJoystick.productName; } }
         [CustomObfuscation(rename = false)]
         public long? systemId { get { return (long)_systemId; } }
         [CustomObfuscation(rename = false)]
         public int unityId { get { return 0; } }
         [CustomObfuscation(rename = false)]
-        public Guid instanceGuid { get { return IsActive ? SourceJoystick.hnKUDLLLJSQTYnlrxAkjhLIUokKI : Guid.Empty; } }
+        public Guid instanceGuid { get { return IsActive ? SourceJoystick.DeviceGuid : Guid.Empty; } }
         [CustomObfuscation(rename = false)]
         public Guid persistentGuid { get { return instanceGuid; } }
         [CustomObfuscation(rename = false)]
-        public Rewired.Controller.Extension extension { get { return IsActive ? SourceJoystick.hrBeTSGZippzThxSRFriJlYnOWz : null; } }
+        public Rewired.Controller.Extension extension { get { return IsActive ? SourceJoystick.extension : null; } }
 
         public bool IsActive
         {
             get
             {
-                return !isDisposed && SourceJoystick != null && SourceJoystick.qIEhainzHgvOQuzFuPnqtvTCBVi;
+                return !isDisposed && SourceJoystick != null && SourceJoystick.isAvailable;
             }
         }
 
@@ -593,15 +593,15 @@ internal class JoystickInputManager : PlatformInputManager {
             getHardwareJoystickMapFunction = getHardwareJoystickMap_InputManager;
             // Stick data only exists on the non-driver path; the driver path has no sticks and
             // reads flat axis, button and hat arrays instead.
-            this.StickCount = joystick.ayZnjpZkJgtpicvdWOsiquLFqwh == ToggleState.Off ? ((HidAxisJoystick)joystick).XFGRVjagDMhvHlSPRjphTVIowwI : 0;
-            this.AxisCount = joystick.xJObaNzMNRQFPFndDaMzINpiWKSM;
-            this.ButtonCount = joystick.iaNQqUwncVdPJtdsbCMLdyoFxjvs;
+            this.StickCount = joystick.joystickType == ToggleState.Off ? ((HidAxisJoystick)joystick).stickCount : 0;
+            this.AxisCount = joystick.axisCount;
+            this.ButtonCount = joystick.buttonCount;
             this.OriginalAxisCount = this.AxisCount;
             this.OriginalButtonCount = this.ButtonCount;
-            this.HatCount = joystick.OFXvtlTWjHFmIuBclhCQzPHqcda;
+            this.HatCount = joystick.hatCount;
             this._inputManagerId = -1;
             this._rewiredId = -1;
-            this._systemId = joystick.qjsJOaLVdCxfGatlcaxxZKkwTVb;
+            this._systemId = joystick.systemId;
             this.HardwareIndex = hardwareIndex;
 
             // Must run before the arrays below because it replaces AxisCount and ButtonCount with
@@ -614,10 +614,10 @@ internal class JoystickInputManager : PlatformInputManager {
 
             this.Sticks = new StickState[StickCount];
 
-            switch(joystick.ayZnjpZkJgtpicvdWOsiquLFqwh) {
+            switch(joystick.joystickType) {
                 case ToggleState.Off:
                     for(int i = 0; i < StickCount; i++) {
-                        Sticks[i] = new StickState(((HidAxisJoystick)joystick).QChFAqIInDOqOBNhmrYqlypglRB(i));
+                        Sticks[i] = new StickState(((HidAxisJoystick)joystick).GetStick(i));
                     }
                     this.AxisValues = new float[0];
                     this.HatValues = new int[0];
@@ -655,7 +655,7 @@ internal class JoystickInputManager : PlatformInputManager {
         {
             if(!IsActive) return;
             if(SourceJoystick == null) return;
-            if(!SourceJoystick.dNRJtdHmocdbqfkcVwMIleMNAcn) return;
+            if(!SourceJoystick.supportsVibration) return;
             SourceJoystick.SetVibration(motorIndex, amount, false);
         }
 
@@ -664,7 +664,7 @@ internal class JoystickInputManager : PlatformInputManager {
         {
             if(!IsActive) return;
             if(SourceJoystick == null) return;
-            if(!SourceJoystick.dNRJtdHmocdbqfkcVwMIleMNAcn) return;
+            if(!SourceJoystick.supportsVibration) return;
             SourceJoystick.StopVibration();
         }
 
@@ -796,7 +796,7 @@ internal class JoystickInputManager : PlatformInputManager {
                 return;
             }
             this.SourceJoystick.Update();
-            if(SourceJoystick.ayZnjpZkJgtpicvdWOsiquLFqwh == ToggleState.On)
+            if(SourceJoystick.joystickType == ToggleState.On)
             {
                 this.UpdateFromDriver();
             }
@@ -1353,16 +1353,16 @@ internal class JoystickInputManager : PlatformInputManager {
             }
             for(int i = 0; i < this.OriginalAxisCount; i++)
             {
-                this.AxisValues[i] = dev.VZaYXoVVFggmlvrObFoKqnmjGjk(i);
+                this.AxisValues[i] = dev.GetAxisValue(i);
             }
             for(int i = 0; i < this.OriginalButtonCount; i++)
             {
                 // Driver buttons bypass timestamps and set the current loop value directly.
-                this.Buttons[i].SetPressure(dev.pMvUsLjrVVCgpdayLIzVHFxNAjj(i) ? 1 : 0, 0f, false);
+                this.Buttons[i].SetPressure(dev.GetButtonValue(i) ? 1 : 0, 0f, false);
             }
             for(int i = 0; i < this.HatValues.Length; i++)
             {
-                this.HatValues[i] = dev.QRKLArKSKRPZgjxTnJMqcbrwGLsG(i);
+                this.HatValues[i] = dev.GetHatValue(i);
             }
         }
 
@@ -1459,23 +1459,23 @@ internal class JoystickInputManager : PlatformInputManager {
         
         void FillHardwareInfo(BridgedControllerHWInfo ret)
         {
-            ret.inputManagerSource = SourceJoystick.xDAisRoMRHwDjuiLvzyHAoHEbxp;
+            ret.inputManagerSource = SourceJoystick.inputSource;
             ret.inputSource = ret.inputManagerSource;
             ret.deviceType = joystickDeviceType;
-            ret.hardwareIdentifier = SourceJoystick.QWzuHJfkevIWmQaWAIMaTPbRZou;
+            ret.hardwareIdentifier = SourceJoystick.hardwareIdentifier;
             ret.hardwareAxisCount = this.OriginalAxisCount;
             ret.hardwareButtonCount = this.OriginalButtonCount;
             ret.hardwareHatCount = this.HatCount;
-            ret.hw_productName = SourceJoystick.FTlTATRFWlfRgFYhSFFiGwBhzdvB;
-            ret.hw_productId = SourceJoystick.KVciOtUCjIhFVjuyXDVaXzQIEyAk;
-            ret.hw_manufacturer = SourceJoystick.AfEXleUUxgoKZXlhBAwWPAJUfUL;
-            ret.hw_serialNumber = SourceJoystick.MutknvNQaJttkLYgmpMQWNlwsnX;
-            ret.hw_vendorId = SourceJoystick.WLONzRCyGzHXUaDpniqgsuOhYLj;
-            ret.hw_version = (int)SourceJoystick.qgidXLYMwWlVXnknOKUaLypUBaG;
-            ret.hw_supportsVibration = SourceJoystick.dNRJtdHmocdbqfkcVwMIleMNAcn;
+            ret.hw_productName = SourceJoystick.productName;
+            ret.hw_productId = SourceJoystick.productId;
+            ret.hw_manufacturer = SourceJoystick.manufacturer;
+            ret.hw_serialNumber = SourceJoystick.serialNumber;
+            ret.hw_vendorId = SourceJoystick.vendorId;
+            ret.hw_version = (int)SourceJoystick.version;
+            ret.hw_supportsVibration = SourceJoystick.supportsVibration;
             // Other fields above already dereference SourceJoystick, so this null check only
             // guards the last read.
-            ret.hw_localVibrationMotorCount = SourceJoystick != null ? SourceJoystick.RmWDAsfIGtPoyMxejVxzdkHwoFmC : 0;
+            ret.hw_localVibrationMotorCount = SourceJoystick != null ? SourceJoystick.vibrationMotorCount : 0;
         }
 
         void FillHardwareInfo(BridgedController ret)
@@ -1483,8 +1483,8 @@ internal class JoystickInputManager : PlatformInputManager {
             this.FillHardwareInfo((BridgedControllerHWInfo)ret);
             ret.sourceJoystick = this;
             ret.gameHardwareMap = this.hardwareMap.ToGameHardwareControllerMap();
-            ret.instanceName = this.SourceJoystick.FTlTATRFWlfRgFYhSFFiGwBhzdvB;
-            ret.productName = this.SourceJoystick.FTlTATRFWlfRgFYhSFFiGwBhzdvB;
+            ret.instanceName = this.SourceJoystick.productName;
+            ret.productName = this.SourceJoystick.productName;
             ret.isXInputDevice = false;
             ret.axisCount = this.AxisCount;
             ret.buttonCount = this.ButtonCount;
@@ -1542,11 +1542,11 @@ internal class JoystickInputManager : PlatformInputManager {
 
             public StickState(HidStickData stick)
             {
-                this.HasXAxis = stick.QpKDKOGbSyJQHFQjgSUFHKwmczIl != null;
-                this.HasYAxis = stick.mkrkysDquTdcUTnhzfNlsEtiUVb != null;
+                this.HasXAxis = stick.xAxisAxis != null;
+                this.HasYAxis = stick.yAxisAxis != null;
 
-                this.AxisCount = stick.gBwfhcLBmDSVmwFFuJTaAKqJBuC;
-                this.HatCount = stick.ujEWeXUZcEwgcenFhDROMjuLjTR;
+                this.AxisCount = stick.otherAxisCount;
+                this.HatCount = stick.hatCount;
 
                 if(this.AxisCount > 0)
                 {
@@ -1770,12 +1770,12 @@ internal class JoystickInputManager : PlatformInputManager {
                 record.AxisCount = joystick.OriginalAxisCount;
                 record.ButtonCount = joystick.OriginalButtonCount;
                 record.HatCount = joystick.HatCount;
-                record.Name = joystick.SourceJoystick.FTlTATRFWlfRgFYhSFFiGwBhzdvB;
-                record.Manufacturer = joystick.SourceJoystick.AfEXleUUxgoKZXlhBAwWPAJUfUL;
-                record.SerialNumber = joystick.SourceJoystick.MutknvNQaJttkLYgmpMQWNlwsnX;
-                record.VendorId = joystick.SourceJoystick.WLONzRCyGzHXUaDpniqgsuOhYLj;
-                record.ProductId = joystick.SourceJoystick.KVciOtUCjIhFVjuyXDVaXzQIEyAk;
-                record.Version = joystick.SourceJoystick.qgidXLYMwWlVXnknOKUaLypUBaG;
+                record.Name = joystick.SourceJoystick.productName;
+                record.Manufacturer = joystick.SourceJoystick.manufacturer;
+                record.SerialNumber = joystick.SourceJoystick.serialNumber;
+                record.VendorId = joystick.SourceJoystick.vendorId;
+                record.ProductId = joystick.SourceJoystick.productId;
+                record.Version = joystick.SourceJoystick.version;
                 record.SecondaryId = joystick.SourceJoystick.OSMtCikXkljNhndoBHLaJrcXJvr;
                 RemoveDuplicates(joystick.rewiredId, i);
                 return;
@@ -1792,12 +1792,12 @@ internal class JoystickInputManager : PlatformInputManager {
             record.AxisCount = joystick.OriginalAxisCount;
             record.ButtonCount = joystick.OriginalButtonCount;
             record.HatCount = joystick.HatCount;
-            record.Name = joystick.SourceJoystick.FTlTATRFWlfRgFYhSFFiGwBhzdvB;
-            record.Manufacturer = joystick.SourceJoystick.AfEXleUUxgoKZXlhBAwWPAJUfUL;
-            record.SerialNumber = joystick.SourceJoystick.MutknvNQaJttkLYgmpMQWNlwsnX;
-            record.VendorId = joystick.SourceJoystick.WLONzRCyGzHXUaDpniqgsuOhYLj;
-            record.ProductId = joystick.SourceJoystick.KVciOtUCjIhFVjuyXDVaXzQIEyAk;
-            record.Version = joystick.SourceJoystick.qgidXLYMwWlVXnknOKUaLypUBaG;
+            record.Name = joystick.SourceJoystick.productName;
+            record.Manufacturer = joystick.SourceJoystick.manufacturer;
+            record.SerialNumber = joystick.SourceJoystick.serialNumber;
+            record.VendorId = joystick.SourceJoystick.vendorId;
+            record.ProductId = joystick.SourceJoystick.productId;
+            record.Version = joystick.SourceJoystick.version;
             record.SecondaryId = joystick.SourceJoystick.OSMtCikXkljNhndoBHLaJrcXJvr;
             Entries.Add(record);
             RemoveDuplicates(joystick.rewiredId, Entries.Count - 1);
@@ -1849,21 +1849,21 @@ internal class JoystickInputManager : PlatformInputManager {
 
                 if (matchMode == EntryMatchMode.Exact)
                 {
-                    if (VendorId != joystick.SourceJoystick.WLONzRCyGzHXUaDpniqgsuOhYLj) return false;
-                    if (ProductId != joystick.SourceJoystick.KVciOtUCjIhFVjuyXDVaXzQIEyAk) return false;
-                    if (Version != joystick.SourceJoystick.qgidXLYMwWlVXnknOKUaLypUBaG) return false;
-                    if (SerialNumber != joystick.SourceJoystick.MutknvNQaJttkLYgmpMQWNlwsnX) return false;
-                    if (Name != joystick.SourceJoystick.FTlTATRFWlfRgFYhSFFiGwBhzdvB) return false;
-                    if (Manufacturer != joystick.SourceJoystick.AfEXleUUxgoKZXlhBAwWPAJUfUL) return false;
+                    if (VendorId != joystick.SourceJoystick.vendorId) return false;
+                    if (ProductId != joystick.SourceJoystick.productId) return false;
+                    if (Version != joystick.SourceJoystick.version) return false;
+                    if (SerialNumber != joystick.SourceJoystick.serialNumber) return false;
+                    if (Name != joystick.SourceJoystick.productName) return false;
+                    if (Manufacturer != joystick.SourceJoystick.manufacturer) return false;
                     return true;
                 }
                 if (matchMode == EntryMatchMode.ByProductInfo)
                 {
-                    if (VendorId != joystick.SourceJoystick.WLONzRCyGzHXUaDpniqgsuOhYLj) return false;
-                    if (ProductId != joystick.SourceJoystick.KVciOtUCjIhFVjuyXDVaXzQIEyAk) return false;
-                    if (Version != joystick.SourceJoystick.qgidXLYMwWlVXnknOKUaLypUBaG) return false;
-                    if (Name != joystick.SourceJoystick.FTlTATRFWlfRgFYhSFFiGwBhzdvB) return false;
-                    if (Manufacturer != joystick.SourceJoystick.AfEXleUUxgoKZXlhBAwWPAJUfUL) return false;
+                    if (VendorId != joystick.SourceJoystick.vendorId) return false;
+                    if (ProductId != joystick.SourceJoystick.productId) return false;
+                    if (Version != joystick.SourceJoystick.version) return false;
+                    if (Name != joystick.SourceJoystick.productName) return false;
+                    if (Manufacturer != joystick.SourceJoystick.manufacturer) return false;
                     return true;
                 }
                 throw new NotSupportedException();
