@@ -106,9 +106,9 @@ internal static class CoreFoundationDictionaryHelpers
 		// still passed to the conversion call below.
 		if (value == System.IntPtr.Zero && throwIfMissing)
 		{
-			throw new System.Exception("Dictionary key \"" + key.CXXFrcAqSsmbhDuOffDiksxnVaQq + "\" not found!");
+			throw new System.Exception("Dictionary key \"" + key.Value + "\" not found!");
 		}
-		uint result = CoreFoundationNative.OjjrdaYMRnRYrpCPoZVNpuwJCQt(value);
+		uint result = CoreFoundationNative.CFNumberGetValueUInt32(value);
 		return result;
 	}
 
@@ -121,17 +121,17 @@ internal static class CoreFoundationDictionaryHelpers
 		nint value = CoreFoundationNative.CFDictionaryGetValue(dictionary, (nint)key);
 		if (value == System.IntPtr.Zero && throwIfMissing)
 		{
-			throw new System.Exception("Dictionary key \"" + key.CXXFrcAqSsmbhDuOffDiksxnVaQq + "\" not found!");
+			throw new System.Exception("Dictionary key \"" + key.Value + "\" not found!");
 		}
 		// Only 8-byte and 4-byte numbers are read. Any other size, such as 2 bytes, throws.
 		long num = (long)CoreFoundationNative.CFNumberGetByteSize(value);
 		if (num == 8)
 		{
-			return CoreFoundationNative.geRDzVzaoOaJmraMCeaCcwDfHaM(value);
+			return CoreFoundationNative.CFNumberGetValue64(value);
 		}
 		if (num == 4)
 		{
-			return CoreFoundationNative.tHENzmAOMYSzknUrsrZKEWFrYhK(value);
+			return CoreFoundationNative.CFNumberGetValue(value);
 		}
 		throw new System.Exception("Unexpected number of bytes in CFNumber: " + num);
 	}
@@ -147,7 +147,7 @@ internal static class CoreFoundationDictionaryHelpers
 		{
 			if (throwIfMissing)
 			{
-				throw new System.Exception("Dictionary key \"" + key.CXXFrcAqSsmbhDuOffDiksxnVaQq + "\" not found!");
+				throw new System.Exception("Dictionary key \"" + key.Value + "\" not found!");
 			}
 			// A missing key gives false here, so no byte is read from a zero handle.
 			return false;
@@ -164,9 +164,9 @@ internal static class CoreFoundationDictionaryHelpers
 		nint value = CoreFoundationNative.CFDictionaryGetValue(dictionary, (nint)key);
 		if (value == System.IntPtr.Zero && throwIfMissing)
 		{
-			throw new System.Exception("Dictionary key \"" + key.CXXFrcAqSsmbhDuOffDiksxnVaQq + "\" not found!");
+			throw new System.Exception("Dictionary key \"" + key.Value + "\" not found!");
 		}
-		string result = CfString.xRuoDOoCAixpOsKuYiuNjgDsWDg(value);
+		string result = CfString.CopyToString(value);
 		return result;
 	}
 
@@ -181,7 +181,7 @@ internal static class CoreFoundationDictionaryHelpers
 		nint value = CoreFoundationNative.CFDictionaryGetValue(dictionary, (nint)key);
 		if (value == System.IntPtr.Zero && throwIfMissing)
 		{
-			throw new System.Exception("Dictionary key \"" + key.CXXFrcAqSsmbhDuOffDiksxnVaQq + "\" not found!");
+			throw new System.Exception("Dictionary key \"" + key.Value + "\" not found!");
 		}
 		return value;
 	}
@@ -198,7 +198,7 @@ internal static class CoreFoundationDictionaryHelpers
 		{
 			return 0u;
 		}
-		uint result = CoreFoundationNative.OjjrdaYMRnRYrpCPoZVNpuwJCQt(number);
+		uint result = CoreFoundationNative.CFNumberGetValueUInt32(number);
 		return result;
 	}
 
@@ -212,7 +212,7 @@ internal static class CoreFoundationDictionaryHelpers
 		{
 			return 0L;
 		}
-		long result = CoreFoundationNative.geRDzVzaoOaJmraMCeaCcwDfHaM(number);
+		long result = CoreFoundationNative.CFNumberGetValue64(number);
 		return result;
 	}
 
@@ -237,11 +237,11 @@ internal static class CoreFoundationDictionaryHelpers
 			return string.Empty;
 		}
 		// A handle of another type yields an empty string, the same as a zero handle.
-		if ((int)CoreFoundationNative.CFGetTypeID(text) != CfString.XHtNWglPHoaEaWcJNpBmEZjkGer())
+		if ((int)CoreFoundationNative.CFGetTypeID(text) != CfString.CFStringGetTypeID())
 		{
 			return string.Empty;
 		}
-		return CfString.xRuoDOoCAixpOsKuYiuNjgDsWDg(text);
+		return CfString.CopyToString(text);
 	}
 
 	public static nint[] ArrayToPointers(nint array)

@@ -18,7 +18,7 @@ internal static class HidDeviceDescriptor {
 			// The key is rebuilt when the field is null (first use) or when the cached instance
 			// reports the flag checked here as set; otherwise the cached key is returned
 			// unchanged.
-			if (TransportCache == null || TransportCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (TransportCache == null || TransportCache.IsDisposed)
 				TransportCache = new CfStringRef("Transport");
 			return TransportCache;
 		}
@@ -26,7 +26,7 @@ internal static class HidDeviceDescriptor {
 	public static CfStringRef VendorIdCache;
 	public static CfStringRef VendorId {
 		get {
-			if (VendorIdCache == null || VendorIdCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (VendorIdCache == null || VendorIdCache.IsDisposed)
 				VendorIdCache = new CfStringRef("VendorID");
 			return VendorIdCache;
 		}
@@ -34,7 +34,7 @@ internal static class HidDeviceDescriptor {
 	public static CfStringRef ProductIdCache;
 	public static CfStringRef ProductId {
 		get {
-			if (ProductIdCache == null || ProductIdCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (ProductIdCache == null || ProductIdCache.IsDisposed)
 				ProductIdCache = new CfStringRef("ProductID");
 			return ProductIdCache;
 		}
@@ -42,7 +42,7 @@ internal static class HidDeviceDescriptor {
 	public static CfStringRef VersionNumberCache;
 	public static CfStringRef VersionNumber {
 		get {
-			if (VersionNumberCache == null || VersionNumberCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (VersionNumberCache == null || VersionNumberCache.IsDisposed)
 				VersionNumberCache = new CfStringRef("VersionNumber");
 			return VersionNumberCache;
 		}
@@ -50,7 +50,7 @@ internal static class HidDeviceDescriptor {
 	public static CfStringRef ManufacturerCache;
 	public static CfStringRef Manufacturer {
 		get {
-			if (ManufacturerCache == null || ManufacturerCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (ManufacturerCache == null || ManufacturerCache.IsDisposed)
 				ManufacturerCache = new CfStringRef("Manufacturer");
 			return ManufacturerCache;
 		}
@@ -58,7 +58,7 @@ internal static class HidDeviceDescriptor {
 	public static CfStringRef ProductCache;
 	public static CfStringRef Product {
 		get {
-			if (ProductCache == null || ProductCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (ProductCache == null || ProductCache.IsDisposed)
 				ProductCache = new CfStringRef("Product");
 			return ProductCache;
 		}
@@ -66,7 +66,7 @@ internal static class HidDeviceDescriptor {
 	public static CfStringRef SerialNumberCache;
 	public static CfStringRef SerialNumber {
 		get {
-			if (SerialNumberCache == null || SerialNumberCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (SerialNumberCache == null || SerialNumberCache.IsDisposed)
 				SerialNumberCache = new CfStringRef("SerialNumber");
 			return SerialNumberCache;
 		}
@@ -74,7 +74,7 @@ internal static class HidDeviceDescriptor {
 	public static CfStringRef LocationIdCache;
 	public static CfStringRef LocationId {
 		get {
-			if (LocationIdCache == null || LocationIdCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (LocationIdCache == null || LocationIdCache.IsDisposed)
 				LocationIdCache = new CfStringRef("LocationID");
 			return LocationIdCache;
 		}
@@ -82,7 +82,7 @@ internal static class HidDeviceDescriptor {
 	public static CfStringRef DeviceUsageCache;
 	public static CfStringRef DeviceUsage {
 		get {
-			if (DeviceUsageCache == null || DeviceUsageCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (DeviceUsageCache == null || DeviceUsageCache.IsDisposed)
 				DeviceUsageCache = new CfStringRef("DeviceUsage");
 			return DeviceUsageCache;
 		}
@@ -90,7 +90,7 @@ internal static class HidDeviceDescriptor {
 	public static CfStringRef DeviceUsagePageCache;
 	public static CfStringRef DeviceUsagePage {
 		get {
-			if (DeviceUsagePageCache == null || DeviceUsagePageCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (DeviceUsagePageCache == null || DeviceUsagePageCache.IsDisposed)
 				DeviceUsagePageCache = new CfStringRef("DeviceUsagePage");
 			return DeviceUsagePageCache;
 		}
@@ -98,7 +98,7 @@ internal static class HidDeviceDescriptor {
 	public static CfStringRef PrimaryUsageCache;
 	public static CfStringRef PrimaryUsage {
 		get {
-			if (PrimaryUsageCache == null || PrimaryUsageCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (PrimaryUsageCache == null || PrimaryUsageCache.IsDisposed)
 				PrimaryUsageCache = new CfStringRef("PrimaryUsage");
 			return PrimaryUsageCache;
 		}
@@ -106,7 +106,7 @@ internal static class HidDeviceDescriptor {
 	public static CfStringRef PrimaryUsagePageCache;
 	public static CfStringRef PrimaryUsagePage {
 		get {
-			if (PrimaryUsagePageCache == null || PrimaryUsagePageCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (PrimaryUsagePageCache == null || PrimaryUsagePageCache.IsDisposed)
 				PrimaryUsagePageCache = new CfStringRef("PrimaryUsagePage");
 			return PrimaryUsagePageCache;
 		}
@@ -114,7 +114,7 @@ internal static class HidDeviceDescriptor {
 	public static CfStringRef MaxInputReportSizeCache;
 	public static CfStringRef MaxInputReportSize {
 		get {
-			if (MaxInputReportSizeCache == null || MaxInputReportSizeCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (MaxInputReportSizeCache == null || MaxInputReportSizeCache.IsDisposed)
 				MaxInputReportSizeCache = new CfStringRef("MaxInputReportSize");
 			return MaxInputReportSizeCache;
 		}
@@ -122,7 +122,7 @@ internal static class HidDeviceDescriptor {
 	public static CfStringRef MaxOutputReportSizeCache;
 	public static CfStringRef MaxOutputReportSize {
 		get {
-			if (MaxOutputReportSizeCache == null || MaxOutputReportSizeCache.sfzutCYqbgpIwHaCzQWnmdJTqtN)
+			if (MaxOutputReportSizeCache == null || MaxOutputReportSizeCache.IsDisposed)
 				MaxOutputReportSizeCache = new CfStringRef("MaxOutputReportSize");
 			return MaxOutputReportSizeCache;
 		}

@@ -19,18 +19,18 @@ internal static class HidDeviceInspector
         {
             if (properties != null)
             {
-                AddStringProperty(device, properties, "Product", global::HidDictionaryKeys.XuYZsGumwNeKjJbSfMcFNpvxPzR, true);
-                AddStringProperty(device, properties, "Manufacturer", global::HidDictionaryKeys.AfjDvGbJiwPGDLuSUROvdGmnaGLi, true);
-                AddStringProperty(device, properties, "SerialNumber", global::HidDictionaryKeys.nMJNMuFlJiSkvcKLbNugGqeFmnV, true);
-                AddStringProperty(device, properties, "Transport", global::HidDictionaryKeys.ODXsekXwGklagLMqQTAmOyurmQb, true);
-                AddNumberProperty(device, properties, "VendorID", global::HidDictionaryKeys.UiwgyeezQCTBClxjqOpnlJwRGwe, true);
-                AddNumberProperty(device, properties, "ProductID", global::HidDictionaryKeys.JUbaEtkviwWFrErcNLdOgGzWXiM, true);
-                AddNumberProperty(device, properties, "VersionNumber", global::HidDictionaryKeys.WFbcKdcHynkJZHLcOsjpOEgvybCR, true);
-                AddNumberProperty(device, properties, "LocationID", global::HidDictionaryKeys.gzTRCYOUfiONGUJdYKIHODPRolg, true);
-                AddNumberProperty(device, properties, "PrimaryUsagePage", global::HidDictionaryKeys.mFxlNwUMCAyPaJPCObWnDxpXrPu, true);
-                AddNumberProperty(device, properties, "PrimaryUsage", global::HidDictionaryKeys.iSgbLpmyyatjRlSzJYjcMIfLkoH, true);
-                AddNumberProperty(device, properties, "MaxInputReportSize", global::HidDictionaryKeys.oriLuEzglRHFKFrHltthVsLBCb, true);
-                AddNumberProperty(device, properties, "MaxOutputReportSize", global::HidDictionaryKeys.PfRZmVRniIVTEwQIQzSndgyShGt, true);
+                AddStringProperty(device, properties, "Product", global::HidDictionaryKeys.Product, true);
+                AddStringProperty(device, properties, "Manufacturer", global::HidDictionaryKeys.Manufacturer, true);
+                AddStringProperty(device, properties, "SerialNumber", global::HidDictionaryKeys.SerialNumber, true);
+                AddStringProperty(device, properties, "Transport", global::HidDictionaryKeys.Transport, true);
+                AddNumberProperty(device, properties, "VendorID", global::HidDictionaryKeys.VendorID, true);
+                AddNumberProperty(device, properties, "ProductID", global::HidDictionaryKeys.ProductID, true);
+                AddNumberProperty(device, properties, "VersionNumber", global::HidDictionaryKeys.VersionNumber, true);
+                AddNumberProperty(device, properties, "LocationID", global::HidDictionaryKeys.LocationID, true);
+                AddNumberProperty(device, properties, "PrimaryUsagePage", global::HidDictionaryKeys.PrimaryUsagePage, true);
+                AddNumberProperty(device, properties, "PrimaryUsage", global::HidDictionaryKeys.PrimaryUsage, true);
+                AddNumberProperty(device, properties, "MaxInputReportSize", global::HidDictionaryKeys.MaxInputReportSize, true);
+                AddNumberProperty(device, properties, "MaxOutputReportSize", global::HidDictionaryKeys.MaxOutputReportSize, true);
                 return;
             }
         }
@@ -70,7 +70,7 @@ internal static class HidDeviceInspector
             global::System.Collections.Generic.Dictionary<global::System.String, global::System.Object> elementInfo = new System.Collections.Generic.Dictionary<System.String, System.Object>();
             elementInfo.Add("UsagePage", usagePage);
             elementInfo.Add("Usage", usage);
-            elementInfo.Add("ElementCookie", global::IOHidManagerNative.RcNRqiHzqpbTFTvlscWrVIjGLxS(element).zMRdUNXvAQogZptcTrMGMyRKoYe);
+            elementInfo.Add("ElementCookie", global::IOHidManagerNative.IOHIDElementGetCookie(element).Value);
 
             // The raw element reference is stored as it is; no retain is taken in this method.
             elementInfo.Add("ElementRefPtr", element);
@@ -87,7 +87,7 @@ internal static class HidDeviceInspector
             // Only elements of this type get an "Elements" list. Children are collected with
             // topLevelOnly false, because every child has a parent and would otherwise be dropped.
             // Recursion depth follows the element nesting.
-            if (global::IOHidManagerNative.IOHIDElementGetType(element) == global::HidDictionaryKeys.HidElementTypeKind.fcKIXkvSObIIKsmQiICncLYXEGM)
+            if (global::IOHidManagerNative.IOHIDElementGetType(element) == global::HidDictionaryKeys.HidElementTypeKind.Collection)
             {
                 global::System.IntPtr[] children = global::CoreFoundationDictionaryHelpers.ArrayToPointers(global::IOHidManagerNative.IOHIDElementGetChildren(element));
                 if (children != null)
@@ -124,9 +124,9 @@ internal static class HidDeviceInspector
 
         global::System.IntPtr value = global::IOHidManagerNative.IOHIDDeviceGetProperty(device, (global::System.IntPtr)propertyKey);
         // A property can be of any CF type, so it is converted only after the type check.
-        if (value != global::System.IntPtr.Zero && (global::System.Int32)global::CoreFoundationNative.CFGetTypeID(value) == global::CfString.XHtNWglPHoaEaWcJNpBmEZjkGer())
+        if (value != global::System.IntPtr.Zero && (global::System.Int32)global::CoreFoundationNative.CFGetTypeID(value) == global::CfString.CFStringGetTypeID())
         {
-            properties.Add(key, global::CfString.xRuoDOoCAixpOsKuYiuNjgDsWDg(value));
+            properties.Add(key, global::CfString.CopyToString(value));
         }
         else
         {
@@ -172,11 +172,11 @@ internal static class HidDeviceInspector
         global::System.Int64 retval;
         if (byteSize == 8)
         {
-            retval = global::CoreFoundationNative.geRDzVzaoOaJmraMCeaCcwDfHaM(value);
+            retval = global::CoreFoundationNative.CFNumberGetValue64(value);
         }
         else if (byteSize == 4)
         {
-            retval = global::CoreFoundationNative.tHENzmAOMYSzknUrsrZKEWFrYhK(value);
+            retval = global::CoreFoundationNative.CFNumberGetValue(value);
         }
         else
         {

@@ -29,13 +29,13 @@ sealed class HidInputQueue : System.IDisposable {
         try {
             if (hidDeviceRef == IntPtr.Zero) throw new ArgumentNullException("hidDeviceRef");
             queue = IOHidNative.IOHIDQueueCreate(
-                CoreFoundation.mjkYovxvUaOTZPYPmnsFDBKPCmn,
+                CoreFoundation.Null,
                 hidDeviceRef,
                 (CfIndex)(int)size,
                 0u
             );
             if (queue != IntPtr.Zero) {
-                IOHidNative.KIWMiasnUAXiLqLFyiWDbVVEXVuF(hidDeviceRef, queue);
+                IOHidNative.RegisterQueue(hidDeviceRef, queue);
             }
         }
         catch {
@@ -106,7 +106,7 @@ sealed class HidInputQueue : System.IDisposable {
             // The context is the tracker id, not a pointer to this object. The static callback
             // looks the instance up by id, so callbacks after unregistering are ignored.
             IOHidNative.IOHIDQueueRegisterValueAvailableCallback(queue, Marshal.GetFunctionPointerForDelegate(callbackDelegate), new IntPtr((int)objectInstanceId));
-            IOHidNative.IOHIDQueueScheduleWithRunLoop(queue, eventSource, CoreFoundation.WxcLrKcorEVmlCosdzqADrPFSiZ);
+            IOHidNative.IOHIDQueueScheduleWithRunLoop(queue, eventSource, CoreFoundation.RunLoopDefaultMode);
             IOHidNative.IOHIDQueueStart(queue);
         }
         catch {  // Release Event source
@@ -134,7 +134,7 @@ sealed class HidInputQueue : System.IDisposable {
 		}
 
         try {
-            IOHidNative.IOHIDQueueUnscheduleFromRunLoop(queue, eventSource, CoreFoundation.WxcLrKcorEVmlCosdzqADrPFSiZ);
+            IOHidNative.IOHIDQueueUnscheduleFromRunLoop(queue, eventSource, CoreFoundation.RunLoopDefaultMode);
             IOHidNative.IOHIDQueueStop(queue);
             CoreFoundation.CFRelease(eventSource);
         }

@@ -15,7 +15,7 @@ internal struct HidValue {
 		nint element = Element;
 		if (element != System.IntPtr.Zero) {
 			try {
-				length = (uint)IOHidNative.muNOUpzsFkRqKPFehMjhuaExBfKa(element);
+				length = (uint)IOHidNative.IOHIDElementGetCookie(element);
 			} catch {
 			}
 		}

@@ -105,7 +105,7 @@ internal sealed class MacHidDevice : IDisposable, IHidDevice
             // release.
             MacIOKitNative.IOObjectRetain(deviceSvc);
             _serviceRetained = true;
-            _deviceRef = IOHidNative.IOHIDDeviceCreate(CoreFoundation.mjkYovxvUaOTZPYPmnsFDBKPCmn, deviceSvc);
+            _deviceRef = IOHidNative.IOHIDDeviceCreate(CoreFoundation.Null, deviceSvc);
             if (_deviceRef == IntPtr.Zero)
             {
                 throw new Exception();
@@ -271,11 +271,11 @@ internal sealed class MacHidDevice : IDisposable, IHidDevice
         {
             if (_queuedElements != null)
             {
-                _inputQueue.tGMgNFkcViSzVYuRPJpsOxbYmGm(_queuedElements);
+                _inputQueue.AddElements(_queuedElements);
             }
             else
             {
-                _inputQueue.tGMgNFkcViSzVYuRPJpsOxbYmGm(Elements, true);
+                _inputQueue.AddElements(Elements, true);
             }
         }
     }
@@ -451,7 +451,7 @@ internal sealed class MacHidDevice : IDisposable, IHidDevice
             {
                 // Any result that is not a CFArray falls through to the throw below and makes
                 // construction fail.
-                if ((int)CoreFoundation.CFGetTypeID(intPtr) == CoreFoundationTypes.wWxfGvkXmnCrfXMWOcswvjWBagpa())
+                if ((int)CoreFoundation.CFGetTypeID(intPtr) == CoreFoundationTypes.CFArrayGetTypeID())
                 {
                     CfIndex count = CoreFoundation.CFArrayGetCount(intPtr);
                     array = new IntPtr[(int)count];
@@ -530,9 +530,9 @@ internal sealed class MacHidDevice : IDisposable, IHidDevice
         }
         // The change handler is hooked and the elements applied before the queue is started, so no
         // change is delivered before its handler exists.
-        _inputQueue.yMPvQQeqqVfOeCXeTyRdBPAmvgc(OnQueueChanged);
+        _inputQueue.SetValueAvailableCallback(OnQueueChanged);
         ApplyQueueElements();
-        _inputQueue.cAfjEfJZesbbkxSLBrMBEREPMjy();
+        _inputQueue.ScheduleOnCurrentRunLoop();
     }
 
     private void StopInputQueue()
@@ -705,7 +705,7 @@ internal sealed class MacHidDevice : IDisposable, IHidDevice
 
     private HidInputQueue CreateInputQueue(uint d)
     {
-        return HidInputQueue.DBuGPNoCLtIYvhjmdMFLZyjnMCY(_deviceRef, d);
+        return HidInputQueue.Create(_deviceRef, d);
     }
 
     private void OnQueueChanged(HidInputQueue d)
