@@ -405,7 +405,7 @@ internal sealed class HidControllerDevice : IDisposableDevice, System.IDisposabl
             HidApi.IOHIDDeviceGetValue(deviceRef, element.ElementRef, out tempValuePtr);
             // Any failure in the native read is swallowed and reads as 0. Callers cannot tell an
             // error from a real zero value.
-            return CFNumericHelper.UNiaSEnxsZLFgYzqJxAtPbftlYcE(HidApi.IOHIDValueGetIntegerValue(tempValuePtr));
+            return CFNumericHelper.ToInt(HidApi.IOHIDValueGetIntegerValue(tempValuePtr));
         } catch { return 0; }
     }
 
@@ -462,8 +462,8 @@ internal sealed class HidControllerDevice : IDisposableDevice, System.IDisposabl
         try {
             // On success, len holds the byte count the native call actually wrote, which may be
             // less than bufferLength. A non-zero status or an exception both return 0.
-            CFNumericHelper len = CFNumericHelper.DFWcGvsuwAGvmeuJCLxChgSuVJQu(bufferLength);
-            return HidApi.IOHIDDeviceGetReport(deviceRef, typ, CFNumericHelper.DFWcGvsuwAGvmeuJCLxChgSuVJQu(report), buffer, ref len) == 0 ? len.CBgSYlYedlTtmZEvbBDvTCuwRHWL : 0;
+            CFNumericHelper len = CFNumericHelper.FromInt(bufferLength);
+            return HidApi.IOHIDDeviceGetReport(deviceRef, typ, CFNumericHelper.FromInt(report), buffer, ref len) == 0 ? len.IntValue : 0;
         } catch { return 0; }
     }
 
@@ -481,7 +481,7 @@ internal sealed class HidControllerDevice : IDisposableDevice, System.IDisposabl
             Rewired.Logger.LogWarning("Cannot write output report in the current device mode.", true);
             return false;
         }
-        outputWriter.fBdsWcNCrFSScjVnoJqIvFwOpQiV(report, length);
+        outputWriter.WriteReport(report, length);
         return true;
     }
 
@@ -692,7 +692,7 @@ internal sealed class HidControllerDevice : IDisposableDevice, System.IDisposabl
         try {
             // get properties
             properties = new System.Collections.Generic.Dictionary<string, object>();
-            HidDeviceProperties.rVsUASOlWzdipwjDbdZeroGjOIGG(deviceRef, properties);
+            HidDeviceProperties.AddDeviceProperties(deviceRef, properties);
 
             // get all elements in an nint array
             nint[] allDeviceElements = null;
@@ -704,15 +704,15 @@ internal sealed class HidControllerDevice : IDisposableDevice, System.IDisposabl
 
             // Both a null result and a result that is not a CFArray are rejected, before any array
             // call is made on it.
-            if(tempV1 == System.IntPtr.Zero || CfTypeIdComparer.HpecfvbAkClrNxhjtwlKwBRTBJwfA(CoreFoundationNative.CFGetTypeID(tempV1)) != CfTypeIds.ZyqGQjfsidwhtmHaJCAjRkKrxqaY()) {
+            if(tempV1 == System.IntPtr.Zero || CfTypeIdComparer.ToInt(CoreFoundationNative.CFGetTypeID(tempV1)) != CfTypeIds.ArrayTypeId()) {
                 throw new System.Exception("Error creating all device elements array!");
             }
 
             CFNumericHelper tempV5 = CoreFoundationNative.CFArrayGetCount(tempV1);
-            allDeviceElements = new nint[CFNumericHelper.UNiaSEnxsZLFgYzqJxAtPbftlYcE(tempV5)];
+            allDeviceElements = new nint[CFNumericHelper.ToInt(tempV5)];
 
-            for(int j = 0; j < CFNumericHelper.UNiaSEnxsZLFgYzqJxAtPbftlYcE(tempV5); j++) {
-                allDeviceElements[j] = CoreFoundationNative.CFArrayGetValueAtIndex(tempV1, CFNumericHelper.DFWcGvsuwAGvmeuJCLxChgSuVJQu(j));
+            for(int j = 0; j < CFNumericHelper.ToInt(tempV5); j++) {
+                allDeviceElements[j] = CoreFoundationNative.CFArrayGetValueAtIndex(tempV1, CFNumericHelper.FromInt(j));
             }
 
             // The element refs came from the array without being retained. They are used after
@@ -720,7 +720,7 @@ internal sealed class HidControllerDevice : IDisposableDevice, System.IDisposabl
             CoreFoundationNative.CFRelease(tempV1);
 
             // get all parent children elements as a list of elements
-            System.Collections.Generic.List<object> tempV4 = HidDeviceProperties.jSESIzWVENvyEpXBLRBGPNZcOinT(allDeviceElements, true);
+            System.Collections.Generic.List<object> tempV4 = HidDeviceProperties.BuildElementList(allDeviceElements, true);
             if(tempV4 == null) {
                 throw new System.Exception("No elements found in device.");
             }
@@ -825,11 +825,11 @@ internal sealed class HidControllerDevice : IDisposableDevice, System.IDisposabl
     }
 
     private bool WriteReport(ref OutputReport report) {
-        if(!report.GKgCKFhJuEYbqarqBKqyYcpXefWTA) return false;
+        if(!report.IsValid) return false;
         if(mode != HidControllerDevice.DeviceMode.HIDReport) return false;
         if(!isOpen) return false;
 
-        byte reportId = System.Runtime.InteropServices.Marshal.ReadByte(report.bnSQVDqmVqvODvsbHeWDukHgfHRU, 0);
+        byte reportId = System.Runtime.InteropServices.Marshal.ReadByte(report.buffer, 0);
 
         nint bufPtr;
         int bufLen;
@@ -838,14 +838,14 @@ internal sealed class HidControllerDevice : IDisposableDevice, System.IDisposabl
         // skipped and not sent as data. For example, a 9-byte buffer whose first byte is 0 sends 8
         // bytes starting at offset 1.
         if(reportId == 0) {
-            bufPtr = Rewired.Utils.NativeTools.OffsetIntPtr(report.bnSQVDqmVqvODvsbHeWDukHgfHRU, 1);
-            bufLen = report.LWBuPrGxIyZKlAKlngTTNnglitCH - 1;
+            bufPtr = Rewired.Utils.NativeTools.OffsetIntPtr(report.buffer, 1);
+            bufLen = report.reportLength - 1;
         } else {
-            bufPtr = report.bnSQVDqmVqvODvsbHeWDukHgfHRU;
-            bufLen = report.LWBuPrGxIyZKlAKlngTTNnglitCH;
+            bufPtr = report.buffer;
+            bufLen = report.reportLength;
         }
         try {
-            return HidApi.IOHIDDeviceSetReport(deviceRef, HidProperties.HidDeviceInfo.kIOHIDReportTypeOutput, CFNumericHelper.DFWcGvsuwAGvmeuJCLxChgSuVJQu(reportId), bufPtr, CFNumericHelper.DFWcGvsuwAGvmeuJCLxChgSuVJQu(bufLen)) == 0;
+            return HidApi.IOHIDDeviceSetReport(deviceRef, HidProperties.HidDeviceInfo.kIOHIDReportTypeOutput, CFNumericHelper.FromInt(reportId), bufPtr, CFNumericHelper.FromInt(bufLen)) == 0;
         } catch { return false; }
     }
 
@@ -920,7 +920,7 @@ internal sealed class HidControllerDevice : IDisposableDevice, System.IDisposabl
         try {
             // Close is called only when the device was not removed and the ref still has the
             // IOHIDDevice type ID. isOpen is cleared either way, even if the call throws.
-            if(!isRemoved && CfTypeIdComparer.HpecfvbAkClrNxhjtwlKwBRTBJwfA(HidApi.IOHIDDeviceGetTypeID()) == CfTypeIdComparer.HpecfvbAkClrNxhjtwlKwBRTBJwfA(CoreFoundationNative.CFGetTypeID(deviceRef))) {
+            if(!isRemoved && CfTypeIdComparer.ToInt(HidApi.IOHIDDeviceGetTypeID()) == CfTypeIdComparer.ToInt(CoreFoundationNative.CFGetTypeID(deviceRef))) {
                 uint optionsMask = listenMode ? 1u : 0u;
                 HidApi.IOHIDDeviceClose(deviceRef, optionsMask);
             }
@@ -973,7 +973,7 @@ internal sealed class HidControllerDevice : IDisposableDevice, System.IDisposabl
     /// Called when the device has been removed.
     /// </summary>
     /// <param name="context">Instance id of the device object</param>
-    [Rewired.Utils.Attributes.MonoPInvokeCallback(typeof(HidApi.KQIEsCFPJjESTYvVUvtGLzgxOaNz))]
+    [Rewired.Utils.Attributes.MonoPInvokeCallback(typeof(HidApi.DeviceRemovedCallback))]
     private static void OnDeviceRemoved(System.IntPtr context, int result, nint sender) {
         HidControllerDevice tempV3;
 

@@ -246,8 +246,8 @@ internal sealed class HidElement
     {
         string text = "";
         text = text
-            + "DDHidElement:\nusagePage = " + Usage.UoqiywwSzjsxLLdgKVDrCgaYEpt
-            + "\nusage = " + Usage.MRQsEYOgXpLpZQDUPvtrTxggkee
+            + "DDHidElement:\nusagePage = " + Usage.UsagePage
+            + "\nusage = " + Usage.UsageName
             + "\ncookie = " + Cookie
             + "\nname = " + Name
             + "\nhasNullState = " + HasNullState
@@ -276,7 +276,7 @@ internal sealed class HidElement
     private bool CheckValueCaps(ushort usagePage, ushort usageId, out bool hasPreparsedCaps)
     {
         hasPreparsedCaps = (false);
-        if (GxsRzdCKiMadPpZNsjQdYbNOFWA.GjLnntijXYUlOFIUsoKeTgowdAW(usagePage, usageId))
+        if (HidUsageFilter.IsMinMaxSigned(usagePage, usageId))
         {
             return true;
         }
@@ -292,9 +292,9 @@ internal sealed class HidElement
             return false;
         }
         hasPreparsedCaps =
-        (GxsRzdCKiMadPpZNsjQdYbNOFWA.DismrEZrEAuyoKYCjmOzmWQLvsZ
-        (Usage.UoqiywwSzjsxLLdgKVDrCgaYEpt,
-        Usage.GwXdDOTblEwRJjRWyPugMPTRDcY));
+        (HidUsageFilter.IsMinMaxLessThanOrEqualToZero
+        (Usage.UsagePage,
+        Usage.Usage));
         return hasPreparsedCaps;
     }
 
@@ -331,10 +331,10 @@ internal sealed class HidElement
     /// </summary>
     public static int CompareByUsage(HidElement a, HidElement b)
     {
-        uint pageA = a.Usage.UoqiywwSzjsxLLdgKVDrCgaYEpt;
-        uint usageA = a.Usage.GwXdDOTblEwRJjRWyPugMPTRDcY;
-        uint pageB = b.Usage.UoqiywwSzjsxLLdgKVDrCgaYEpt;
-        uint usageB = b.Usage.GwXdDOTblEwRJjRWyPugMPTRDcY;
+        uint pageA = a.Usage.UsagePage;
+        uint usageA = a.Usage.Usage;
+        uint pageB = b.Usage.UsagePage;
+        uint usageB = b.Usage.Usage;
         if (pageA < pageB)
         {
             return -1;

@@ -137,7 +137,7 @@ internal sealed class HidElement {
 
 	public override string ToString() {
 		string text = "";
-		text = text + "DDHidElement:\nusagePage = " + Usage.WfuunbGAWQPWbQhkTMUPNJhasCe + "\nusage = " + Usage.OVAoLXwcXOEufZzBQEaHIDKClUd + "\ncookie = " + Cookie + "\nname = " + Name + "\nhasNullState = " + HasNullState + "\nhasPreferredState = " + HasPreferredState + "\nisArray = " + IsArray + "\nisRelative = " + IsRelative + "\nisWrapping = " + IsWrapping + "\nmaxValue = " + MaxValue + "\nminValue = " + MinValue + "\nelementRef = " + ElementRef + "\nbitSize = " + BitSize + "\nunsignedMax = " + unsignedMax + "\n";
+		text = text + "DDHidElement:\nusagePage = " + Usage.UsagePage + "\nusage = " + Usage.UsageName + "\ncookie = " + Cookie + "\nname = " + Name + "\nhasNullState = " + HasNullState + "\nhasPreferredState = " + HasPreferredState + "\nisArray = " + IsArray + "\nisRelative = " + IsRelative + "\nisWrapping = " + IsWrapping + "\nmaxValue = " + MaxValue + "\nminValue = " + MinValue + "\nelementRef = " + ElementRef + "\nbitSize = " + BitSize + "\nunsignedMax = " + unsignedMax + "\n";
 		foreach (HidElement item in children) {
 			text += "\n";
 			text += item.ToString();
@@ -147,7 +147,7 @@ internal sealed class HidElement {
 
 	private bool IsSpecialUsageType(ushort page, ushort usage, out bool usingArmHack) {
 		usingArmHack = false;
-		if (UsageComparer.YjVtVmUDihzLwKaKhelUEKXSdsZJ(page, usage)) {
+		if (UsageComparer.IsMinMaxSigned(page, usage)) {
 			return true;
 		}
 		return IsNullStateUsage(page, usage, out usingArmHack);
@@ -159,7 +159,7 @@ internal sealed class HidElement {
 		if (bitSize <= 1) {
 			return false;
 		}
-		usingArmHack = UsageComparer.PLyexBdtGhNPSPgWkDtRhBvlaNYA(Usage.WfuunbGAWQPWbQhkTMUPNJhasCe, Usage.IBdLDUnGjWkrBiMvOrABNahvWJg);
+		usingArmHack = UsageComparer.IsMinMaxLessThanOrEqualToZero(Usage.UsagePage, Usage.Usage);
 		return usingArmHack;
 	}
 
@@ -194,10 +194,10 @@ internal sealed class HidElement {
 	/// Orders by usage page first, then by usage; returns 0 when both match.
 	/// </summary>
 	public static int CompareByUsage(HidElement lhs, HidElement rhs) {
-		uint lhsPage = lhs.Usage.WfuunbGAWQPWbQhkTMUPNJhasCe;
-		uint lhsUsage = lhs.Usage.IBdLDUnGjWkrBiMvOrABNahvWJg;
-		uint rhsPage = rhs.Usage.WfuunbGAWQPWbQhkTMUPNJhasCe;
-		uint rhsUsage = rhs.Usage.IBdLDUnGjWkrBiMvOrABNahvWJg;
+		uint lhsPage = lhs.Usage.UsagePage;
+		uint lhsUsage = lhs.Usage.Usage;
+		uint rhsPage = rhs.Usage.UsagePage;
+		uint rhsUsage = rhs.Usage.Usage;
 		if (lhsPage < rhsPage) {
 			return -1;
 		}

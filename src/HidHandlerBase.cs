@@ -52,7 +52,7 @@ abstract class HidHandlerBase : IDisposable, IJoystickSource {
 
     protected virtual bool ReleaseFFDevice() {
         try {
-            return FfDeviceNative.FFReleaseDevice(deviceHandle) == cjHFPyFyGfRgAcTqBJMVkhXJKOeC.GyTUkvnffjUaBaNvouRFAGloORq;
+            return FfDeviceNative.FFReleaseDevice(deviceHandle) == ForceFeedbackResult.S_OK;
         } catch { } finally { 
             // The handle is cleared whatever the release result or exception, so IsOpen becomes
             // false.

@@ -141,7 +141,7 @@ internal sealed class HidJoystick2 : JoystickDevice, IDisposable, IHidDevice, ID
     }
 
     public override ControllerType ControllerType { // controllerType
-        get { return ControllerType.llHhwFlecUCHVZmzcWKvSeeGLnA; }
+        get { return ControllerType.HidJoystick2; }
     }
 
     public override InputSource Source {
@@ -264,7 +264,7 @@ internal sealed class HidJoystick2 : JoystickDevice, IDisposable, IHidDevice, ID
         if (axis == null) return null; // element doesn't exist
 
         return new HidAxisElement(axis.reportId, axis.hidInfo.usagePage, axis.hidInfo.usage, axis.hidInfo.dataIndex,
-            axis.hidInfo.bitSize, axis.hidInfo.logicalMin, axis.hidInfo.logicalMax, axis.hidInfo.physicalMin, axis.hidInfo.physicalMax, axis.hidInfo.units, axis.hidInfo.unitsExp, 0, HidUsageTable.pOMgoQyPLsrKuNZsYOvjCLPwRYZ(axis.hidInfo.usagePage, axis.hidInfo.usage)
+            axis.hidInfo.bitSize, axis.hidInfo.logicalMin, axis.hidInfo.logicalMax, axis.hidInfo.physicalMin, axis.hidInfo.physicalMax, axis.hidInfo.units, axis.hidInfo.unitsExp, 0, HidUsageTable.GetFilter(axis.hidInfo.usagePage, axis.hidInfo.usage)
             );
     }
 

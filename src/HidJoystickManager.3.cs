@@ -163,8 +163,8 @@ List<NativeHidDevice> children = new List<NativeHidDevice>();
 for (int index = 0;
 index < device.ElementCount;
 index++) { HidElement element = device.Elements[index];
-if (element.Usage.UoqiywwSzjsxLLdgKVDrCgaYEpt != usagePage) continue;
-if (element.Usage.GwXdDOTblEwRJjRWyPugMPTRDcY != usage) continue;
+if (element.Usage.UsagePage != usagePage) continue;
+if (element.Usage.Usage != usage) continue;
 NativeHidDevice child = NativeHidDevice.Create (service, index);
 if (child == null) continue;
 children.Add (child);
@@ -182,7 +182,7 @@ c.Dispose (); }
 }
 }
 Device CreateJoystick (NativeHidDevice hidDevice) { if (hidDevice == null) return null;
-bool notJoystick = !(hidDevice.PrimaryUsagePage == 1 && GxsRzdCKiMadPpZNsjQdYbNOFWA.GenericDesktop.IsJoystick (hidDevice.PrimaryUsage));
+bool notJoystick = !(hidDevice.PrimaryUsagePage == 1 && HidUsageFilter.GenericDesktop.IsJoystick (hidDevice.PrimaryUsage));
 // Devices without a joystick usage are considered only when custom drivers are enabled, since only
 // a driver can accept them.
 if (notJoystick && !useCustomDrivers) return null;

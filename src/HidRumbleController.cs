@@ -36,12 +36,12 @@ internal class HidRumbleController : ForceEffectBase, IForceEffect
 	{
 		// A zero count means no motors, so level changes are ignored; the right motor is written
 		// only when a second motor exists.
-		if (!this.HasDevice || this.bHSgfMajvyIJIpQtzQBANQeokZZPA == 0)
+		if (!this.HasDevice || this.AxisCount == 0)
 		{
 			return;
 		}
 		this.axisValues[0] = MathTools.Clamp01(leftMotorLevel);
-		if (this.bHSgfMajvyIJIpQtzQBANQeokZZPA > 1)
+		if (this.AxisCount > 1)
 		{
 			this.axisValues[1] = MathTools.Clamp01(rightMotorLevel);
 		}
@@ -91,7 +91,7 @@ internal class HidRumbleController : ForceEffectBase, IForceEffect
 
 	public void SetMotorLevel(int motorIndex, float level, bool stopOtherMotors)
 	{
-		if (!this.HasDevice || motorIndex < 0 || motorIndex >= this.bHSgfMajvyIJIpQtzQBANQeokZZPA)
+		if (!this.HasDevice || motorIndex < 0 || motorIndex >= this.AxisCount)
 		{
 			return;
 		}
@@ -105,7 +105,7 @@ internal class HidRumbleController : ForceEffectBase, IForceEffect
 
 	public void StopVibration()
 	{
-		if (!this.HasDevice || this.bHSgfMajvyIJIpQtzQBANQeokZZPA == 0)
+		if (!this.HasDevice || this.AxisCount == 0)
 		{
 			return;
 		}
@@ -115,7 +115,7 @@ internal class HidRumbleController : ForceEffectBase, IForceEffect
 
 	public void StopVibrationImmediate()
 	{
-		if (!this.HasDevice || this.bHSgfMajvyIJIpQtzQBANQeokZZPA == 0)
+		if (!this.HasDevice || this.AxisCount == 0)
 		{
 			return;
 		}
@@ -132,7 +132,7 @@ internal class HidRumbleController : ForceEffectBase, IForceEffect
 
 	private void ApplyMotorLevels(bool queued = true)
 	{
-		if (!this.HasDevice || this.bHSgfMajvyIJIpQtzQBANQeokZZPA == 0)
+		if (!this.HasDevice || this.AxisCount == 0)
 		{
 			return;
 		}
@@ -159,8 +159,8 @@ internal class HidRumbleController : ForceEffectBase, IForceEffect
 		}
 		else
 		{
-			float motor1 = (this.bHSgfMajvyIJIpQtzQBANQeokZZPA > 0) ? this.axisValues[0] : 0f;
-			float motor2 = (this.bHSgfMajvyIJIpQtzQBANQeokZZPA > 1) ? this.axisValues[1] : 0f;
+			float motor1 = (this.AxisCount > 0) ? this.axisValues[0] : 0f;
+			float motor2 = (this.AxisCount > 1) ? this.axisValues[1] : 0f;
 			this.motorQueue.Enqueue(new HidRumbleController.MotorReport((byte)MathTools.Clamp((int)(motor1 * 255f), 0, 255), (byte)MathTools.Clamp((int)(motor2 * 255f), 0, 255)));
 		}
 		// Any send pushes the keep-alive resend back by 1.5 seconds of unscaled time.
@@ -179,7 +179,7 @@ internal class HidRumbleController : ForceEffectBase, IForceEffect
 
 	private void RefreshMotors()
 	{
-		if (!this.HasDevice || this.bHSgfMajvyIJIpQtzQBANQeokZZPA == 0)
+		if (!this.HasDevice || this.AxisCount == 0)
 		{
 			return;
 		}

@@ -53,7 +53,7 @@ sealed class HidStickData {
         // Get usagePage for element
         ushort usagePageID = usage.UsagePage;
         // Elements on pages rejected here are never stored, not even as features.
-        if(!UsageComparer.NBNtHUWdpOmiOBcZMOgHAIwhrbc(usagePageID)) return false; // unsupported usagePage
+        if(!UsageComparer.IsSupportedUsagePage(usagePageID)) return false; // unsupported usagePage
 
         // Get usage for element
         ushort usageID = usage.UsageId;
@@ -95,7 +95,7 @@ sealed class HidStickData {
                 matched = true;
             }
 
-        } else if(UsageComparer.RqomVMoDZMIsQEBZZFDoScYsfsg(usagePageID, usageID)) {
+        } else if(UsageComparer.IsHatSwitch(usagePageID, usageID)) {
             featureElements.Add(element);
             matched = true;
         }

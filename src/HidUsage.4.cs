@@ -15,5 +15,5 @@ sealed class HidUsage {
 	/// <summary>
 	/// The name is looked up in the shared usage table on every access and is never cached.
 	/// </summary>
-	public string UsageName { get { HidUsageTable usageTable = HidUsageTable.dFYIoOaWAneHirFISBZYSCQixdDS; return usageTable.NDreYJhACkgZLsMdYHjGUfuVSHI(this._usagePage, this._usageID); } }
+	public string UsageName { get { HidUsageTable usageTable = HidUsageTable.Default; return usageTable.GetUsageName(this._usagePage, this._usageID); } }
 }

@@ -4,7 +4,7 @@ using Rewired.Utils;
 using Rewired.Utils.Classes.Data;
 using Rewired.Utils.Classes.Utility;
 
-internal class HidVibrationDevice : piiOVFbEXOOnkMivIOcDRvnUCOL, IVibrationDevice {
+internal class HidVibrationDevice : HidHandlerBase, IVibrationDevice {
     private float nextRefreshTime;
     private float nextPingTime;
     private object syncRoot;

@@ -84,7 +84,7 @@ internal sealed class JoystickFactory : JoystickBase, IDisposable, IHidDevice, I
         return this.deviceElements[index];
     }
 
-    public void HandleDeviceInputReport(epHACGEptegHsSvkLDDozFuMqldS inputReport)
+    public void HandleDeviceInputReport(HidValueQueue inputReport)
     {
     }
 
@@ -127,8 +127,8 @@ internal sealed class JoystickFactory : JoystickBase, IDisposable, IHidDevice, I
             // Each logical device starts as a list holding only its top element.
             // SetupLogicalDevice reaches the controls through that element's Children.
             HidElement element = topElements[i];
-            uint usagePage = element.Usage.vUmCrwgXtLaGmGVoOCZJsMuXGEed;
-            uint usage = element.Usage.tKDzUEHrtsrvcgMHkRyMwRRGqkH;
+            uint usagePage = element.Usage.UsagePage;
+            uint usage = element.Usage.Usage;
 
             // Logical device (Joystick, Gamepad, or Multi-axis Controller usage)
             if (usagePage == 1 && (
@@ -154,8 +154,8 @@ internal sealed class JoystickFactory : JoystickBase, IDisposable, IHidDevice, I
         for (int i = 0; i < logicalDeviceElements.Count; i++)
         {
             HidElement element = logicalDeviceElements[i];
-            uint usagePage = element.Usage.vUmCrwgXtLaGmGVoOCZJsMuXGEed;
-            uint usage = element.Usage.tKDzUEHrtsrvcgMHkRyMwRRGqkH;
+            uint usagePage = element.Usage.UsagePage;
+            uint usage = element.Usage.Usage;
             List<HidElement> childElements = element.Children;
 
             // Nested collection
@@ -439,8 +439,8 @@ internal sealed class JoystickFactory : JoystickBase, IDisposable, IHidDevice, I
         {
             str +=
                 "Button " + i +
-                "\n    usagePage = " + this.buttonElements[i].Usage.vUmCrwgXtLaGmGVoOCZJsMuXGEed + " (0x" + this.buttonElements[i].Usage.vUmCrwgXtLaGmGVoOCZJsMuXGEed.ToString("x") + ")" +
-                "\n    usage = " + this.buttonElements[i].Usage.tKDzUEHrtsrvcgMHkRyMwRRGqkH + " (0x" + this.buttonElements[i].Usage.tKDzUEHrtsrvcgMHkRyMwRRGqkH.ToString("x") + ")" +
+                "\n    usagePage = " + this.buttonElements[i].Usage.UsagePage + " (0x" + this.buttonElements[i].Usage.UsagePage.ToString("x") + ")" +
+                "\n    usage = " + this.buttonElements[i].Usage.Usage + " (0x" + this.buttonElements[i].Usage.Usage.ToString("x") + ")" +
                 "\n    cookie = " + this.buttonElements[i].Cookie +
                 "\n";
         }
@@ -649,7 +649,7 @@ internal sealed class JoystickFactory : JoystickBase, IDisposable, IHidDevice, I
         (this.forceFeedbackHandler as IVibrationDevice).StopVibration();
     }
 
-    private void OnElementListChanged(epHACGEptegHsSvkLDDozFuMqldS listEvent)
+    private void OnElementListChanged(HidValueQueue listEvent)
     {
         if (listEvent == null) return;
 
