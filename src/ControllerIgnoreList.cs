@@ -32,10 +32,9 @@ internal static class ControllerIgnoreList
     }
 
     /// <summary>
-    /// Returns true when the device should be ignored, false when it should be kept, despite the
-    /// name.
+    /// Returns true when the device should be ignored, false when it should be kept.
     /// </summary>
-    internal static bool IsDeviceAllowed(ushort vendorId, ushort productId)
+    internal static bool IsIgnoredDevice(ushort vendorId, ushort productId)
     {
         if (!enabled) return false;
 

@@ -156,7 +156,7 @@ if (device == null) return;
 try {
 if (device.Kind == 0) {
 if (strict && device.LocationId == 0) return;
-if (ControllerIgnoreList.IsDeviceAllowed ((ushort) device.VendorId, (ushort) device.ProductId)) return;
+if (ControllerIgnoreList.IsIgnoredDevice ((ushort) device.VendorId, (ushort) device.ProductId)) return;
 }
 bool anyUsable = false;
 List<NativeHidDevice> children = new List<NativeHidDevice>();
