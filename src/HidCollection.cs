@@ -41,9 +41,9 @@ internal sealed class HidCollection
     if (!HidUsages.HasAxes(usagePage))
       return false;
     ushort usageId = usage.UsageId;
-    // Elements with IsButtonUsage false are kept only if they are hat switches. All others on an
+    // Elements with IsFixedRange false are kept only if they are hat switches. All others on an
     // axis page become axes.
-    if (!element.IsButtonUsage)
+    if (!element.IsFixedRange)
     {
       if (!HidUsages.IsHatSwitch(usagePage, usageId))
         return false;

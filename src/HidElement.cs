@@ -18,7 +18,7 @@ internal sealed class HidElement
 
 	private System.IntPtr elementRef;
 
-	private readonly bool isButtonUsage;
+	private readonly bool isFixedRange;
 
 	private readonly bool isSpecialUsage;
 
@@ -59,9 +59,9 @@ internal sealed class HidElement
 	/// For axis and button usages this reports the range worked out in SetupRange, not the raw
 	/// "Max" and "Min" entries.
 	/// </summary>
-	public long MaxValue => ((!isButtonUsage && !isSpecialUsage) ? ((long)elementProperties["Max"]) : maxValue);
+	public long MaxValue => ((!isFixedRange && !isSpecialUsage) ? ((long)elementProperties["Max"]) : maxValue);
 
-	public long MinValue => ((!isButtonUsage && !isSpecialUsage) ? ((long)elementProperties["Min"]) : minValue);
+	public long MinValue => ((!isFixedRange && !isSpecialUsage) ? ((long)elementProperties["Min"]) : minValue);
 
 	/// <summary>
 	/// Unboxes straight to uint, so a missing key or a value of another boxed type throws.
@@ -70,7 +70,7 @@ internal sealed class HidElement
 
 	public System.IntPtr ElementRef => elementRef;
 
-	public bool IsButtonUsage => isButtonUsage;
+	public bool IsFixedRange => isFixedRange;
 
 	public bool IsSpecialUsage => isSpecialUsage;
 
@@ -110,7 +110,7 @@ internal sealed class HidElement
 			SetupRange();
 			if (!isSpecialUsage)
 			{
-				isButtonUsage = true;
+				isFixedRange = true;
 			}
 		}
 	}

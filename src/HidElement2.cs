@@ -13,7 +13,7 @@ internal sealed class HidElement2 {
     List<HidElement2> elements;
     IntPtr element;
 
-    readonly bool _isVendorDefinedUsage;
+    readonly bool _isFixedRange;
     readonly bool _isWrapping;
     long _min;
     long _max;
@@ -51,15 +51,15 @@ internal sealed class HidElement2 {
     /// For flagged elements this returns the range chosen by AdjustMinAndMax instead of the
     /// device's "Max".
     /// </summary>
-    public long LogicalMaximum { get { if(_isVendorDefinedUsage || _isWrapping) return _max; else return (long)properties["Max"]; } }
+    public long LogicalMaximum { get { if(_isFixedRange || _isWrapping) return _max; else return (long)properties["Max"]; } }
 
-    public long LogicalMinimum { get { if(_isVendorDefinedUsage|| _isWrapping) return _min; else return (long)properties["Min"]; } }
+    public long LogicalMinimum { get { if(_isFixedRange|| _isWrapping) return _min; else return (long)properties["Min"]; } }
 
     public uint ReportSize { get { return (uint)properties["ReportSize"]; } }
 
     public IntPtr ElementRef { get { return element; } }
 
-    public bool IsConstant { get { return _isVendorDefinedUsage; } }
+    public bool IsFixedRange { get { return _isFixedRange; } }
     public bool IsSpecial { get { return _isWrapping; } }
 
 
@@ -96,7 +96,7 @@ internal sealed class HidElement2 {
             // Set only after AdjustMinAndMax, so non-wrapping table entries read the raw
             // "Min"/"Max" there.
             if (!this._isWrapping) {
-                this._isVendorDefinedUsage = true;
+                this._isFixedRange = true;
             }
         }
     }

@@ -47,9 +47,9 @@ internal sealed class HidElementCollection
         ushort usageId = usage.Id;
         bool added = false;
 
-        // Constant elements fill the X and Y slots or the other list. Non-constant elements are
-        // kept only if they are hat switches. Any other non-constant element returns false.
-        if(element.IsConstant) {
+        // Fixed-range elements fill the X and Y slots or the other list. Other elements are kept
+        // only if they are hat switches; any other element returns false.
+        if(element.IsFixedRange) {
 
             if(usagePage != 1) { // Generic Desktop
                 _buttons.Add(element);
