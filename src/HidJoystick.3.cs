@@ -150,6 +150,14 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
         }
     }
 
+    /// <summary>
+    /// A range element (pressure-sensitive button) is normalized like an axis; a plain button
+    /// reads 1 when pressed and 0 otherwise.
+    /// </summary>
+    private int ButtonValue(HidElement element, int v) {
+        return element.IsUnrangedUsage ? NormalizeAxisValue(element, v, true) : (v > 0 ? 1 : 0);
+    }
+
     private int NormalizeAxisValue(HidElement element, int v, bool invert) {
         v = element.ApplyWrap(v);
         int axisMin, axisMax;
@@ -311,9 +319,7 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
     public override void UpdateValueOfAllElements() {
         for(int i = 0; i < elements.Count; i++) { // buttons
             HidElement element = elements[i];
-            int value = device.GetElementValue(element);
-            value = element.IsUnrangedUsage ? NormalizeAxisValue(element, value, true) : (value > 0 ? 1 : 0);
-            elementListener.ElementValueChanged_Button(this, i, value);
+            elementListener.ElementValueChanged_Button(this, i, ButtonValue(element, device.GetElementValue(element)));
         }
         for(int h = 0; h < multiAxisControllers.Count; h++) { // sticks
             HidInputRouter controller = multiAxisControllers[h];
@@ -451,13 +457,7 @@ internal sealed partial class HidJoystick : HidJoystickBase, IUpdateLoopListener
                     }
                 }
                 if(found) {
-                    if(foundElement.IsUnrangedUsage) {
-                        // is range element - normalize it
-                        elementListener.ElementValueChanged_Button(this, i, NormalizeAxisValue(foundElement, v, true));
-                    } else {
-                        // Button
-                        elementListener.ElementValueChanged_Button(this, i, v > 0 ? 1 : 0);
-                    }
+                    elementListener.ElementValueChanged_Button(this, i, ButtonValue(foundElement, v));
                 }
             }
 
