@@ -698,9 +698,7 @@ internal partial class AppleGameControllerDevice : ControllerDeviceBase, System.
 		}
 
 		public void RefreshStates() {
-			for (int i = 0; i < loopIndices.Length; i++) {
-				collections[loopIndices[i]].UpdateAll();
-			}
+			collections[loopIndices[(int)currentLoop]].UpdateAll();
 		}
 
 		public void ApplyUpdateToAll(ref ControllerElementEvent elementEvent) {

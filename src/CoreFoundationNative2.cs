@@ -241,7 +241,7 @@ internal static class CoreFoundationNative2 {
 
 	[DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", CallingConvention = CallingConvention.Cdecl, EntryPoint = "CFDictionaryGetKeysAndValues")]
 	[CustomObfuscation(rename = false)]
-	public static extern void CFDictionaryGetKeysAndValues(IntPtr theDict, out IntPtr keys, out IntPtr values);
+	public static extern void CFDictionaryGetKeysAndValues(IntPtr theDict, [Out] IntPtr[] keys, [Out] IntPtr[] values);
 
 	#endregion
 
